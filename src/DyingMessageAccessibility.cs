@@ -82,7 +82,7 @@ namespace Soltaza.Accessibility.Ui
                 (recordListCtrl.instance == null || !recordListCtrl.instance.is_open) &&
                 !(_runtime.StoryUi?.BoxBlocks() == true) &&
                 !(autoPlayCtrl.instance != null && autoPlayCtrl.instance.isStoryMode()) &&
-                fadeCtrl.instance != null && fadeCtrl.instance.status == fadeCtrl.Status.Stop &&
+                fadeCtrl.instance != null && fadeCtrl.instance.status == fadeCtrl.Status.NONE &&
                 guide != null && guide.active && guide.current_guide == keyGuideBase.Type.substance_marker &&
                 !guide.CheckOpen() && !guide.CheckClose();
         }

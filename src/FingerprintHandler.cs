@@ -101,7 +101,7 @@ namespace Soltaza.Accessibility.Ui {
         }
         internal bool CanRead(){
             if(!ActorForeground()||!_ready||_tutorial!=0||_blowing||MiniGameCursor.instance==null||
-                fadeCtrl.instance==null||fadeCtrl.instance.status!=fadeCtrl.Status.Opened||
+                fadeCtrl.instance==null||fadeCtrl.instance.status!=fadeCtrl.Status.NONE||
                 keyGuideCtrl.instance==null||!keyGuideCtrl.instance.active||
                 keyGuideCtrl.instance.CheckOpen()||keyGuideCtrl.instance.CheckClose()) {
                 return false;

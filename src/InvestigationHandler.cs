@@ -81,7 +81,7 @@ namespace Soltaza.Accessibility.Ui
                 (recordListCtrl.instance == null || !recordListCtrl.instance.is_open) &&
                 GSStatic.global_work_ != null && GSStatic.global_work_.r.no_0 != 8 &&
                 GSStatic.global_work_.r.no_0 != 17 && fadeCtrl.instance != null &&
-                fadeCtrl.instance.status == fadeCtrl.Status.PLAY;
+                fadeCtrl.instance.status == fadeCtrl.Status.NONE;
         }
 
         internal bool CanMenu()
@@ -521,7 +521,7 @@ namespace Soltaza.Accessibility.Ui
             // gives (960, 540).
             int x0 = (int)(x + _offset + 960f);
             int y0 = (int)(540f - y);
-            bool laterScenario = GSStatic.global_work_.title == TitleId.GS1 &&
+            bool laterScenario = GSStatic.global_work_.title == TitleId.TITLE_GS1 &&
                 GSStatic.global_work_.scenario >= 17;
             // Probe rectangle: 6x6 centred on the point for GS1 scenario 17 and later, otherwise
             // 4x16 anchored at the point.

@@ -14,7 +14,7 @@ if(_runtime.Assistance!=null&&_runtime.Assistance.BlocksInput)return false;
 if(autoPlayCtrl.instance!=null&&autoPlayCtrl.instance.isStoryMode())return false;
 if(optionCtrl.instance!=null&&optionCtrl.instance.is_open||SaveLoadUICtrl.instance!=null&&SaveLoadUICtrl.instance.is_open||recordListCtrl.instance!=null&&recordListCtrl.instance.is_open||_runtime.StoryUi!=null&&_runtime.StoryUi.BoxBlocks())return false;
 return bgCtrl.instance!=null&&!bgCtrl.instance.is_slider;}
-bool Foreground(){return OwnedForeground()&&fadeCtrl.instance!=null&&fadeCtrl.instance.status==fadeCtrl.Status.Active&&keyGuideCtrl.instance!=null&&keyGuideCtrl.instance.active&&!keyGuideCtrl.instance.CheckOpen()&&!keyGuideCtrl.instance.CheckClose();}
+bool Foreground(){return OwnedForeground()&&fadeCtrl.instance!=null&&fadeCtrl.instance.status==fadeCtrl.Status.NONE&&keyGuideCtrl.instance!=null&&keyGuideCtrl.instance.active&&!keyGuideCtrl.instance.CheckOpen()&&!keyGuideCtrl.instance.CheckClose();}
 internal bool CanRead(){if(!Foreground())return false;Vector2 size=(Vector2)Size.GetValue(_owner);if(size.x<=0f||size.y<=0f)return false;
 // Result is readable only while the Y guide shows and the acquired stain has finished. Decide
 // needs the cursor icon and a direction guide.

@@ -1,5 +1,4 @@
 using HarmonyLib;
-using Soltaza.Accessibility.Announce;
 using System.Collections;
 using System.Collections.Generic;
 using System.Reflection;

@@ -9,7 +9,7 @@ namespace Soltaza.Accessibility.Ui
 {
     internal static class SafePasswordHooks
     {
-        private const BindingFlags Flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
+        private const BindingFlags Flags = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
         /// <summary>
         /// Resolved when the class is first used. A missing overload throws here, before any patch
         /// is installed.

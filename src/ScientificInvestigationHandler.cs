@@ -109,7 +109,7 @@ namespace Soltaza.Accessibility.Ui
                 && (_runtime.Assistance == null || !_runtime.Assistance.BlocksInput)
                 && (autoPlayCtrl.instance == null || !autoPlayCtrl.instance.isStoryMode())
                 && (optionCtrl.instance == null || !optionCtrl.instance.is_open) && (SaveLoadUICtrl.instance == null || !SaveLoadUICtrl.instance.is_open)
-                && (_runtime.StoryUi == null || !_runtime.StoryUi.BoxBlocks()) && fadeCtrl.instance != null && fadeCtrl.instance.status == fadeCtrl.Status.idle
+                && (_runtime.StoryUi == null || !_runtime.StoryUi.BoxBlocks()) && fadeCtrl.instance != null && fadeCtrl.instance.status == fadeCtrl.Status.NONE
                 && keyGuideCtrl.instance != null && keyGuideCtrl.instance.active && !keyGuideCtrl.instance.CheckOpen() && !keyGuideCtrl.instance.CheckClose()
                 && (keyGuideCtrl.instance.current_guide == keyGuideBase.Type.investigate_cursor || keyGuideCtrl.instance.current_guide == keyGuideBase.Type.investigate_evidence
                     || keyGuideCtrl.instance.current_guide == keyGuideBase.Type.confirm || keyGuideCtrl.instance.current_guide == keyGuideBase.Type.pickup)

@@ -446,7 +446,7 @@ namespace Soltaza.Accessibility.Ui
             // speech. It comes after guides and before tails.
             if (foreground && _introPending && lines.Count > 0)
             {
-                if (_runtime.Speech.Preferences.Guides != SpeechGuideMode.Off)
+                if (_runtime.Speech.Preferences.Guides != GuideAnnouncement.Off)
                     lines.Add(_runtime.Messages.Get("story.hotkeys"));
                 _introPending = false;
             }

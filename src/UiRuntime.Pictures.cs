@@ -128,7 +128,7 @@ namespace Soltaza.Accessibility.Ui
             {
                 return Reject(nativeReason);
             }
-            if (fadeCtrl.instance == null || fadeCtrl.instance.status != fadeCtrl.Status.Standby
+            if (fadeCtrl.instance == null || fadeCtrl.instance.status != fadeCtrl.Status.NONE
                 || bgCtrl.instance == null || bgCtrl.instance.is_slider)
             {
                 return Reject("visual-transition");

@@ -229,7 +229,7 @@ namespace Soltaza.Accessibility.Ui
         }
 
         /// <summary>
-        /// Each group gets its own Harmony id, so UnpatchSelf removes only that group's patches. A
+        /// Each group gets its own Harmony id, so UnpatchAll with its id removes only that group's patches. A
         /// failing group is unpatched, left out of _patches and logged, and the remaining groups
         /// still install.
         /// </summary>
@@ -237,7 +237,7 @@ namespace Soltaza.Accessibility.Ui
         {
             Harmony harmony = new Harmony("soltaza.accessibility." + name);
             try { action(harmony); _patches.Add(harmony); _log.LogInfo("SOLTAZA_A11Y_UI_GROUP_INSTALLED group=" + name); }
-            catch (Exception error) { try { harmony.UnpatchSelf(); } catch (Exception cleanup) { _log.LogError("Failed partial-hook cleanup: " + name + " " + cleanup); } _log.LogError("UI feature isolated after installation failure: " + name + " " + error); }
+            catch (Exception error) { try { harmony.UnpatchAll(harmony.Id); } catch (Exception cleanup) { _log.LogError("Failed partial-hook cleanup: " + name + " " + cleanup); } _log.LogError("UI feature isolated after installation failure: " + name + " " + error); }
         }
 
         /// <summary>
@@ -337,7 +337,7 @@ namespace Soltaza.Accessibility.Ui
             // groups that installed fully.
             foreach (Harmony harmony in _patches)
             {
-                try { harmony.UnpatchSelf(); }
+                try { harmony.UnpatchAll(harmony.Id); }
                 catch (Exception error) { _log.LogError("Own hook cleanup failed: " + harmony.Id + " " + error); }
             }
             // After clearing, a second Dispose does not unpatch again.

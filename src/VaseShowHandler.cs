@@ -78,7 +78,7 @@ internal sealed class VaseShowHandler : IDisposable
             (_runtime.Assistance == null || !_runtime.Assistance.BlocksInput) && (optionCtrl.instance == null || !optionCtrl.instance.is_open) &&
             (SaveLoadUICtrl.instance == null || !SaveLoadUICtrl.instance.is_open) && (recordListCtrl.instance == null || !recordListCtrl.instance.is_open) &&
             (_runtime.StoryUi == null || !_runtime.StoryUi.BoxBlocks()) && (autoPlayCtrl.instance == null || !autoPlayCtrl.instance.isStoryMode()) &&
-            fadeCtrl.instance != null && fadeCtrl.instance.status == fadeCtrl.Status.INIT && guide != null && guide.active &&
+            fadeCtrl.instance != null && fadeCtrl.instance.status == fadeCtrl.Status.NONE && guide != null && guide.active &&
             guide.current_guide == keyGuideBase.Type.VASE_SHOW && !guide.CheckOpen() && !guide.CheckClose();
     }
 

@@ -87,7 +87,7 @@ namespace Soltaza.Accessibility.Speech {
             _log.LogInfo("SOLTAZA_A11Y_SPEECH_TEST language=" + language + " languageSource=probe-config interrupt=false apiResult=" + result);
         }
 
-        internal bool Say(string text, bool interrupt) {
+        internal bool Say(string text, bool interrupt = false) {
             if (string.IsNullOrEmpty(text) || text.Trim().Length == 0) { return false; }
             if (!_available || _native == null) { _log.LogError("Speech unavailable for current native UI event."); return false; }
             UiRuntime runtime = UiRuntime.Current;
