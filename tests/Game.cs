@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using BepInEx.Bootstrap;
 using UnityEngine;
 using Xunit;
@@ -16,7 +17,7 @@ namespace Soltaza.Accessibility.Tests
     /// </summary>
     internal sealed class Game : IDisposable
     {
-        internal static readonly string Root = Path.GetDirectoryName(typeof(Game).Assembly.Location);
+        internal static readonly string Root = AppDomain.CurrentDomain.BaseDirectory;
         internal static readonly string BepInExRoot = Path.Combine(Root, "BepInEx");
         internal static readonly string PluginDir = Path.Combine(BepInExRoot, "plugins");
         private static readonly string[] Written = {
@@ -28,8 +29,7 @@ namespace Soltaza.Accessibility.Tests
 
         internal Game(int frames = 1)
         {
-            Clean();
-            Environment.SetEnvironmentVariable("SOLTAZA_TOLK_OUTPUT", _speech);
+            setenv("SOLTAZA_TOLK_OUTPUT", _speech, 1);
             Chainloader.Start(Path.Combine(Root, "SOLTAZA.exe"));
             Frames(frames);
         }
@@ -49,10 +49,14 @@ namespace Soltaza.Accessibility.Tests
         {
             Quit();
             StandInPlayer.Reset();
-            Environment.SetEnvironmentVariable("SOLTAZA_TOLK_OUTPUT", null);
+            unsetenv("SOLTAZA_TOLK_OUTPUT");
             File.Delete(_speech);
             Clean();
         }
+
+        // The Tolk stand-in reads its output file with getenv, which Mono's managed environment does not reach.
+        [DllImport("libc")] private static extern int setenv(string name, string value, int overwrite);
+        [DllImport("libc")] private static extern int unsetenv(string name);
 
         private static void Clean() { foreach (string path in Written) File.Delete(path); }
     }

@@ -14,7 +14,7 @@ namespace Soltaza.Accessibility.Tests
             using (var game = new Game())
             {
                 string bootstrap = File.ReadAllText(Path.Combine(Game.BepInExRoot, "Soltaza.Accessibility.bootstrap.log"));
-                Assert.Single(bootstrap.Split('\n').Where(l => l.StartsWith("SOLTAZA_A11Y_BOOTSTRAP ")));
+                Assert.Single(bootstrap.Split('\n'), l => l.StartsWith("SOLTAZA_A11Y_BOOTSTRAP "));
                 string log = game.Log();
                 Assert.Contains("SOLTAZA_A11Y_TOLK_READY", log);
                 Assert.Contains("SOLTAZA_A11Y_UI_INSTALLED groups=39", log);

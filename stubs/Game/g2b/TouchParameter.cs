@@ -1,0 +1,5 @@
+// Stand-in for the game's touch/click event data (Assembly-CSharp): only passed along as a parameter.
+
+public partial class TouchParameter
+{
+}

@@ -1,0 +1,82 @@
+// Stand-in for the game's court record detail view (Assembly-CSharp): picture pages of one note.
+using System.Collections;
+using System.Runtime.CompilerServices;
+using UnityEngine;
+
+public partial class recordDetailCtrl : MonoBehaviour
+{
+    public bool is_open;
+    /// <summary>The page picture: bundle /GS1/record/record_detail, sprite record_detail_&lt;note * 10 + page&gt;.</summary>
+    AssetBundleSprite detail_sprite_;
+    piceDetailData detailData_ = new piceDetailData();
+    int note_;
+    int page_;
+
+    /// <summary>Pages of each note with a detail view (only the brass key, note 0, has one).</summary>
+    public static int PageCount(int note)
+    {
+        return note == 0 ? 2 : 0;
+    }
+
+    public static bool HasDetail(int note)
+    {
+        return PageCount(note) > 0;
+    }
+
+    void Awake()
+    {
+        detail_sprite_ = StorySprite.Make(transform, "detail", "/GS1/record/", "record_detail");
+        detail_sprite_.active = false;
+    }
+
+    /// <summary>Shows the note's pages with the detail key guide; left and right turn pages, Escape closes.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public IEnumerator CoroutineViewDetail(int note)
+    {
+        recordListCtrl list = recordListCtrl.instance;
+        note_ = note;
+        is_open = true;
+        if (list != null) list.detail_open = true;
+        Load(0);
+        keyGuideBoard guide = keyGuideCtrl.instance;
+        if (guide != null)
+        {
+            IEnumerator open = guide.CoroutineOpen(keyGuideBase.Type.GBT_RECORD_DETAIL);
+            while (open.MoveNext()) yield return open.Current;
+        }
+        while (is_open)
+        {
+            yield return null;
+            int move = Input.GetKeyDown(KeyCode.RightArrow) ? 1 : Input.GetKeyDown(KeyCode.LeftArrow) ? -1 : 0;
+            if (Input.GetKeyDown(KeyCode.Escape)) is_open = false;
+            else if (move != 0 && PageCount(note_) > 1)
+            {
+                IEnumerator change = ChengPage((page_ + move + PageCount(note_)) % PageCount(note_));
+                while (change.MoveNext()) yield return change.Current;
+            }
+        }
+        if (guide != null)
+        {
+            IEnumerator close = guide.CoroutineClose();
+            while (close.MoveNext()) yield return close.Current;
+        }
+        detail_sprite_.active = false;
+        if (list != null) list.detail_open = false;
+    }
+
+    /// <summary>Turns to page.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public IEnumerator ChengPage(int page)
+    {
+        detail_sprite_.active = false;
+        yield return null;
+        Load(page);
+    }
+
+    void Load(int page)
+    {
+        page_ = page;
+        detail_sprite_.spriteNo(note_ * 10 + page);
+        detail_sprite_.active = true;
+    }
+}

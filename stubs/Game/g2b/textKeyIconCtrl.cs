@@ -1,0 +1,29 @@
+// Stand-in for the game's key/button icon slots shown inside texts (Assembly-CSharp), story part: icons placed in a line of text.
+using System.Runtime.CompilerServices;
+using UnityEngine;
+using UnityEngine.UI;
+
+public partial class textKeyIconCtrl : MonoBehaviour
+{
+    /// <summary>Shows the key bound to input <paramref name="type"/> in slot <paramref name="no"/>, over the spacing at the end of <paramref name="text"/>.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void textIconSet(Text text, KeyType type, int no)
+    {
+        iconSet(padCtrl.instance != null ? padCtrl.instance.GetKeyCode(type) : KeyCode.None, no);
+        key_icon[no].icon_active_ = true;
+    }
+
+    /// <summary>Shows keyboard key <paramref name="key"/> in slot <paramref name="no"/>, over the spacing at the end of <paramref name="text"/>.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void textIconSet(Text text, KeyCode key, int no)
+    {
+        iconSet(key, no);
+        key_icon[no].icon_active_ = true;
+    }
+
+    /// <summary>The text with room left after it for one pad button icon.</summary>
+    public string changeTextToButtonIconSpace(string text)
+    {
+        return text + "    ";
+    }
+}
