@@ -164,7 +164,7 @@ namespace Soltaza.Accessibility.Ui
             {
                 reason = "native-point-busy";
             }
-            else if (window.req_ != SubWindow.Req.None && window.req_ != SubWindow.Req.Remove)
+            else if (window.req_ != SubWindow.Req.NONE && window.req_ != SubWindow.Req.Remove)
             {
                 reason = "native-point-request";
             }

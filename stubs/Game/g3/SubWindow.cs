@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 public partial class SubWindow
 {
-    public enum Req { NONE = 0, None = NONE, Remove }
+    public enum Req { NONE, Remove }
     public enum BarReq { NONE = 0 }
 
     public Req req_;
