@@ -55,18 +55,14 @@ namespace UnityEngine
         public Rect rect { get; set; }
         public Vector2 pivot { get; set; }
         public float pixelsPerUnit { get; set; } = 100f;
-        public Texture2D texture { get; set; }
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f)
         {
-            return new Sprite { texture = texture, rect = rect, pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height), pixelsPerUnit = pixelsPerUnit };
+            return new Sprite { rect = rect, pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height), pixelsPerUnit = pixelsPerUnit };
         }
     }
 
-    public partial class AudioClip : Object
-    {
-        public float length { get; set; } = 1f;
-    }
 
+    public partial class AudioClip : Object { }
     public partial class Material : Object { }
     public partial class Font : Object { }
     public partial class AssetBundle : Object { }

@@ -39,7 +39,6 @@ namespace UnityEngine
         }
 
         public Transform transform { get { return (Transform)comps[0]; } }
-        public GameObject gameObject { get { return this; } }
         public bool activeSelf { get { return selfActive; } }
         public bool activeInHierarchy
         {
@@ -90,21 +89,10 @@ namespace UnityEngine
             foreach (var c in comps) if (c is T && !c.destroyed) return (T)(object)c;
             return default(T);
         }
-        public Component GetComponent(Type type)
-        {
-            foreach (var c in comps) if (type.IsInstanceOfType(c) && !c.destroyed) return c;
-            return null;
-        }
         public T[] GetComponents<T>()
         {
             var l = new List<T>();
             foreach (var c in comps) if (c is T && !c.destroyed) l.Add((T)(object)c);
-            return l.ToArray();
-        }
-        public Component[] GetComponents(Type type)
-        {
-            var l = new List<Component>();
-            foreach (var c in comps) if (type.IsInstanceOfType(c) && !c.destroyed) l.Add(c);
             return l.ToArray();
         }
 

@@ -8,8 +8,8 @@ namespace UnityEngine
     public partial class Texture : Object
     {
         Color32[] pixels;
-        public virtual int width { get; set; }
-        public virtual int height { get; set; }
+        public int width { get; internal set; }
+        public int height { get; internal set; }
         // Rows from the bottom, like Unity's pixel order.
         internal Color32[] Pixels { get { return pixels ?? (pixels = new Color32[width * height]); } }
     }
