@@ -10,7 +10,9 @@ public partial class optionToggleItem : optionItem
         public List<Text> count_text_ = new List<Text>();
     }
 
-    static readonly string[] Choices = { "Off", "On" };
+    static readonly string[] OnOff = { "Off", "On" };
+    /// <summary>The value labels; the rows of the same kind name their own.</summary>
+    protected virtual string[] Choices { get { return OnOff; } }
     SelectPlate select_ = new SelectPlate();
     int setting_value_;
 

@@ -1,27 +1,5 @@
-// Stand-in for the game's controller vibration settings row: one label per value, the value picks the label (Assembly-CSharp).
-using System.Collections.Generic;
-using System.Runtime.CompilerServices;
-using UnityEngine.UI;
+// Stand-in for the game's controller vibration settings row: an on/off row (Assembly-CSharp).
 
-public partial class optionVibration : optionItem
+public partial class optionVibration : optionToggleItem
 {
-    public partial class SelectPlate
-    {
-        public List<Text> count_text_ = new List<Text>();
-    }
-
-    static readonly string[] Choices = { "Off", "On" };
-    SelectPlate select_ = new SelectPlate();
-    int setting_value_;
-
-    void Awake()
-    {
-        for (int i = 0; i < Choices.Length; i++) select_.count_text_.Add(ValueText("count_text_" + i, Choices[i]));
-    }
-
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public override void ChangeValue(int amount)
-    {
-        setting_value_ = (setting_value_ + amount + Choices.Length) % Choices.Length;
-    }
 }
