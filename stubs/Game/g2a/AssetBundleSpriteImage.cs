@@ -30,8 +30,6 @@ public partial class AssetBundleSpriteImage
     {
         path_ = path;
         name_ = name;
-        Sprite sprite = Sprite.Create(Texture2D.whiteTexture, new Rect(0f, 0f, 4f, 4f), new Vector2(0.5f, 0.5f));
-        sprite.name = spriteName;
-        image_.sprite = sprite;
+        image_.sprite = StandInSprite.Named(spriteName);
     }
 }

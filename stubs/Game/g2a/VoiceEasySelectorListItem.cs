@@ -26,9 +26,7 @@ public partial class VoiceEasySelectorListItem : MonoBehaviour
     public IEnumerator UpdateItemAsync(int pageIndex)
     {
         m_PageIndex = pageIndex;
-        Sprite sprite = Sprite.Create(Texture2D.whiteTexture, new Rect(0f, 0f, 4f, 4f), new Vector2(0.5f, 0.5f));
-        sprite.name = BUBBLES[pageIndex % BUBBLES.Length];
-        m_BubbleImage.sprite = sprite;
+        m_BubbleImage.sprite = StandInSprite.Named(BUBBLES[pageIndex % BUBBLES.Length]);
         yield return null;
     }
 }

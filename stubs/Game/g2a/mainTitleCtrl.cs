@@ -28,13 +28,6 @@ public partial class mainTitleCtrl : sceneCtrl
 
     static AssetBundleSprite LogoSprite(Transform parent, string spriteName)
     {
-        GameObject child = new GameObject(spriteName);
-        child.transform.SetParent(parent, false);
-        AssetBundleSprite sprite = new AssetBundleSprite { sprite_renderer_ = child.AddComponent<SpriteRenderer>() };
-        sprite.load("/menu/title/", "title_logo" + GSUtility.GetResourceNameLanguage(GSStatic.global_work_.language), false);
-        Sprite image = Sprite.Create(Texture2D.whiteTexture, new Rect(0f, 0f, 4f, 4f), new Vector2(0.5f, 0.5f));
-        image.name = spriteName;
-        sprite.sprite_renderer_.sprite = image;
-        return sprite;
+        return StandInSprite.Make(parent, spriteName, "/menu/title/", "title_logo" + GSUtility.GetResourceNameLanguage(GSStatic.global_work_.language), spriteName);
     }
 }

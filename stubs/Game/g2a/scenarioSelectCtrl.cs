@@ -36,14 +36,7 @@ public partial class scenarioSelectCtrl : MonoBehaviour
 
     AssetBundleSprite NewSprite(string objectName, string bundle, string spriteName)
     {
-        GameObject child = new GameObject(objectName);
-        child.transform.SetParent(transform, false);
-        AssetBundleSprite image = new AssetBundleSprite { sprite_renderer_ = child.AddComponent<SpriteRenderer>() };
-        image.load("/GS1/BG/", bundle, false);
-        Sprite sprite = Sprite.Create(Texture2D.whiteTexture, new Rect(0f, 0f, 4f, 4f), new Vector2(0.5f, 0.5f));
-        sprite.name = spriteName;
-        image.sprite_renderer_.sprite = sprite;
-        return image;
+        return StandInSprite.Make(transform, objectName, "/GS1/BG/", bundle, spriteName);
     }
 
     /// <summary>Places the list with episode num (0-based) in front.</summary>

@@ -20,13 +20,7 @@ public partial class seriesTitleSelectCtrl : MonoBehaviour
         string language = GSUtility.GetResourceNameLanguage(GSStatic.global_work_.language);
         for (int i = 1; i <= 3; i++)
         {
-            GameObject child = new GameObject("title_" + i);
-            child.transform.SetParent(transform, false);
-            AssetBundleSprite logo = new AssetBundleSprite { sprite_renderer_ = child.AddComponent<SpriteRenderer>() };
-            logo.load("/GS" + i + "/BG/", "titlegs" + i + language, false);
-            Sprite sprite = Sprite.Create(Texture2D.whiteTexture, new Rect(0f, 0f, 4f, 4f), new Vector2(0.5f, 0.5f));
-            sprite.name = "titlegs" + i + "_logo";
-            logo.sprite_renderer_.sprite = sprite;
+            AssetBundleSprite logo = StandInSprite.Make(transform, "title_" + i, "/GS" + i + "/BG/", "titlegs" + i + language, "titlegs" + i + "_logo");
             title_list_.Add(new TitleData { title_ = logo });
         }
     }

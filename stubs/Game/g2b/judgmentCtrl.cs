@@ -20,7 +20,7 @@ public partial class judgmentCtrl : MonoBehaviour
         string bundle = "etc014" + GSUtility.GetResourceNameLanguage(GSStatic.global_work_ == null ? Language.USA : GSStatic.global_work_.language);
         for (int i = 0; i < 9; i++)
         {
-            AssetBundleSprite sprite = StorySprite.Make(transform, "verdict_" + i, "/GS1/etc/", bundle);
+            AssetBundleSprite sprite = StandInSprite.Make(transform, "verdict_" + i, "/GS1/etc/", bundle);
             sprite.active = false;
             sprite_list_.Add(sprite);
         }

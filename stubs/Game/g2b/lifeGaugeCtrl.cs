@@ -36,7 +36,7 @@ public partial class lifeGaugeCtrl : MonoBehaviour
         instance = this;
         for (int i = 0; i < 10; i++)
         {
-            AssetBundleSprite segment = StorySprite.Make(transform, "gauge_blue_" + i, "/GS1/etc/", "gauge");
+            AssetBundleSprite segment = StandInSprite.Make(transform, "gauge_blue_" + i, "/GS1/etc/", "gauge");
             segment.spriteNo(1);
             gauge_blue_.Add(segment);
         }

@@ -31,7 +31,7 @@ public partial class messageBoardCtrl : MonoBehaviour
         text = Child(body_.transform, "text");
         for (int i = 0; i < 3; i++) line_list.Add(Child(text.transform, "line_" + i).AddComponent<Text>());
         msg_key_icon = text.AddComponent<textKeyIconCtrl>();
-        sprite_name = StorySprite.Make(body_.transform, "name_plate", "/GS1/name/", "name_en");
+        sprite_name = StandInSprite.Make(body_.transform, "name_plate", "/GS1/name/", "name_en");
         sprite_name.active = false;
         guide_ctrl = Child(body_.transform, "guide").AddComponent<guideCtrl>();
         body_active = false;

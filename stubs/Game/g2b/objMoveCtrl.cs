@@ -10,7 +10,7 @@ public partial class objMoveCtrl : MonoBehaviour
 
     void Awake()
     {
-        obj_ = new AssetBundleSprite[] { StorySprite.Make(transform, "obj_0", "/GS1/etc/", "balloon_en") };
+        obj_ = new AssetBundleSprite[] { StandInSprite.Make(transform, "obj_0", "/GS1/etc/", "balloon_en") };
         obj_[0].active = false;
     }
 

@@ -25,7 +25,7 @@ public partial class recordDetailCtrl : MonoBehaviour
 
     void Awake()
     {
-        detail_sprite_ = StorySprite.Make(transform, "detail", "/GS1/record/", "record_detail");
+        detail_sprite_ = StandInSprite.Make(transform, "detail", "/GS1/record/", "record_detail");
         detail_sprite_.active = false;
     }
 

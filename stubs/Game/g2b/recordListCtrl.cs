@@ -51,8 +51,8 @@ public partial class recordListCtrl : MonoBehaviour
         name.transform.SetParent(body_.transform, false);
         icon_name = name.AddComponent<Text>();
         comment = new piceCommentCtrl(body_.transform, 2);
-        icon_ = StorySprite.Make(body_.transform, "icon", "/GS1/record/", "record_icon");
-        info_ = StorySprite.Make(body_.transform, "info", "/GS1/record/", "record_info_en");
+        icon_ = StandInSprite.Make(body_.transform, "icon", "/GS1/record/", "record_icon");
+        info_ = StandInSprite.Make(body_.transform, "info", "/GS1/record/", "record_info_en");
         info_.spriteNo(0);
         GameObject guide = new GameObject("record_guide");
         guide.transform.SetParent(body_.transform, false);
