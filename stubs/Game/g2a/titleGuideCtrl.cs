@@ -7,10 +7,7 @@ public partial class titleGuideCtrl : keyGuideBase
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void guideIconSet()
     {
-        guide_list_.Clear();
-        if (body_ != null) foreach (UnityEngine.Transform child in body_.transform) UnityEngine.Object.Destroy(child.gameObject);
-        AddGuideIcon(KeyType.OK, "Decide");
-        AddGuideIcon(KeyType.Cancel, "Back");
+        StandInGuide.Set(this, new[] { "Decide", "Back" }, new[] { KeyType.OK, KeyType.Cancel });
         active = true;
     }
 }

@@ -27,8 +27,8 @@ public partial class guideCtrl : keyGuideBase
     public void settingSprite(GuideType type)
     {
         current_guide = type;
-        if (type == GuideType.MESSAGE) StoryGuide.Set(this, new[] { "Next", "Court Record" }, new[] { KeyType.OK, KeyType.START });
-        else StoryGuide.Set(this, new string[0], new KeyType[0]);
+        if (type == GuideType.MESSAGE) StandInGuide.Set(this, new[] { "Next", "Court Record" }, new[] { KeyType.OK, KeyType.START });
+        else StandInGuide.Set(this, new string[0], new KeyType[0]);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -7,7 +7,7 @@ public partial class recordGuideCtrl : keyGuideBase
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void uniqueGuideSet(int type)
     {
-        StoryGuide.Set(this, new[] { "Examine", "Back" }, new[] { KeyType.OK, KeyType.Cancel });
+        StandInGuide.Set(this, new[] { "Examine", "Back" }, new[] { KeyType.OK, KeyType.Cancel });
         active = true;
     }
 
@@ -15,7 +15,7 @@ public partial class recordGuideCtrl : keyGuideBase
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void recordGuideSet(int type)
     {
-        StoryGuide.Set(this, new[] { type == 0 ? "Evidence" : "Profiles", "Back" }, new[] { KeyType.MOVE_U, KeyType.Cancel });
+        StandInGuide.Set(this, new[] { type == 0 ? "Evidence" : "Profiles", "Back" }, new[] { KeyType.MOVE_U, KeyType.Cancel });
         active = true;
     }
 

@@ -1,7 +1,7 @@
-// Stand-in helper (Assembly-CSharp) for the story key guides: replaces a guide's icon rows.
+// Stand-in helper (Assembly-CSharp, not a game type) for the stand-in key guides: replaces a guide's icon rows.
 using UnityEngine;
 
-internal static class StoryGuide
+internal static class StandInGuide
 {
     /// <summary>Removes the guide's rows, then adds one shown row per description with the key of the matching input.</summary>
     internal static void Set(keyGuideBase guide, string[] descriptions, KeyType[] keys)
