@@ -110,8 +110,9 @@ internal sealed class FirstRunIntroduction : IDisposable {
             // After a cancel, the remaining native states are not run.
             if (!_cancelled) while (original.MoveNext()) yield return original.Current;
         } finally {
-            // The finally block also runs when the coroutine is stopped or disposed, so the dialog
-            // is destroyed and the original enumerator disposed.
+            // The finally block runs when the coroutine ends or is disposed, so the dialog is
+            // destroyed and the original enumerator disposed. A stopped coroutine never gets here,
+            // so Dispose also clears _running.
             Cleanup();
             _running = false;
             (original as IDisposable)?.Dispose();
@@ -130,5 +131,5 @@ internal sealed class FirstRunIntroduction : IDisposable {
         if (_background != null) { UnityEngine.Object.Destroy(_background); _background = null; }
     }
 
-    public void Dispose() { _cancelled = true; Cleanup(); }
+    public void Dispose() { _cancelled = true; _running = false; Cleanup(); }
 }
