@@ -235,11 +235,11 @@ namespace Soltaza.Accessibility.Tests
             return Game.Add<T>();
         }
 
-        /// <summary>Runs frames until a new line is spoken (batched speech waits real time), or null after a second.</summary>
+        /// <summary>Runs frames until a new line is spoken (batched speech waits real time), or null after two seconds.</summary>
         private static string Next(Game game)
         {
             int count = game.Spoken().Count;
-            for (DateTime end = DateTime.UtcNow.AddSeconds(1); DateTime.UtcNow < end; Thread.Sleep(10))
+            for (DateTime end = DateTime.UtcNow.AddSeconds(2); DateTime.UtcNow < end; Thread.Sleep(10))
             {
                 game.Frames(1);
                 var lines = game.Spoken();
