@@ -32,11 +32,12 @@ public partial class soundCtrl : MonoBehaviour
         return clip;
     }
 
-    /// <summary>Plays sound effect <paramref name="no"/> once at the settings' volume.</summary>
+    /// <summary>Plays sound effect <paramref name="no"/> once at the settings' volume: the clip its sound record names, if it has one.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void PlaySE(int no, bool flag)
     {
-        AudioClip clip = GetClipSE(no);
+        soundData data = soundDataCtrl.get_sound_data(no);
+        AudioClip clip = data != null ? GetClipData(data) : GetClipSE(no);
         if (se_source_ == null)
         {
             se_source_ = gameObject.AddComponent<AudioSource>();
