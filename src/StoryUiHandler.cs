@@ -56,8 +56,10 @@ namespace Soltaza.Accessibility.Ui
             if (owner == null) return;
             Pending task;
             // A read already queued for this owner only takes the newest delegate. Several changes
-            // before the commit therefore give one announcement with the latest state.
-            if (_pending.TryGetValue(owner, out task)) { task.Read = read; return; }
+            // before the commit therefore give one announcement with the latest state. It is handed
+            // to the presentation layer again (one read per owner there), because a help panel or
+            // a story clear drops that layer's queue without running the read.
+            if (_pending.TryGetValue(owner, out task)) { task.Read = read; if (_runtime.Presentation != null) _runtime.Presentation.ReadUi(owner, delegate { ReadCommitted(task); }); return; }
             task = new Pending { Owner = owner, Read = read };
             _pending.Add(owner, task);
             if (_runtime.Presentation != null) { _runtime.Presentation.ReadUi(owner, delegate { ReadCommitted(task); }); return; }
