@@ -12,10 +12,16 @@ public partial class recordDetailCtrl : MonoBehaviour
     int note_;
     int page_;
 
-    /// <summary>Pages of each note with a detail view (only the brass key, note 0, has one).</summary>
+    /// <summary>Pages of each note with a detail view: the brass key (note 0) two, the receipt (note 1) one.</summary>
     public static int PageCount(int note)
     {
-        return note == 0 ? 2 : 0;
+        return note == 0 ? 2 : note == 1 ? 1 : 0;
+    }
+
+    /// <summary>Stage background a note's detail page shows instead of a picture of its own (the receipt's street corner, 5), else -1.</summary>
+    public static int Background(int note)
+    {
+        return note == 1 ? 5 : -1;
     }
 
     public static bool HasDetail(int note)
@@ -76,6 +82,7 @@ public partial class recordDetailCtrl : MonoBehaviour
     void Load(int page)
     {
         page_ = page;
+        if (Background(note_) >= 0) { detailData_.bg_id = (uint)Background(note_); return; }
         detail_sprite_.spriteNo(note_ * 10 + page);
         detail_sprite_.active = true;
     }
