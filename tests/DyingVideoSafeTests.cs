@@ -150,5 +150,122 @@ namespace Soltaza.Accessibility.Tests
                 Assert.Equal(new[] { "oneshot:se53" }, StandInPlayer.Sounds);
             }
         }
+
+        // The video confrontation: the tape on screen, the finger with its touch area, four spots 200 units apart
+        // (spot 2 hidden) and the pointing guide, in routine 29 step 1.
+        private static ConfrontWithMovie VideoScene(out RectTransform[] spots)
+        {
+            var adv = Game.Add<advCtrl>(); adv.active = true;
+            adv.sub_window_.routine_.r.no_0 = 29; adv.sub_window_.routine_.r.no_1 = 1;
+            Game.Add<padCtrl>(); Game.Add<soundCtrl>(); Game.Add<fadeCtrl>(); Game.Add<GSMain>();
+            var screen = new GameObject("movie", typeof(RectTransform));
+            var confront = Game.Add<ConfrontWithMovie>();
+            confront.controller = screen.AddComponent<MovieController>();
+            confront.controller.screen = new GameObject("screen", typeof(RectTransform)).AddComponent<RawImage>();
+            confront.controller.screen.texture = new Texture2D(4, 4);
+            confront.collision_player = screen.AddComponent<MovieCollisionPlayer>();
+            spots = new RectTransform[4];
+            for (int i = 0; i < 4; i++)
+            {
+                spots[i] = (RectTransform)new GameObject("spot" + i, typeof(RectTransform)).transform;
+                spots[i].SetParent(screen.transform, false);
+                spots[i].localPosition = new Vector3(-300 + 200 * i, 100, 0);
+                spots[i].sizeDelta = new Vector2(60, 60);
+            }
+            spots[2].gameObject.SetActive(false);
+            confront.collision_player.Rects = spots;
+            var finger = new GameObject("finger", typeof(RectTransform));
+            finger.transform.SetParent(screen.transform, false);
+            confront.cursor = finger.AddComponent<FingerCursor>();
+            confront.cursor.touch_rect = (RectTransform)new GameObject("touch", typeof(RectTransform)).transform;
+            confront.cursor.touch_rect.SetParent(finger.transform, false);
+            confront.cursor.touch_rect.sizeDelta = new Vector2(20, 20);
+            confront.movie_guide = Game.Add<keyGuideBoard>();
+            confront.movie_guide.AddGuideIcon(KeyType.Ok, "Point");
+            confront.movie_guide.AddGuideIcon(KeyType.START, "Zoom");
+            confront.movie_guide.open(keyGuideBase.Type.MAINSTORY);
+            return confront;
+        }
+
+        // One frame of pointing: the game's step reads the keys pressed for it; then the frames that flush.
+        private static void Point(Game game, ConfrontWithMovie confront, params KeyCode[] keys)
+        {
+            foreach (KeyCode key in keys) StandInPlayer.Press(key);
+            game.Frames(1);
+            confront.sw_movie_thrust_main(advCtrl.instance.sub_window_);
+            foreach (KeyCode key in keys) StandInPlayer.Release(key);
+            game.Frames(2);
+        }
+
+        [Fact]
+        public void VideoTapeReadsTheSceneTargetsModesAndMovesTheFingerWithBrackets()
+        {
+            using (var game = new Game())
+            {
+                var confront = VideoScene(out var spots);
+                spots[3].localPosition = new Vector3(1500, 100, 0);
+                confront.controller.Play(null); game.Frames(2);
+                Point(game, confront);
+                Assert.Equal("0\t20:15:00: The security tape is playing. Playing. 20:15:00: The lobby is empty. "
+                    + "20:15:00: You can point at: the front door; the front desk; the coat. Point Enter key Zoom Space bar", Last(game));
+                Assert.Equal(new[] { "oneshot:se363" }, StandInPlayer.Sounds);
+                confront.controller.Frame = 50; Point(game, confront);
+                Assert.Equal("0\t20:15:04: A man walks in through the front door.", Last(game));
+                spots[2].gameObject.SetActive(true); confront.controller.Frame = 51; Point(game, confront);
+                Assert.Equal("0\t20:15:04: You can point at: the clock.", Last(game));
+                int count = game.Spoken().Count;
+                spots[0].gameObject.SetActive(false); confront.controller.Frame = 52; Point(game, confront);
+                Assert.Equal(count, game.Spoken().Count);
+                Assert.Equal(new[] { "oneshot:se363", "oneshot:se363", "oneshot:se51" }, StandInPlayer.Sounds);
+                confront.controller.SetAutoPlaySpeed(2); game.Frames(2);
+                Assert.Equal("0\tFast forward.", Last(game));
+                game.Tap(KeyCode.RightBracket); game.Frames(1);
+                Assert.Equal("0\tthe front desk", Last(game));
+                game.Tap(KeyCode.RightBracket); game.Frames(1);
+                Assert.Equal("0\tthe clock", Last(game));
+                game.Tap(KeyCode.RightBracket); game.Frames(1);
+                Assert.Equal("0\tThe finger cannot reach that spot.", Last(game));
+                game.Tap(KeyCode.F2); game.Frames(1);
+                Assert.Equal("0\tFast forward. 20:15:04: A man walks in through the front door. the clock", Last(game));
+            }
+        }
+
+        [Fact]
+        public void VideoTapeSaysOutsideAndNoTargetsAndNamesEveryTargetAfterTheCloseUp()
+        {
+            using (var game = new Game())
+            {
+                var confront = VideoScene(out var spots);
+                confront.controller.Play(null); game.Frames(2);
+                Point(game, confront);
+                game.Tap(KeyCode.F2); game.Frames(1);
+                Assert.EndsWith("Not on a marked spot.", Last(game));
+                Point(game, confront, KeyCode.Space);
+                Assert.True(confront.IsDetailing);
+                Point(game, confront, KeyCode.Escape);
+                Assert.Equal("0\tPlaying. 20:15:00: The lobby is empty. 20:15:00: You can point at: the front door; the front desk; the coat. "
+                    + "Not on a marked spot.", Last(game));
+                foreach (RectTransform spot in spots) spot.gameObject.SetActive(false);
+                confront.controller.Frame = 2; Point(game, confront);
+                game.Tap(KeyCode.LeftBracket); game.Frames(1);
+                Assert.Equal("0\tNothing to point at.", Last(game));
+            }
+        }
+
+        [Fact]
+        public void VideoTapePausesUnderTheHelpPanelAndPlaysOnWhenItCloses()
+        {
+            using (var game = new Game())
+            {
+                var confront = VideoScene(out _);
+                confront.controller.Play(null); game.Frames(2);
+                Point(game, confront);
+                game.Tap(KeyCode.F1);
+                Assert.True(confront.controller.isPausing);
+                Assert.Contains("Brackets move the finger between the marked spots", Last(game));
+                game.Tap(KeyCode.Escape);
+                Assert.False(confront.controller.isPausing);
+            }
+        }
     }
 }
