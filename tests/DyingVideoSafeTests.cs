@@ -4,16 +4,12 @@ using System.Linq;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
-using Xunit.Abstractions;
 using Soltaza.Accessibility.Ui;
 
 namespace Soltaza.Accessibility.Tests
 {
     public class DyingVideoSafeTests
     {
-        private readonly ITestOutputHelper _out;
-        public DyingVideoSafeTests(ITestOutputHelper output) { _out = output; }
-
         // The board of the dying message: the story screen, its marker guide, the message board font and
         // the marks on the board 40 units apart.
         private static DyingMessageMiniGame DyingScene(int marks, out DyingMessageUtil util)
@@ -266,6 +262,156 @@ namespace Soltaza.Accessibility.Tests
                 game.Tap(KeyCode.Escape);
                 Assert.False(confront.controller.isPausing);
             }
+        }
+
+        // The safe keypad over the story screen.
+        private static KinkoMiniGame SafeScene()
+        {
+            var adv = Game.Add<advCtrl>();
+            adv.body = new GameObject("body"); adv.active = true;
+            Game.Add<padCtrl>(); Game.Add<fadeCtrl>();
+            var safe = Game.Add<KinkoMiniGame>();
+            safe.body_ = new GameObject("keypad").transform;
+            return safe;
+        }
+
+        // One frame of the keypad with the keys pressed for it, then the frames that flush.
+        private static void Keypad(Game game, KinkoMiniGame safe, params KeyCode[] keys)
+        {
+            foreach (KeyCode key in keys) StandInPlayer.Press(key);
+            game.Frames(1);
+            safe.Process();
+            foreach (KeyCode key in keys) StandInPlayer.Release(key);
+            game.Frames(2);
+        }
+
+        [Fact]
+        public void SafePasswordReadsTheKeypadEachDigitAndDeleteAndHoldsItUnderTheHelpPanel()
+        {
+            using (var game = new Game())
+            {
+                var safe = SafeScene();
+                safe.Init(); Keypad(game, safe);
+                Assert.StartsWith("0\tSafe keypad. Key 1. Entered: nothing", Last(game));
+                Keypad(game, safe, KeyCode.DownArrow);
+                Assert.Equal("0\tKey 4.", Last(game));
+                Keypad(game, safe, KeyCode.RightArrow);
+                Assert.Equal("0\tKey 5.", Last(game));
+                Keypad(game, safe, KeyCode.Return);
+                Assert.Equal("0\tDigit 1: 5", Last(game));
+                Keypad(game, safe, KeyCode.Escape);
+                Assert.Equal("0\tDigit 1 deleted.", Last(game));
+                int count = game.Spoken().Count;
+                Keypad(game, safe, KeyCode.Escape);
+                Assert.Equal(count, game.Spoken().Count);
+                Keypad(game, safe, KeyCode.Return);
+                game.Tap(KeyCode.F2); game.Frames(1);
+                Assert.Equal("0\tSafe keypad. Key 5. Entered: 5", Last(game));
+                game.Tap(KeyCode.F1);
+                Keypad(game, safe, KeyCode.UpArrow);
+                Assert.Equal(1, safe.cursor_y);
+                game.Tap(KeyCode.Escape);
+                Keypad(game, safe, KeyCode.UpArrow);
+                Assert.Equal("0\tKey 2.", Last(game));
+            }
+        }
+
+        [Fact]
+        public void SafePasswordSpeaksTheSeventhDigitDuringTheCheckAndClosesWhenTheSafeOpens()
+        {
+            using (var game = new Game())
+            {
+                var safe = SafeScene();
+                safe.Init(); Keypad(game, safe);
+                for (int i = 0; i < 7; i++) Keypad(game, safe, KeyCode.Return);
+                Assert.Equal(KinkoMiniGame.State.CheckAnim, safe.state_);
+                Assert.Equal("0\tDigit 7: 1", Last(game));
+                Keypad(game, safe); Keypad(game, safe);
+                Assert.True(safe.is_end);
+                Assert.Null(Game.Get(UiRuntime.Current.SafePassword, "_owner"));
+            }
+        }
+
+        [Fact]
+        public void DyingMessageInStoryModeLeavesTheGamesOwnBoardToTheGame()
+        {
+            using (var game = new Game())
+            {
+                var board = DyingScene(3, out var util);
+                Game.Add<autoPlayCtrl>().story_mode_ = true;
+                board.StartDyingMessage(); DyingState(board, 2); game.Frames(2);
+                util.cursor.cursor_position = new Vector3(105, 105, 0);
+                BoardKey(game, util, KeyCode.Return);
+                Assert.Equal(2, util.stete_);
+                Assert.False(((DyingMessageView)Game.Get(UiRuntime.Current.DyingMessage, "_view")).Visible);
+                Assert.DoesNotContain(game.Spoken(), l => l.Contains("Mark"));
+            }
+        }
+
+        [Theory]
+        [InlineData(Language.UKBraille, true, "13", "146")]
+        [InlineData(Language.UKBraille, true, "125", "24")]
+        [InlineData(Language.UKBraille, false, "15", "16", "3")]
+        [InlineData(Language.UKBrailleEasyRead, true, "15", "16", "3")]
+        [InlineData(Language.UKBrailleEasyRead, true, "245", "2345", "5")]
+        [InlineData(Language.IPABraille, true, "1", "16", "1234")]
+        [InlineData(Language.ILBGilliesFrench, true, "126", "124", "14", "1345")]
+        [InlineData(Language.ILBGilliesFrench, false, "15", "134", "1")]
+        [InlineData(Language.USA, true, "15", "134", "1")]
+        [InlineData(Language.USA, false, "15", "134", "1", "")]
+        [InlineData(Language.USA, false, "15", "134", "2")]
+        public void DyingMessageAnswersAreJudgedByTheLanguageAndTheExactCells(Language language, bool accepted, params string[] cells)
+        {
+            int[] masks = cells.Select(c => c.Aggregate(0, (m, d) => m | 1 << (d - '1'))).ToArray();
+            Assert.Equal(accepted, DyingMessageAnswers.BaseAccept(language, masks));
+            Assert.False(DyingMessageAnswers.BaseAccept(language, null));
+        }
+
+        [Fact]
+        public void DyingMessageEditorPlacesEachMarkOnceUndoesInOrderAndKeepsOneToEightCells()
+        {
+            var state = new DyingMessageState(3);
+            Assert.True(state.Pick(0));
+            Assert.False(state.Pick(1));
+            Assert.True(state.Place(0, 2));
+            Assert.False(state.Pick(0));
+            Assert.False(state.Pick(3));
+            Assert.True(state.Pick(1));
+            Assert.False(state.Place(0, 2));
+            Assert.False(state.Remove(0, 2));
+            Assert.True(state.Back());
+            Assert.Equal(-1, state.Held);
+            Assert.True(state.Pick(1)); Assert.True(state.Place(0, 5));
+            Assert.Equal(new[] { 4 | 32 }, state.Masks());
+            Assert.True(state.Remove(0, 2));
+            Assert.True(state.Back());
+            Assert.False(state.Back());
+            Assert.Equal(new[] { 0 }, state.Masks());
+            Assert.False(state.RemoveLastCell());
+            Assert.True(state.AddCell());
+            Assert.True(state.Pick(2)); Assert.True(state.Place(1, 0));
+            Assert.True(state.RemoveLastCell());
+            Assert.False(state.Back());
+            Assert.False(state.Used(2));
+            for (int i = 1; i < DyingMessageState.MaximumCells; i++) Assert.True(state.AddCell());
+            Assert.False(state.AddCell());
+            Assert.Throws<ArgumentOutOfRangeException>(() => new DyingMessageState(0));
+        }
+
+        [Fact]
+        public void VideoClockAndScenesFollowTheFrameRanges()
+        {
+            Assert.Equal("20:15:00", VideoTapeClock.At(1));
+            Assert.Equal("20:15:00", VideoTapeClock.At(40));
+            Assert.Equal("20:15:04", VideoTapeClock.At(41));
+            Assert.Equal("20:17:16", VideoTapeClock.At(1420));
+            Assert.Throws<ArgumentOutOfRangeException>(() => VideoTapeClock.At(1421));
+            Assert.Equal(-1, VideoTapeHandler.SceneAt(0));
+            Assert.Equal(0, VideoTapeHandler.SceneAt(1));
+            Assert.Equal(1, VideoTapeHandler.SceneAt(115));
+            Assert.Equal(2, VideoTapeHandler.SceneAt(116));
+            Assert.Equal(23, VideoTapeHandler.SceneAt(1420));
+            Assert.Equal(-1, VideoTapeHandler.SceneAt(1421));
         }
     }
 }
