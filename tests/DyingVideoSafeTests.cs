@@ -81,12 +81,15 @@ namespace Soltaza.Accessibility.Tests
                     Assert.Equal("0\tMark placed. Cell 1, dot 4 filled", Last(game));
                     game.Tap(KeyCode.F2); game.Frames(1);
                     Assert.Equal("0\tCell 1: 4. Cell 1, dot 4 filled", Last(game));
-                    // A single dot four spells nothing in UK braille: the plug-in judges the submission, not the game.
+                    BoardKey(game, util, KeyCode.Escape);
+                    Assert.Equal("0\tLast placement undone. Cell 1, dot 4 empty", Last(game));
+                    BoardKey(game, util, KeyCode.RightArrow);
+                    BoardKey(game, util, KeyCode.Return); BoardKey(game, util, KeyCode.Return); BoardKey(game, util, KeyCode.Return);
+                    Assert.Equal("0\tMark removed. Cell 1, dot 4 empty", Last(game));
+                    // An empty cell spells nothing in UK braille: the plug-in judges the submission, not the game.
                     DyingState(board, 3);
                     Assert.False((bool)Game.Call(board, "_checkDieMessage", Language.UKBraille));
                     DyingState(board, 2);
-                    BoardKey(game, util, KeyCode.Escape);
-                    Assert.Equal("0\tLast placement undone. Cell 1, dot 4 empty", Last(game));
                     var editor = (DyingMessageState)Game.Get(UiRuntime.Current.DyingMessage, "_editor");
                     foreach (int[] move in new[] { new[] { 0, 0, 0 }, new[] { 1, 0, 2 }, new[] { 2, 1, 0 }, new[] { 3, 1, 3 }, new[] { 4, 1, 5 } })
                     {
