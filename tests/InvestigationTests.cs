@@ -97,6 +97,167 @@ namespace Soltaza.Accessibility.Tests
             }
         }
 
+        [Fact]
+        public void ExamineModeReadsThePointUnderTheCursorAndBracketsMoveToTheNextPoint()
+        {
+            using (var game = new Game())
+            {
+                var inspect = Examine("bg_office", 0);
+                game.Frames(4);
+                Assert.StartsWith("Nothing here", Said(game).Single());
+                Assert.Empty(StandInPlayer.Sounds);
+                foreach (KeyCode key in new[] { KeyCode.LeftBracket, KeyCode.RightBracket, KeyCode.RightBracket, KeyCode.LeftBracket })
+                {
+                    game.Tap(key);
+                    game.Frames(2);
+                }
+                Assert.Equal(new[] { "Point, top centre", "Desk", "Window", "Desk" }, Said(game).Skip(1));
+                // A held bracket loops the move cue; leaving a region plays SE51, entering one SE363.
+                Assert.Equal(new[] { "se363", "se51", "se363", "se51", "se363", "se51", "se363" },
+                    StandInPlayer.Sounds.Where(s => s.StartsWith("oneshot:")).Select(s => s.Substring(8)));
+                Assert.Equal(4, StandInPlayer.Sounds.Count(s => s == "play:se156+loop"));
+                // OK examines the desk and closes the cursor; opened again, it reads the desk as examined.
+                game.Tap(KeyCode.Return);
+                game.Frames(3);
+                inspect.StartCoroutine(inspect.CoroutinePlay());
+                game.Frames(4);
+                Assert.Equal("Desk, examined", Said(game).Last());
+            }
+        }
+
+        [Fact]
+        public void ExamineModeCuesAnEdgeOncePerPushAndLoopsTheMoveCueWhileTheCursorMoves()
+        {
+            using (var game = new Game())
+            {
+                Examine("bg_office", 0);
+                game.Frames(4);
+                game.Tap(KeyCode.RightBracket);
+                game.Frames(2);
+                StandInPlayer.Sounds.Clear();
+                StandInPlayer.Press(KeyCode.LeftArrow);
+                game.Frames(60);
+                Assert.Equal(new[] { "Desk", "Nothing here", "Edge" }, Said(game).Skip(1));
+                Assert.Equal(new[] { "play:se156+loop", "oneshot:se51", "stop:se156", "oneshot:se53" }, StandInPlayer.Sounds);
+                // A new press against the same edge cues it again.
+                StandInPlayer.Release(KeyCode.LeftArrow);
+                game.Frames(1);
+                StandInPlayer.Press(KeyCode.LeftArrow);
+                game.Frames(2);
+                StandInPlayer.Release(KeyCode.LeftArrow);
+                game.Frames(2);
+                Assert.Equal(new[] { "Edge", "Edge" }, Said(game).Skip(3));
+                Assert.Equal(2, StandInPlayer.Sounds.Count(s => s == "oneshot:se53"));
+            }
+        }
+
+        [Fact]
+        public void ExamineBracketsSayWhenAPointCannotBeReachedOrThereIsNone()
+        {
+            using (var game = new Game())
+            {
+                Examine("bg_office", 0);
+                game.Frames(4);
+                // The game moves the desk within the same table: the listed point is stale, then rebuilt.
+                INSPECT_DATA desk = GSStatic.inspect_data_[0];
+                desk.x0 = desk.x3 = 1650; desk.x1 = desk.x2 = 1750;
+                game.Tap(KeyCode.RightBracket);
+                game.Frames(2);
+                game.Tap(KeyCode.RightBracket);
+                game.Frames(2);
+                GSStatic.inspect_data_ = new[] { new INSPECT_DATA { place = uint.MaxValue } };
+                game.Tap(KeyCode.RightBracket);
+                game.Frames(2);
+                Assert.Equal(new[] { "That point cannot be reached", "Point, top right", "No points to examine" }, Said(game).Skip(1));
+            }
+        }
+
+        [Fact]
+        public void ExamineLabelsShowSealTextAndTheDebugKeysReadAndReloadTheEditableFile()
+        {
+            Game.WritePluginFile("ui-settings.xml", "<accessibility debug=\"true\"/>");
+            using (var game = new Game())
+            {
+                Examine("bg_office", 0);
+                var note = new GameObject("seal").AddComponent<SpriteRenderer>();
+                note.sprite = new Sprite { name = "seal_note" };
+                ((List<bgCtrl.SealData>)Game.Get(bgCtrl.instance, "seal_list_")).Add(new bgCtrl.SealData { active = true, sprite_ = note, id_ = 1 });
+                game.Frames(4);
+                game.Tap(KeyCode.LeftBracket);
+                game.Frames(2);
+                game.Tap(KeyCode.LeftBracket);
+                game.Frames(2);
+                bgCtrl.instance.SetSeal(1, false);
+                game.Frames(2);
+                Assert.Equal(new[] { "Point, top centre", "Notice board: a note says back at noon", "Notice board" }, Said(game).Skip(1));
+                game.Tap(KeyCode.RightBracket);
+                game.Frames(2);
+                game.Tap(KeyCode.F6);
+                game.Frames(2);
+                Assert.Equal("Point unlisted: Point, top centre. Location 0:0:1:bg_office. Message 104. Region 104:4:0:700,50,900,50,900,150,700,150", Said(game).Last());
+                Game.WritePluginFile("investigation-labels.xml", "<investigationLabels gameAssemblySha256=\"" + AssemblyHash() + "\">" +
+                    "<point id=\"shelf\" title=\"0\" scenario=\"0\" room=\"1\" background=\"bg_office\" message=\"104\" place=\"4\" item=\"0\" " +
+                    "polygon=\"700,50,900,50,900,150,700,150\" chapter=\"one\" script=\"s1\" symbol=\"SHELF\"><text culture=\"en\">Bookshelf</text></point></investigationLabels>");
+                game.Tap(KeyCode.F7);
+                game.Frames(2);
+                game.Tap(KeyCode.F6);
+                game.Frames(2);
+                Assert.Equal(new[] { "Investigation labels reloaded", "Bookshelf", "Point shelf: Bookshelf. Location one / s1 / SHELF. Message 104. Region 104:4:0:700,50,900,50,900,150,700,150" },
+                    Said(game).Skip(6));
+                System.IO.File.Delete(System.IO.Path.Combine(Game.PluginDir, "investigation-labels.xml"));
+                game.Tap(KeyCode.F7);
+                game.Frames(2);
+                Assert.Equal(new[] { "No investigation labels file", "Point, top centre" }, Said(game).Skip(9));
+            }
+        }
+
+        [Fact]
+        public void ExamineModeNamesTheSideOfASlidingBackground()
+        {
+            using (var game = new Game())
+            {
+                Examine("bg_hall", 2);
+                game.Frames(4);
+                Assert.StartsWith("Left side of the room Nothing here", Said(game).Single());
+                bgCtrl.instance.StartCoroutine(bgCtrl.instance.CoroutineSlider());
+                game.Frames(12);
+                Assert.Equal("Right side of the room Nothing here", Said(game).Last());
+                Assert.Equal(2, Said(game).Count);
+            }
+        }
+
+        [Fact]
+        public void PsycheLocksSpeakAppearanceBreaksAndTheBannerInOneUtteranceAndForgetThemOnReset()
+        {
+            using (var game = new Game())
+            {
+                Scene();
+                GSStatic.global_work_.title = TitleId.TITLE_GS2;
+                Game.Add<AnimationSystem>();
+                GSPsylock.PsylockDisp_init(3);
+                GSPsylock.psylock_move_lock_appear();
+                game.Frames(2);
+                Assert.StartsWith("Psyche-locks appeared: 3", Said(game).Single());
+                GSPsylock.psylock_move_lock_unlock();
+                GSPsylock.psylock_move_unlock_message();
+                game.Frames(2);
+                Assert.Equal("Lock broken Unlocked!", Said(game).Last());
+                // Notices still pending when the game resets are dropped.
+                GSPsylock.psylock_move_lock_unlock();
+                GSPsylock.Set_Psylock_Mode(11, 0);
+                game.Frames(2);
+                GSPsylock.psylock_move_lock_unlock();
+                MessageSystem.Reset(true);
+                game.Frames(2);
+                // Title 0 has no psyche-locks.
+                GSStatic.global_work_.title = TitleId.TITLE_GS1;
+                GSPsylock.PsylockDisp_init(2);
+                GSPsylock.psylock_move_lock_appear();
+                game.Frames(2);
+                Assert.Equal(2, Said(game).Count);
+            }
+        }
+
         private static void Visit(Game game, selectPlateCtrl plates, int count, bool[] read, bool[] locked)
         {
             plates.end();
@@ -105,6 +266,33 @@ namespace Soltaza.Accessibility.Tests
             for (int i = 0; i < count; i++) plates.setRead(i, read[i], locked[i]);
             plates.entryCursor(0, selectPlateCtrl.FromEntryRequest.TALK);
             game.Frames(3);
+        }
+
+        /// <summary>An examine scene on background sprite bg (number bgNo): a desk, a window, a notice board and an unnamed region; the cursor opens at the centre.</summary>
+        private static inspectCtrl Examine(string bg, int bgNo)
+        {
+            var adv = Scene();
+            adv.sub_window_.routine_.r = new RoutineNo { no_0 = 6, no_1 = 2 };
+            GSStatic.global_work_.Room = 1;
+            ((HashSet<ulong>)Game.Get(typeof(GSFlag), "flags_")).Clear();
+            Game.Add<keyGuideCtrl>();
+            var back = Game.Add<bgCtrl>();
+            back.bg_no = bgNo;
+            ((SpriteRenderer)Game.Get(back, "sprite_renderer_")).sprite = new Sprite { name = bg };
+            GSStatic.inspect_data_ = new[] { Region(101, 1, 200, 200, 500, 500), Region(102, 2, 1300, 150, 1600, 450), Region(103, 3, 800, 600, 1100, 900),
+                Region(104, 4, 700, 50, 900, 150), new INSPECT_DATA { place = uint.MaxValue } };
+            var inspect = Game.Add<inspectCtrl>();
+            inspect.cursor_ = new AssetBundleSprite { sprite_renderer_ = new GameObject("cursor").AddComponent<SpriteRenderer>(),
+                sprite_data_ = Enumerable.Range(0, 4).Select(n => new Sprite { name = "cursor_" + n }).ToList() };
+            inspect.cursor_.sprite_renderer_.size = new Vector2(64, 64);
+            inspect.StartCoroutine(inspect.CoroutinePlay());
+            return inspect;
+        }
+
+        private static INSPECT_DATA Region(uint message, uint place, int left, int top, int right, int bottom)
+        {
+            return new INSPECT_DATA { message = message, place = place, x0 = (ushort)left, y0 = (ushort)top, x1 = (ushort)right, y1 = (ushort)top,
+                x2 = (ushort)right, y2 = (ushort)bottom, x3 = (ushort)left, y3 = (ushort)bottom };
         }
 
         private static advCtrl Scene()
@@ -120,8 +308,17 @@ namespace Soltaza.Accessibility.Tests
             return adv;
         }
 
+        private static string AssemblyHash()
+        {
+            using (var stream = typeof(Soltaza.Accessibility.Ui.InvestigationLabels).Assembly.GetManifestResourceStream("Soltaza.Accessibility.GameAssembly.sha256"))
+                return new System.IO.StreamReader(stream).ReadToEnd().Trim();
+        }
+
         /// <summary>What reached the Tolk stand-in, without the interrupt flags.</summary>
-        private static List<string> Said(Game game) { return game.Spoken().Select(l => l.Substring(l.IndexOf('\t') + 1)).ToList(); }
+        private static List<string> Said(Game game)
+        {
+            Assert.DoesNotContain("[Error", game.Log());
+            return game.Spoken().Select(l => l.Substring(l.IndexOf('\t') + 1)).ToList(); }
 
         private static List<T> Plates<T>(Action<T, Text, int> fill, params string[] texts) where T : new()
         {
