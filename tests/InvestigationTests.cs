@@ -7,8 +7,23 @@ using Xunit;
 
 namespace Soltaza.Accessibility.Tests
 {
-    public class InvestigationTests
+    public class InvestigationTests : IDisposable
     {
+        // The game stand-in's static state these tests change goes back as it was after each test.
+        private readonly GlobalWork _global = GSStatic.global_work_;
+        private readonly TalkWork _talk = GSStatic.talk_work_;
+        private readonly INSPECT_DATA[] _inspect = GSStatic.inspect_data_;
+        private readonly GSPsylock.PsylockDispController _psy = GSPsylock.psy;
+
+        public void Dispose()
+        {
+            GSStatic.global_work_ = _global;
+            GSStatic.talk_work_ = _talk;
+            GSStatic.inspect_data_ = _inspect;
+            GSPsylock.psy = _psy;
+            ((HashSet<ulong>)Game.Get(typeof(GSFlag), "flags_")).Clear();
+        }
+
         [Fact]
         public void CommandMenuSpeaksTheItemWhenInputOpensAndOnEachMove()
         {
@@ -66,10 +81,10 @@ namespace Soltaza.Accessibility.Tests
                 Scene();
                 Game.Add<AnimationSystem>().IdlingCharacterMasked = 5;
                 GSStatic.global_work_.Room = 1;
-                GSStatic.talk_work_.talk_data_ = new[] {
+                GSStatic.talk_work_ = new TalkWork { talk_data_ = new[] {
                     new TALK_DATA { room = 1, pl_id = 4, sw = 1, tag = new byte[] { 1, 2, 3 } },
                     new TALK_DATA { room = 1, pl_id = 5, sw = 1, tag = new byte[] { 10, 11, 12 } },
-                    new TALK_DATA { room = 255 } };
+                    new TALK_DATA { room = 255 } } };
                 var plates = Game.Add<selectPlateCtrl>();
                 foreach (selectPlateCtrl.SelectPlate plate in plates.select_list_)
                 {
@@ -168,7 +183,11 @@ namespace Soltaza.Accessibility.Tests
                 GSStatic.inspect_data_ = new[] { new INSPECT_DATA { place = uint.MaxValue } };
                 game.Tap(KeyCode.RightBracket);
                 game.Frames(2);
-                Assert.Equal(new[] { "That point cannot be reached", "Point, top right", "No points to examine" }, Said(game).Skip(1));
+                // A bracket the game binds is left to the game.
+                padCtrl.instance.key_type_[(int)KeyType.START][1] = (long)KeyCode.RightBracket;
+                game.Tap(KeyCode.RightBracket);
+                game.Frames(2);
+                Assert.Equal(new[] { "That point cannot be reached", "Point, top right", "No points to examine", "Right bracket key is used by the game here" }, Said(game).Skip(1));
             }
         }
 
@@ -258,6 +277,134 @@ namespace Soltaza.Accessibility.Tests
             }
         }
 
+        [Fact]
+        public void UnnamedPointsSharingAPositionNameGetCoordinates()
+        {
+            using (var game = new Game())
+            {
+                Examine("bg_office", 0);
+                GSStatic.inspect_data_ = new[] { Region(105, 5, 100, 100, 200, 200), Region(106, 6, 300, 100, 400, 200), Region(101, 1, 200, 200, 500, 500),
+                    new INSPECT_DATA { place = uint.MaxValue } };
+                game.Frames(4);
+                foreach (KeyCode key in new[] { KeyCode.RightBracket, KeyCode.RightBracket, KeyCode.RightBracket })
+                {
+                    game.Tap(key);
+                    game.Frames(2);
+                }
+                Assert.Equal(new[] { "Point, top left, 8 across, 14 up", "Point, top left, 18 across, 14 up", "Desk" }, Said(game).Skip(1));
+            }
+        }
+
+        [Fact]
+        public void PsycheLockNoticesOfTheThirdTitleAndTheirFaults()
+        {
+            using (var game = new Game())
+            {
+                Scene();
+                GSStatic.global_work_.title = TitleId.TITLE_GS3;
+                Game.Add<AnimationSystem>();
+                GSPsylock.PsylockDisp_init(2);
+                GSPsylock.psylock_move_unlock_message();
+                game.Frames(2);
+                Assert.StartsWith("Unlocked!", Said(game).Single());
+                // A lock count the display cannot show is refused; a banner with no text is a fault, not silence.
+                GSPsylock.PsylockDisp_init(0);
+                GSPsylock.psylock_move_lock_appear();
+                GSStatic.global_work_.language = Language.FREE_FLOW;
+                GSPsylock.psylock_move_unlock_message();
+                game.Frames(2);
+                Assert.Contains("Invalid visible lock count", game.Log());
+                Assert.Contains("Unreviewed psyche-lock banner: anim109", game.Log());
+                Assert.Equal("0\tThis item could not be read.", game.Spoken().Last());
+                Assert.Equal(2, game.Spoken().Count);
+            }
+        }
+
+        [Fact]
+        public void TopicHistoryFlagsNewAndUpdatedTopicsPerConversation()
+        {
+            var history = new Soltaza.Accessibility.Ui.TopicHistory();
+            Func<string, bool, Soltaza.Accessibility.Ui.TopicSnapshot> row = (id, read) => new Soltaza.Accessibility.Ui.TopicSnapshot { Identity = id, Read = read };
+            var first = new[] { row("a", true) };
+            Assert.False(history.Commit("room", first));
+            Assert.False(first[0].Updated);
+            var second = new[] { row("a", false), row("b", false) };
+            Assert.True(history.Commit("room", second));
+            Assert.True(second[0].Updated);
+            Assert.False(second[1].Updated);
+            var third = new[] { row("a", false), row("b", false) };
+            Assert.False(history.Commit("room", third));
+            Assert.True(third[0].Updated);
+            var fourth = new[] { row("a", true) };
+            Assert.False(history.Commit("room", fourth));
+            Assert.False(fourth[0].Updated);
+            Assert.False(history.Commit("other room", new[] { row("a", false), row("c", false) }));
+            history.Clear();
+            Assert.False(history.Commit("room", new[] { row("a", false), row("z", false) }));
+        }
+
+        [Fact]
+        public void FeedbackRepeatsAnEdgeOnlyAfter600MsAndAFocusOnlyWhenItChanges()
+        {
+            var feedback = new Soltaza.Accessibility.Ui.InvestigationFeedback();
+            Assert.True(feedback.Edge(1, 1000));
+            Assert.False(feedback.Edge(1, 1599));
+            Assert.True(feedback.Edge(1, 1600));
+            Assert.True(feedback.Edge(2, 1650));
+            Assert.True(feedback.Edge(2, 1000));
+            Assert.False(feedback.Edge(0, 1010));
+            Assert.True(feedback.Edge(2, 1020));
+            Assert.True(feedback.Focus("desk", 1));
+            Assert.False(feedback.Focus("desk", 1));
+            Assert.True(feedback.Focus("desk", 3));
+            feedback.Clear();
+            Assert.True(feedback.Focus("desk", 3));
+            Assert.True(feedback.Edge(2, 1030));
+        }
+
+        [Fact]
+        public void EditableLabelFileRefusesWhatItCannotTrustAndKeepsTheLastGoodOverrides()
+        {
+            string dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "h8-labels-" + Guid.NewGuid().ToString("N"));
+            System.IO.Directory.CreateDirectory(dir);
+            try
+            {
+                var file = new Soltaza.Accessibility.Ui.InvestigationLabelFile(dir, "ABC123");
+                string path = System.IO.Path.Combine(dir, "investigation-labels.xml");
+                Func<string, string, string> doc = (root, points) => "<" + root + " gameAssemblySha256=\"abc123\">" + points + "</" + root + ">";
+                Func<string, string, string, string> point = (id, attrs, texts) => "<point id=\"" + id + "\" title=\"0\" scenario=\"0\" room=\"1\" background=\"bg\" message=\"7\" place=\"1\" item=\"0\" " +
+                    "polygon=\"1,2,3,4,5,6,7,8\" " + attrs + ">" + texts + "</point>";
+                const string region = "7:1:0:1,2,3,4,5,6,7,8";
+                Assert.False(file.Reload());
+                System.IO.File.WriteAllText(path, doc("investigationLabels", point("p1", "chapter=\"c\"", "<text culture=\"en\">Shelf</text><text culture=\"fr\"> </text>")));
+                Assert.True(file.Reload());
+                Assert.Equal("Shelf", file.Get("0:0:1:bg", region, "en"));
+                Assert.Null(file.Get("0:0:1:bg", region, "fr"));
+                Assert.Equal("p1", file.Number("0:0:1:bg", region));
+                Assert.Equal("c /  / ", file.Location("0:0:1:bg", region));
+                foreach (string bad in new[] {
+                    doc("investigationLabels", point("p1", "", "")).Replace("abc123", "abc124"),
+                    doc("labels", point("p1", "", "")),
+                    doc("investigationLabels", point("p1", "", "") + point("p1", "", "").Replace("message=\"7\"", "message=\"8\"")),
+                    doc("investigationLabels", point("p1", "", "") + point("p2", "", "")),
+                    doc("investigationLabels", point("p1", "", "")).Replace("room=\"1\"", "room=\"x\""),
+                    doc("investigationLabels", point("p1", "", "")).Replace("1,2,3,4,5,6,7,8", "1,2,3,4,5,6,7"),
+                    doc("investigationLabels", point("p1", "", "")).Replace("background=\"bg\"", "background=\"\""),
+                    doc("investigationLabels", point("p1", "", "<text culture=\"xx\">Shelf</text>")),
+                    doc("investigationLabels", point("p1", "", "<text culture=\"en\">A</text><text culture=\"en\">B</text>")),
+                    doc("investigationLabels", point("p1", "", "<text culture=\"en\">" + new string('a', 1001) + "</text>")) })
+                {
+                    System.IO.File.WriteAllText(path, bad);
+                    Assert.Throws<System.IO.InvalidDataException>(() => file.Reload());
+                    Assert.Equal("Shelf", file.Get("0:0:1:bg", region, "en"));
+                }
+                System.IO.File.Delete(path);
+                Assert.False(file.Reload());
+                Assert.Null(file.Get("0:0:1:bg", region, "en"));
+            }
+            finally { System.IO.Directory.Delete(dir, true); }
+        }
+
         private static void Visit(Game game, selectPlateCtrl plates, int count, bool[] read, bool[] locked)
         {
             plates.end();
@@ -274,7 +421,6 @@ namespace Soltaza.Accessibility.Tests
             var adv = Scene();
             adv.sub_window_.routine_.r = new RoutineNo { no_0 = 6, no_1 = 2 };
             GSStatic.global_work_.Room = 1;
-            ((HashSet<ulong>)Game.Get(typeof(GSFlag), "flags_")).Clear();
             Game.Add<keyGuideCtrl>();
             var back = Game.Add<bgCtrl>();
             back.bg_no = bgNo;
