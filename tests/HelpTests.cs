@@ -81,9 +81,11 @@ namespace Soltaza.Accessibility.Tests
                     "0\t" + VaseHelp }, Said(game, heard));
                 Assert.Equal(new[] { "stop:se132", "stop:se156" }, StandInPlayer.Sounds);
 
-                // Closed: the hotkeys and the game's keys work again.
+                // Closed: the closing key stays held back for its frame; then the hotkeys and the game's keys work again.
+                padCtrl.instance.key_type_[(int)KeyType.Ok] = new long[] { (long)KeyCode.Escape, (long)KeyCode.Return };
                 game.Tap(KeyCode.Escape);
                 Assert.False(UiRuntime.Current.Assistance.IsOpen);
+                Assert.True(vase.vase_camera_.activeSelf);
                 game.Tap(KeyCode.F2);
                 game.Frames(1);
                 Assert.StartsWith("0\t" + Scene, Said(game, heard).Last());
