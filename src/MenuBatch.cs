@@ -148,6 +148,8 @@ namespace Soltaza.Accessibility.Ui {
         /// </summary>
         internal void PlateShown(titleSelectPlate plate) {
             if (_runtime.Title != null && _runtime.Title.Owns(plate)) return;
+            // A message box's plate is read with the box by StoryUiHandler.
+            if (_runtime.StoryUi != null && plate.GetComponentInParent<messageBoxCtrl>() != null) return;
             _plates.Add(plate.GetInstanceID());
             ClearSnapshots(plate);
             Request(plate, "plate", delegate { ReadPlate(plate, true); });
@@ -693,6 +695,8 @@ namespace Soltaza.Accessibility.Ui {
         }
 
         internal void Message(messageBoxCtrl owner) {
+            // StoryUiHandler reads the same box from the same OpenWindow call.
+            if (_runtime.StoryUi != null) return;
             Request(owner, "message", delegate {
                 Emit(owner, "message", "opened", NativeFields.Texts(NativeFields.Get(owner, "text_list_")), false);
             });

@@ -1,0 +1,131 @@
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+namespace Soltaza.Accessibility.Tests
+{
+    public class MenuTests
+    {
+        private static T Under<T>(Component parent) where T : Component
+        {
+            T child = Game.Add<T>();
+            child.transform.SetParent(parent.transform, false);
+            return child;
+        }
+
+        [Fact]
+        public void PlateSpeaksHeaderFirstThenOnlyTheEntry()
+        {
+            using (var game = new Game())
+            {
+                Game.Add<padCtrl>();
+                var prior = Game.Add<SavePriorConfirmation>();
+                var plate = Under<titleSelectPlate>(prior);
+                plate.mainTitleInit(new[] { "Continue", "Back" });
+                plate.playCursor(0);
+                game.Frames(4);
+                game.Tap(KeyCode.DownArrow);
+                game.Frames(2);
+                Assert.Equal(new[] { "0\tProgress since your last save will be lost. Continue anyway? Continue", "0\tBack" }, game.Spoken());
+            }
+        }
+
+        [Fact]
+        public void GeneralListSpeaksTheEntryUnderTheCursor()
+        {
+            using (var game = new Game())
+            {
+                var list = Game.Add<GeneralSelectPlateCtrl>();
+                foreach (string s in new[] { "First", "Second", "" })
+                    list.select_list_.Add(new GeneralSelectPlateCtrl.SelectItem { text_ = Under<Text>(list) });
+                list.select_list_[0].text_.text = "First"; list.select_list_[1].text_.text = "Second";
+                list.playCursor(0);
+                game.Frames(3);
+                game.Tap(KeyCode.DownArrow);
+                game.Frames(2);
+                game.Tap(KeyCode.DownArrow);
+                game.Frames(2);
+                Assert.Equal(new[] { "0\tFirst", "0\tSecond" }, game.Spoken());
+            }
+        }
+            [Fact]
+        public void SeriesScenarioAndChapterChoicesSpeakImageTextTitleAndArtwork()
+        {
+            using (var game = new Game())
+            {
+                var series = Game.Add<seriesTitleSelectCtrl>();
+                series.changeTitle(1);
+                game.Frames(2);
+                series.StartCoroutine(series.CoroutineSlideMove(1));
+                game.Frames(4);
+                series.decide();
+                series.changeTitle(0);
+                game.Frames(2);
+                Game.Add<titleCtrlRoot>();
+                var scenario = Game.Add<scenarioSelectCtrl>();
+                scenario.titlePosSet(0);
+                game.Frames(2);
+                var chapter = Game.Add<ChapterJumpInMenuCtrl>();
+                chapter.EpisodeDispRefresh(1);
+                game.Frames(2);
+                Assert.Equal(new[] { "0\tPaper Courthouse Cases", "0\tGlass Bell Cases",
+                    "0\tEpisode 1 The Second Lantern Picture: A lighthouse at dusk with a second lantern burning in a window below the lamp. Text in the picture: HARBOR LIGHT KEEP OUT",
+                    "0\tEpisode 2 Ink on the Pier Picture: A wooden pier at night, a spilled bottle of ink beside a coil of rope." }, game.Spoken());
+            }
+        }
+
+        [Fact]
+        public void MessageBoxAndConfirmDialogAreSpokenOnce()
+        {
+            using (var game = new Game())
+            {
+                Game.Add<padCtrl>();
+                var box = Game.Add<messageBoxCtrl>();
+                box.SetText(new[] { "The game was saved.", "" });
+                box.OpenWindow();
+                game.Frames(3);
+                box.CloseWindow();
+                box.SetText(new[] { "Quit the game?" });
+                box.OpenWindowSelect();
+                box.select_plate_.playCursor(0);
+                game.Frames(4);
+                game.Tap(KeyCode.DownArrow);
+                game.Frames(3);
+                var dialog = Game.Add<ConfirmDialog>();
+                dialog.Show("Delete this slot?");
+                game.Frames(2);
+                dialog.UpdateCursor(ConfirmDialog.Direction.RIGHT);
+                game.Frames(2);
+                dialog.UpdateCursor(ConfirmDialog.Direction.NONE);
+                game.Frames(2);
+                Assert.Equal(new[] { "0\tThe game was saved.", "0\tQuit the game? Yes", "0\tNo", "0\tDelete this slot? Yes", "0\tNo" }, game.Spoken());
+            }
+        }
+
+        [Fact]
+        public void StartupDialogsSpeakReleaseNoteAndTermsWithChoice()
+        {
+            using (var game = new Game())
+            {
+                Game.Add<DialogReleaseNoteCtrl>();
+                game.Frames(2);
+                var terms = Game.Add<DialogTermsOfServiceCtrl>();
+                terms.message_text_ = Under<Text>(terms);
+                terms.message_text_.text = "Please accept the terms.";
+                foreach (string s in new[] { "Accept", "Decline" })
+                {
+                    var item = new DialogTermsOfServiceCtrl.SelectItem { text_ = Under<Text>(terms) };
+                    item.text_.text = s;
+                    terms.select_list_.Add(item);
+                }
+                terms.playCursor();
+                game.Frames(2);
+                game.Tap(KeyCode.RightArrow);
+                game.Frames(2);
+                Assert.Equal(new[] { "0\tWhat's new This version brings small fixes. OK", "0\tPlease accept the terms. Accept", "0\tDecline" }, game.Spoken());
+            }
+        }
+    }
+}
