@@ -127,5 +127,50 @@ namespace Soltaza.Accessibility.Tests
                 Assert.Equal(new[] { "0\tWhat's new This version brings small fixes. OK", "0\tPlease accept the terms. Accept", "0\tDecline" }, game.Spoken());
             }
         }
+            private static optionCtrl OpenSettings(Game game, optionCtrl.Category category)
+        {
+            Game.Add<padCtrl>(); Game.Add<mainCtrl>(); Game.Add<soundCtrl>();
+            var options = Game.Add<optionCtrl>();
+            Game.Set(options, "current_cat", category);
+            options.Open();
+            game.Frames(2);
+            return options;
+        }
+
+        [Fact]
+        public void SettingsSpeakItemValueCategoryAndKeyCapture()
+        {
+            using (var game = new Game())
+            {
+                var options = OpenSettings(game, optionCtrl.Category.GAME);
+                game.Tap(KeyCode.DownArrow);
+                game.Frames(2);
+                game.Tap(KeyCode.RightArrow);
+                game.Frames(2);
+                game.Tap(KeyCode.Escape);
+                game.Frames(2);
+                game.Tap(KeyCode.DownArrow);
+                game.Frames(2);
+                options.Close();
+                Game.Set(options, "current_cat", optionCtrl.Category.KEYBOARD);
+                options.Open();
+                game.Frames(2);
+                game.Tap(KeyCode.Return);
+                game.Frames(2);
+                var key = (optionKeyConfigButton)((List<optionItem>)Game.Get(options, "available_option_"))[0];
+                key.ChangeKeyConfig(KeyCode.Space);
+                game.Frames(2);
+                key.button_.SetInputFase(true);
+                game.Frames(2);
+                key.ChangeKeyConfig(KeyCode.B);
+                game.Frames(2);
+                Assert.Equal(new[] {
+                    "0\tSetting 1 Normal Adjusts setting 1. Press A key to restore the default. Decide Enter key Back Escape key",
+                    "0\tSetting 2 Read text only Adjusts setting 2.", "0\tAll text",
+                    "0\tGame Settings group 1. Press Enter key to open the group.", "0\tText Settings group 2.",
+                    "0\tSetting 21 Enter key Adjusts setting 21.", "0\tAdjusts setting 21.", "0\tSpace bar",
+                    "0\tAdjusts setting 21.", "0\tThis item could not be read." }, game.Spoken());
+            }
+        }
     }
 }

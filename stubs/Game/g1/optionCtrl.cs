@@ -61,7 +61,7 @@ public partial class optionCtrl : MonoBehaviour
     textKeyIconCtrl key_icon_;
     /// <summary>The yes/no confirmation list (hidden unless a row asks for confirmation).</summary>
     titleSelectPlate confirmation_select_;
-    /// <summary>Key guide shown with the screen (none in the stand-in).</summary>
+    /// <summary>Key guide shown with the screen.</summary>
     public keyGuideBase key_guide;
 
     Category current_cat;
@@ -123,6 +123,7 @@ public partial class optionCtrl : MonoBehaviour
         var confirmation = new GameObject("confirmation_select", typeof(titleSelectPlate));
         confirmation.transform.SetParent(body_.transform, false);
         confirmation_select_ = confirmation.GetComponent<titleSelectPlate>();
+        BuildGuide();
         body_.SetActive(false);
     }
 
@@ -147,7 +148,7 @@ public partial class optionCtrl : MonoBehaviour
     {
         var row = new GameObject("option_" + index);
         row.transform.SetParent(option_list_, false);
-        optionItem item = index == StoryItem ? row.AddComponent<optionStory>() : row.AddComponent<optionItem>();
+        optionItem item = index == StoryItem ? row.AddComponent<optionStory>() : AddRow(row, index);
         item.body_ = Child(row.transform, "body");
         item.option_title_ = NewText(item.body_.transform, "option_title", "Setting " + (index + 1));
         NewText(Child(item.body_.transform, "value").transform, "value_text", "On");
