@@ -172,5 +172,48 @@ namespace Soltaza.Accessibility.Tests
                     "0\tAdjusts setting 21.", "0\tThis item could not be read." }, game.Spoken());
             }
         }
+            [Fact]
+        public void AccessibilityCategoryCyclesSavesAndIsRemovedOnQuit()
+        {
+            string blocker = System.IO.Path.Combine(Game.PluginDir, "accessibility.xml.new");
+            using (var game = new Game())
+            {
+                var options = OpenSettings(game, (optionCtrl.Category)9);
+                game.Tap(KeyCode.Escape);
+                game.Frames(2);
+                game.Tap(KeyCode.Return);
+                game.Frames(2);
+                game.Tap(KeyCode.RightArrow);
+                game.Frames(2);
+                Assert.Contains("guides=\"2\"", System.IO.File.ReadAllText(System.IO.Path.Combine(Game.PluginDir, "accessibility.xml")));
+                game.Tap(KeyCode.DownArrow);
+                game.Frames(2);
+                game.Tap(KeyCode.DownArrow);
+                game.Frames(2);
+                System.IO.Directory.CreateDirectory(blocker);
+                try { game.Tap(KeyCode.RightArrow); game.Frames(2); }
+                finally { System.IO.Directory.Delete(blocker); }
+                game.Tap(KeyCode.UpArrow);
+                game.Frames(2);
+                game.Tap(KeyCode.RightArrow);
+                for (int i = 0; i < 30; i++) { System.Threading.Thread.Sleep(20); game.Frames(1); }
+                game.Tap(KeyCode.DownArrow);
+                for (int i = 0; i < 30; i++) { System.Threading.Thread.Sleep(20); game.Frames(1); }
+                Assert.Equal(new[] {
+                    "0\tControl guides Once per run When control guides are spoken. Decide Enter key Back Escape key",
+                    "0\tAccessibility Screen reader options.", "0\tControl guides Once per run When control guides are spoken.",
+                    "0\tEvery time Decide Enter key Back Escape key",
+                    "0\tInterruptions Screen reader decides Whether new speech interrupts the current speech.",
+                    "0\tPuzzle adaptation On Adapts puzzles that need sight for screen reader users.",
+                    "0\tThis item could not be read.",
+                    "0\tInterruptions Screen reader decides Whether new speech interrupts the current speech.",
+                    "0\tKey presses interrupt Decide Enter key Back Escape key",
+                    "1\tPuzzle adaptation On Adapts puzzles that need sight for screen reader users." }, game.Spoken());
+                game.Quit();
+                Assert.Equal(optionCtrl.ItemCount, options.option_item_.Count);
+                Assert.Equal(9, options.categoryItem.Count);
+                Assert.Equal(9, ((optionCtrl.Category[][])Game.Get(typeof(optionCtrl), "useCats"))[0].Length);
+            }
+        }
     }
 }
