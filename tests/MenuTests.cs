@@ -215,5 +215,29 @@ namespace Soltaza.Accessibility.Tests
                 Assert.Equal(9, ((optionCtrl.Category[][])Game.Get(typeof(optionCtrl), "useCats"))[0].Length);
             }
         }
+            [Fact]
+        public void SaveScreenSpeaksSlotsStatusAndWhatIsUnderneathOnClose()
+        {
+            using (var game = new Game())
+            {
+                OpenSettings(game, optionCtrl.Category.OTHER);
+                var save = Game.Add<SaveLoadUICtrl>();
+                save.Open(SaveLoadUICtrl.SlotType.LOAD);
+                game.Frames(2);
+                save.UpdateCursorPosition(1);
+                game.Frames(2);
+                save.save_window_.Open(false);
+                save.save_window_.LoadingPlay();
+                game.Frames(2);
+                save.save_window_.CloseWindow();
+                game.Frames(2);
+                save.Close();
+                game.Frames(2);
+                Assert.Equal(new[] {
+                    "0\tSetting 37 Save Adjusts setting 37. Decide Enter key Back Escape key",
+                    "0\tSlot 1 Lantern Harbor Cases Episode 1: The Second Lantern Trial, day 1 12:40", "0\tSlot 2 No data",
+                    "0\tLoading. Please wait.", "0\tSlot 2 No data", "0\tSetting 37 Save Adjusts setting 37." }, game.Spoken());
+            }
+        }
     }
 }

@@ -31,10 +31,12 @@ public partial class SaveLoadUICtrl : MonoBehaviour
         instance = this;
     }
 
+    /// <summary>Fills the slots, then shows the screen.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Open(SlotType type)
     {
         slot_type_ = type;
+        SlotSet();
         is_open = true;
     }
 

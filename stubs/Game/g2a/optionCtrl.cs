@@ -18,9 +18,9 @@ public partial class optionCtrl : MonoBehaviour
             case 21: return typeof(optionKeyConfig);
             case 22: return typeof(optionSummaryLAKeyConfig);
             case 25: return typeof(optionVibration);
-            case 35: return typeof(optionSave);
-            case 36: return typeof(optionCredit);
-            case 37: return typeof(optionPrivacyPolicy);
+            case 33: return typeof(optionPrivacyPolicy);
+            case 36: return typeof(optionSave);
+            case 37: return typeof(optionCredit);
             default: return typeof(optionItem);
         }
     }
