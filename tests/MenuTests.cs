@@ -239,5 +239,81 @@ namespace Soltaza.Accessibility.Tests
                     "0\tLoading. Please wait.", "0\tSlot 2 No data", "0\tSetting 37 Save Adjusts setting 37." }, game.Spoken());
             }
         }
+            [Fact]
+        public void CreditsAreReadOnceWhenTheirGuideShows()
+        {
+            using (var game = new Game())
+            {
+                var credits = Game.Add<creditCtrl>();
+                OpenSettings(game, optionCtrl.Category.OTHER);
+                game.Tap(KeyCode.DownArrow);
+                game.Frames(2);
+                game.Tap(KeyCode.Return);
+                game.Frames(2);
+                credits.key_guide_.ActiveTouch();
+                game.Frames(2);
+                credits.End();
+                game.Frames(2);
+                Assert.Equal(new[] {
+                    "0\tSetting 37 Save Adjusts setting 37. Decide Enter key Back Escape key", "0\tSetting 38 Show credits Adjusts setting 38.",
+                    "0\tCredits Stand-in Staff Story: Pat Example Pictures: Sam Sample Music: Lee Placeholder Thank you for playing.",
+                    "0\tClose Escape key", "0\tSetting 38 Show credits Adjusts setting 38." }, game.Spoken());
+            }
+        }
+            [Fact]
+        public void GallerySpeaksShellOrchestraArtLibraryAndActionStudio()
+        {
+            using (var game = new Game())
+            {
+                var shell = Game.Add<GalleryCtrl>();
+                shell.IsExecuting = true;
+                shell.SelectItem(1);
+                var orchestra = Under<GalleryOrchestraCtrl>(shell);
+                orchestra.m_IsExecuting = true;
+                orchestra.IsInit = true;
+                game.Frames(2);
+                orchestra.SelectSong(1);
+                orchestra.UpdatePlayMode(GalleryOrchestraCtrl.PlayMode.SHUFFLE);
+                orchestra.ToggleSettingBgmModeIfNeeded();
+                orchestra.SetInformationSongText();
+                game.Frames(2);
+                var kinds = Under<GalleryArtLibraryKindSelectorCtrl>(shell);
+                kinds.IsShow = true;
+                kinds.SelectItem(1);
+                var tags = Under<GalleryArtLibraryTitleSelector>(shell);
+                tags.setTagText(1);
+                var viewer = Under<GalleryArtLibraryViewerCtrl>(shell);
+                viewer.IsShow = true;
+                game.Frames(2);
+                viewer.NotifyNowTag(1);
+                game.Frames(2);
+                Game.Add<GalleryActionStudioSelectorCtrl>().m_TitleSelector.NotifyCallback(EasySelector.ObservableKind.IndexChanged, 1);
+                var studio = Under<GalleryActionStudioCtrl>(shell);
+                studio.m_IsExecuting = true;
+                studio.SelectItem(1);
+                game.Frames(2);
+                studio.UpdateActionTable(2);
+                var voice = Under<VoiceEasySelectorListItem>(studio);
+                voice.StartCoroutine(voice.UpdateItemAsync(1));
+                var row = Under<TextEasySelectorListItem>(studio);
+                row.StartCoroutine(row.UpdateItemAsync(0, "Line one"));
+                game.Frames(3);
+                var list = Under<GalleryActionStudioListWindowCtrl>(studio);
+                list.Show(0, new[] { new GalleryActionStudioListItemContent { Identifer = 7, BodyMessage = "Take one" }, new GalleryActionStudioListItemContent { Identifer = 8, BodyMessage = "Take two" } });
+                game.Frames(2);
+                list.OnSelectItem(1);
+                game.Frames(2);
+                OpenSettings(game, optionCtrl.Category.GAME);
+                int before = game.Spoken().Count;
+                shell.SelectItem(2);
+                game.Frames(2);
+                Assert.Equal(new[] { "Picture Archive", "Morning at the Office", "Searching the Scene", "Shuffle songs",
+                    "Menu music: this song", "Searching the Scene", "Sketches", "Places",
+                    "Old Library Hall Picture: A high-ceilinged reading hall lined with shelves and green lamps.",
+                    "Paper Courthouse Cases", "Points across the room.", "Folds arms and thinks.", "Inspector Marlow Look at this!",
+                    "Line one", "Take one", "Take two" }, game.Spoken().Take(before - 1).Select(l => l.Substring(2)));
+                Assert.Equal(before, game.Spoken().Count);
+            }
+        }
     }
 }
