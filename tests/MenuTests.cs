@@ -315,5 +315,27 @@ namespace Soltaza.Accessibility.Tests
                 Assert.Equal(before, game.Spoken().Count);
             }
         }
+            [Fact]
+        public void KeyGuidesSpeakEachIconFilteredByPolicyAndSceneEndClears()
+        {
+            using (var game = new Game())
+            {
+                Game.Add<padCtrl>();
+                var scene = Game.Add<sceneCtrl>();
+                var guide = Under<titleGuideCtrl>(scene);
+                guide.guideIconSet();
+                game.Frames(2);
+                guide.guideIconSet();
+                game.Frames(2);
+                var pending = Under<titleGuideCtrl>(scene);
+                pending.guideIconSet();
+                scene.End();
+                game.Frames(2);
+                Soltaza.Accessibility.Ui.UiRuntime.Current.Speech.Preferences.Guides = Soltaza.Accessibility.Ui.GuideAnnouncement.Off;
+                Under<titleGuideCtrl>(scene).guideIconSet();
+                game.Frames(2);
+                Assert.Equal(new[] { "0\tDecide Enter key Back Escape key" }, game.Spoken());
+            }
+        }
     }
 }
