@@ -94,6 +94,8 @@ namespace Soltaza.Accessibility.Tests
                 game.Tap(KeyCode.DownArrow);
                 game.Frames(3);
                 var dialog = Game.Add<ConfirmDialog>();
+                dialog.UpdateCursor(ConfirmDialog.Direction.RIGHT);
+                game.Frames(2);
                 dialog.Show("Delete this slot?");
                 game.Frames(2);
                 dialog.UpdateCursor(ConfirmDialog.Direction.RIGHT);
@@ -335,6 +337,83 @@ namespace Soltaza.Accessibility.Tests
                 Under<titleGuideCtrl>(scene).guideIconSet();
                 game.Frames(2);
                 Assert.Equal(new[] { "0\tDecide Enter key Back Escape key" }, game.Spoken());
+            }
+        }
+            [Fact]
+        public void PlateReadsTheEntryPastItsOffsetAndReportsACursorOutsideTheList()
+        {
+            using (var game = new Game())
+            {
+                Game.Add<padCtrl>();
+                var plate = Game.Add<titleSelectPlate>();
+                plate.mainTitleInit(new[] { "A", "B", "C", "D" });
+                plate.index_offset_ = 2;
+                plate.playCursor(0);
+                game.Frames(4);
+                game.Tap(KeyCode.DownArrow);
+                game.Frames(2);
+                plate.updateCursorPosition(9);
+                game.Frames(2);
+                Assert.Equal(new[] { "0\tC", "0\tD", "0\tThis item could not be read." }, game.Spoken());
+            }
+        }
+
+        [Fact]
+        public void AccessibilityValuesWrapBothWaysAndPuzzleTogglesOnOddSteps()
+        {
+            using (var game = new Game())
+            {
+                var options = OpenSettings(game, (optionCtrl.Category)9);
+                var items = options.option_item_;
+                var prefs = Soltaza.Accessibility.Ui.UiRuntime.Current.Speech.Preferences;
+                items[38].ChangeValue(-1);
+                Assert.Equal(Soltaza.Accessibility.Ui.GuideAnnouncement.Off, prefs.Guides);
+                items[38].ChangeValue(-1);
+                Assert.Equal(Soltaza.Accessibility.Ui.GuideAnnouncement.EveryEntry, prefs.Guides);
+                items[38].SelectDecision();
+                Assert.Equal(Soltaza.Accessibility.Ui.GuideAnnouncement.Off, prefs.Guides);
+                items[40].ChangeValue(2);
+                Assert.True(prefs.PuzzleAdaptation);
+                items[40].ChangeValue(-1);
+                Assert.False(prefs.PuzzleAdaptation);
+                Assert.Contains("guides=\"0\" interruptions=\"1\" puzzleAdaptation=\"False\"",
+                    System.IO.File.ReadAllText(System.IO.Path.Combine(Game.PluginDir, "accessibility.xml")));
+            }
+        }
+
+        [Fact]
+        public void AccessibilityCategoryIsNotAddedToAnUnexpectedOrSecondSettingsScreen()
+        {
+            using (var game = new Game())
+            {
+                Game.Add<padCtrl>(); Game.Add<mainCtrl>();
+                var odd = Game.Add<optionCtrl>();
+                odd.option_item_.RemoveAt(37);
+                odd.Open();
+                game.Frames(2);
+                Assert.Equal(9, odd.categoryItem.Count);
+                Assert.Equal(9, ((optionCtrl.Category[][])Game.Get(typeof(optionCtrl), "useCats"))[0].Length);
+                odd.Close();
+                var first = Game.Add<optionCtrl>();
+                first.Open();
+                var second = Game.Add<optionCtrl>();
+                second.Open();
+                game.Frames(2);
+                Assert.Equal(new[] { 10, 9 }, new[] { first.categoryItem.Count, second.categoryItem.Count });
+                Assert.Contains("Native settings instance replaced without cleanup.", game.Log());
+            }
+        }
+
+        [Fact]
+        public void SettingsDescriptionNotYetOnScreenIsReportedNotSpoken()
+        {
+            using (var game = new Game())
+            {
+                var options = OpenSettings(game, optionCtrl.Category.GAME);
+                Game.Set(options, "current_num_", 1);
+                options.SelectItemSet();
+                game.Frames(2);
+                Assert.Equal("0\tThis item could not be read.", game.Spoken().Last());
             }
         }
     }

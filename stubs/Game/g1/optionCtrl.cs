@@ -93,7 +93,7 @@ public partial class optionCtrl : MonoBehaviour
     {
         body_ = Child(transform, "body");
         Transform mask = Child(body_.transform, "category_mask").transform;
-        for (int c = 0; c < useCats[0].Length; c++)
+        for (int c = 0; c <= (int)Category.OTHER; c++)
         {
             var tab = new GameObject("category_" + c, typeof(optionCategoryItem));
             tab.transform.SetParent(mask, false);
@@ -108,7 +108,7 @@ public partial class optionCtrl : MonoBehaviour
             option_description_[i] = TextDataCtrl.OptionTextID.OPTION_00 + i;
             option_item_.Add(NewRow(i));
         }
-        option_category_description_ = new TextDataCtrl.OptionTextID[useCats[0].Length];
+        option_category_description_ = new TextDataCtrl.OptionTextID[(int)Category.OTHER + 1];
         for (int c = 0; c < option_category_description_.Length; c++) option_category_description_[c] = TextDataCtrl.OptionTextID.CATEGORY_0 + c;
         GameObject panel = Child(body_.transform, "title_back");
         for (int i = 0; i < 2; i++)
