@@ -39,8 +39,10 @@ namespace Soltaza.Accessibility.Tests
             {
                 var list = Game.Add<GeneralSelectPlateCtrl>();
                 foreach (string s in new[] { "First", "Second", "" })
+                {
                     list.select_list_.Add(new GeneralSelectPlateCtrl.SelectItem { text_ = Under<Text>(list) });
-                list.select_list_[0].text_.text = "First"; list.select_list_[1].text_.text = "Second";
+                    list.select_list_.Last().text_.text = s;
+                }
                 list.playCursor(0);
                 game.Frames(3);
                 game.Tap(KeyCode.DownArrow);
@@ -50,7 +52,8 @@ namespace Soltaza.Accessibility.Tests
                 Assert.Equal(new[] { "0\tFirst", "0\tSecond" }, game.Spoken());
             }
         }
-            [Fact]
+
+        [Fact]
         public void SeriesScenarioAndChapterChoicesSpeakImageTextTitleAndArtwork()
         {
             using (var game = new Game())
@@ -174,7 +177,8 @@ namespace Soltaza.Accessibility.Tests
                     "0\tAdjusts setting 21.", "0\tThis item could not be read." }, game.Spoken());
             }
         }
-            [Fact]
+
+        [Fact]
         public void AccessibilityCategoryCyclesSavesAndIsRemovedOnQuit()
         {
             string blocker = System.IO.Path.Combine(Game.PluginDir, "accessibility.xml.new");
@@ -217,7 +221,8 @@ namespace Soltaza.Accessibility.Tests
                 Assert.Equal(9, ((optionCtrl.Category[][])Game.Get(typeof(optionCtrl), "useCats"))[0].Length);
             }
         }
-            [Fact]
+
+        [Fact]
         public void SaveScreenSpeaksSlotsStatusAndWhatIsUnderneathOnClose()
         {
             using (var game = new Game())
@@ -241,7 +246,8 @@ namespace Soltaza.Accessibility.Tests
                     "0\tLoading. Please wait.", "0\tSlot 2 No data", "0\tSetting 37 Save Adjusts setting 37." }, game.Spoken());
             }
         }
-            [Fact]
+
+        [Fact]
         public void CreditsAreReadOnceWhenTheirGuideShows()
         {
             using (var game = new Game())
@@ -262,7 +268,8 @@ namespace Soltaza.Accessibility.Tests
                     "0\tClose Escape key", "0\tSetting 38 Show credits Adjusts setting 38." }, game.Spoken());
             }
         }
-            [Fact]
+
+        [Fact]
         public void GallerySpeaksShellOrchestraArtLibraryAndActionStudio()
         {
             using (var game = new Game())
@@ -317,7 +324,8 @@ namespace Soltaza.Accessibility.Tests
                 Assert.Equal(before, game.Spoken().Count);
             }
         }
-            [Fact]
+
+        [Fact]
         public void KeyGuidesSpeakEachIconFilteredByPolicyAndSceneEndClears()
         {
             using (var game = new Game())
@@ -339,7 +347,8 @@ namespace Soltaza.Accessibility.Tests
                 Assert.Equal(new[] { "0\tDecide Enter key Back Escape key" }, game.Spoken());
             }
         }
-            [Fact]
+
+        [Fact]
         public void PlateReadsTheEntryPastItsOffsetAndReportsACursorOutsideTheList()
         {
             using (var game = new Game())
