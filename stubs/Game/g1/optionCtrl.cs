@@ -61,7 +61,7 @@ public partial class optionCtrl : MonoBehaviour
     textKeyIconCtrl key_icon_;
     /// <summary>The yes/no confirmation list (hidden unless a row asks for confirmation).</summary>
     titleSelectPlate confirmation_select_;
-    /// <summary>Key guide shown with the screen (none in the stand-in).</summary>
+    /// <summary>Key guide shown with the screen.</summary>
     public keyGuideBase key_guide;
 
     Category current_cat;
@@ -93,7 +93,7 @@ public partial class optionCtrl : MonoBehaviour
     {
         body_ = Child(transform, "body");
         Transform mask = Child(body_.transform, "category_mask").transform;
-        for (int c = 0; c < useCats[0].Length; c++)
+        for (int c = 0; c <= (int)Category.OTHER; c++)
         {
             var tab = new GameObject("category_" + c, typeof(optionCategoryItem));
             tab.transform.SetParent(mask, false);
@@ -108,7 +108,7 @@ public partial class optionCtrl : MonoBehaviour
             option_description_[i] = TextDataCtrl.OptionTextID.OPTION_00 + i;
             option_item_.Add(NewRow(i));
         }
-        option_category_description_ = new TextDataCtrl.OptionTextID[useCats[0].Length];
+        option_category_description_ = new TextDataCtrl.OptionTextID[(int)Category.OTHER + 1];
         for (int c = 0; c < option_category_description_.Length; c++) option_category_description_[c] = TextDataCtrl.OptionTextID.CATEGORY_0 + c;
         GameObject panel = Child(body_.transform, "title_back");
         for (int i = 0; i < 2; i++)
@@ -123,6 +123,7 @@ public partial class optionCtrl : MonoBehaviour
         var confirmation = new GameObject("confirmation_select", typeof(titleSelectPlate));
         confirmation.transform.SetParent(body_.transform, false);
         confirmation_select_ = confirmation.GetComponent<titleSelectPlate>();
+        BuildGuide();
         body_.SetActive(false);
     }
 
@@ -147,7 +148,7 @@ public partial class optionCtrl : MonoBehaviour
     {
         var row = new GameObject("option_" + index);
         row.transform.SetParent(option_list_, false);
-        optionItem item = index == StoryItem ? row.AddComponent<optionStory>() : row.AddComponent<optionItem>();
+        optionItem item = index == StoryItem ? row.AddComponent<optionStory>() : AddRow(row, index);
         item.body_ = Child(row.transform, "body");
         item.option_title_ = NewText(item.body_.transform, "option_title", "Setting " + (index + 1));
         NewText(Child(item.body_.transform, "value").transform, "value_text", "On");
