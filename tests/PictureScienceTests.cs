@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using Xunit;
+using Ui = Soltaza.Accessibility.Ui;
 using Area = Soltaza.Accessibility.Ui.PicturePointingArea;
 using Geometry = Soltaza.Accessibility.Ui.PicturePointingGeometry;
 
@@ -283,6 +284,68 @@ namespace Soltaza.Accessibility.Tests
                 Assert.Empty(Said(game, ref seen));
                 Assert.DoesNotContain("UI feature isolated", game.Log());
             }
+        }
+
+        [Fact]
+        public void ScienceTurnsTheModelToReachAPointAndSaysWhenTheCursorCannotReachAny()
+        {
+            using (var game = new Game())
+            {
+                scienceInvestigationCtrl ctrl = ScienceScene(60);           // the cursor keeps within 60 units of the centre
+                PointAt(ctrl, 0, 85);
+                ctrl.StartCoroutine(ctrl.StateMainInputCoroutine());
+                game.Frames(3);
+                int seen = 0;
+                Assert.Equal(new[] { "0\tScientific investigation Lid" }, Said(game, ref seen));
+
+                Game.Set(ctrl, "taboo_area_", new Rect(960, 540, 0, 1080));   // the key guide box grows over the whole screen
+                Game.Set(ctrl, "guide_limit_", -960f);
+                game.Tap(KeyCode.RightBracket);
+                Assert.Equal(new[] { "0\tThat point cannot be reached" }, Said(game, ref seen));
+                Transform operate = ctrl.evidence_manager.get_operate_trans;
+                Assert.True(operate.TransformDirection(new Vector3(0, 1, 0)).y > 0.99f);   // the trial turns are undone
+                Assert.Equal(1, ctrl.GetSelectingCheckIndex());
+
+                Game.Set(ctrl, "taboo_area_", new Rect());
+                game.Tap(KeyCode.LeftBracket);                               // lid, keyhole, scratch: backward from the lid, the scratch, out of reach as placed
+                game.Frames(2);
+                Assert.Equal(new[] { "0\tScratch on the side" }, Said(game, ref seen));
+                Assert.True(operate.TransformDirection(new Vector3(1, 0, 0)).z < -0.99f);  // its side now faces the camera
+                Assert.Equal(2, ctrl.GetSelectingCheckIndex());
+            }
+        }
+
+        [Fact]
+        public void ScienceColliderNamesPointOrderAndLabelTables()
+        {
+            Assert.Equal(new[] { 2, 0, -1, 0, -1 }, new[] { "hit3", "col12", "hit0", "body", "hit2_nuki" }.Select(Ui.ScientificPointState.ColliderIndex));
+            Assert.Equal(new[] { 0, 4, 0, 3 }, new[] { Ui.ScientificPointState.Next(-1, 1, 5), Ui.ScientificPointState.Next(-1, -1, 5),
+                Ui.ScientificPointState.Next(4, 1, 5), Ui.ScientificPointState.Next(4, -1, 5) });
+            Assert.Throws<ArgumentOutOfRangeException>(() => Ui.ScientificPointState.Next(0, 0, 5));
+            Assert.Throws<ArgumentOutOfRangeException>(() => Ui.ScientificPointState.Next(0, 1, 0));
+
+            var labels = new Ui.ScientificPointLabels(Xml("<sciencePointLabels><point object='3' index='0' bundle='b' hit='h'>"
+                + "<model name='m1'/><model name='m2'/><text culture='en'>Seal</text><text culture='fr'>Sceau</text></point>"
+                + "<point object='3' index='1' bundle='b'><model name='m1'/><text culture='en'>Handle</text></point></sciencePointLabels>"));
+            Assert.Equal("Seal", labels.Get(3, "b", "m2", "h", 0, "en"));
+            Assert.Equal("Sceau", labels.Get(3, "b", "m1", "h", 0, "fr"));
+            Assert.Equal("Handle", labels.Get(3, "b", "m1", "", 1, "en"));      // no hit attribute: a model without a hit model
+            Assert.Null(labels.Get(3, "b", "m1", "h", 1, "en"));
+            Assert.Null(labels.Get(3, "b", "m1", "h", 0, "de"));
+            Assert.Null(labels.Get(3, "b", null, "h", 0, "en"));
+            foreach (string bad in new[] {
+                "<point object='-1' index='0'><model name='m'/><text culture='en'>A</text></point>",
+                "<point object='0' index='0'><model name='m'/><text culture='en'> </text></point>",
+                "<point object='0' index='0'><model name='m'/><text culture='en'>A</text><text culture='en'>B</text></point>",
+                "<point object='0' index='0'><model name='m'/><model name='m'/><text culture='en'>A</text></point>" })
+                Assert.Throws<System.IO.InvalidDataException>(() => new Ui.ScientificPointLabels(Xml("<sciencePointLabels>" + bad + "</sciencePointLabels>")));
+        }
+
+        private static System.Xml.XmlDocument Xml(string text)
+        {
+            var document = new System.Xml.XmlDocument();
+            document.LoadXml(text);
+            return document;
         }
     }
 }
