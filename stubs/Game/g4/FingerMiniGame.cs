@@ -42,6 +42,11 @@ public partial class FingerMiniGame : MonoBehaviour
         new MG_CHECK_INFO { ptbl = new[] { new MG_CHECK_INFO.Table { min_cnt = 2 } } },
     };
 
+    /// <summary>The people whose prints can be compared: a name and a line about each.</summary>
+    static readonly string[][] comp_people_ = { new[] { "Ann Reed", "The neighbour" }, new[] { "Bo Hart", "The shop owner" } };
+    /// <summary>The person who left the print.</summary>
+    const int comp_answer_ = 1;
+
     public bool is_running;
     public int game_id;
 
@@ -100,12 +105,14 @@ public partial class FingerMiniGame : MonoBehaviour
         is_running = false;
     }
 
-    /// <summary>Waits for Ok on a finger polygon; finger_index_ becomes that row.</summary>
+    /// <summary>Shows the select guide, moves the cursor and waits for Ok on a finger polygon; finger_index_ becomes that row.</summary>
     private IEnumerator SelectCoroutine()
     {
+        keyGuideCtrl.instance.open(keyGuideBase.Type.fingerprint1);
         while (true)
         {
             yield return null;
+            MiniGameCursor.instance.Process();
             if (padCtrl.instance.GetKeyDown(KeyType.Ok))
             {
                 int hit = SelectedFinger();
@@ -133,13 +140,15 @@ public partial class FingerMiniGame : MonoBehaviour
         return MiniGameGSPoint4Hit.CheckHit(new GSRect((short)p.x, (short)p.y, 4, 4), converted.ToArray());
     }
 
-    /// <summary>Ok dusts under the cursor, B blows; ends once the print is clear.</summary>
+    /// <summary>Shows the dusting guide; the cursor moves, Ok dusts under it, B blows; ends with a blow once the print is clear.</summary>
     private IEnumerator MainCoroutine()
     {
         main_root_.SetActive(true);
-        while (!CheckClear())
+        keyGuideCtrl.instance.open(keyGuideBase.Type.fingerprint2);
+        while (true)
         {
             yield return null;
+            MiniGameCursor.instance.Process();
             if (padCtrl.instance.GetKeyDown(KeyType.Ok))
             {
                 Vector3 p = MiniGameCursor.instance.cursor_position;
@@ -148,20 +157,22 @@ public partial class FingerMiniGame : MonoBehaviour
             else if (padCtrl.instance.GetKeyDown(KeyType.B))
             {
                 yield return Blow(false);
+                if (CheckClear()) break;
             }
         }
         main_root_.SetActive(false);
     }
 
-    /// <summary>Left/Right choose a person, Ok compares; ends on a match.</summary>
+    /// <summary>Shows the compare guide; Left/Right choose a person, Ok compares; ends on a match.</summary>
     private IEnumerator CompMainCoroutine()
     {
         comp_main_root_.SetActive(true);
+        keyGuideCtrl.instance.open(keyGuideBase.Type.fingerprint3);
         UpdateCompCursor();
         while (true)
         {
             yield return null;
-            int count = info_texts_ == null || info_texts_.Length == 0 ? 1 : info_texts_.Length;
+            int count = comp_people_.Length;
             if (padCtrl.instance.GetKeyDown(KeyType.Left))
             {
                 comp_cursor_ = (comp_cursor_ + count - 1) % count;
@@ -182,10 +193,11 @@ public partial class FingerMiniGame : MonoBehaviour
         comp_main_root_.SetActive(false);
     }
 
-    /// <summary>The scan over the chosen person's print.</summary>
+    /// <summary>The scan over the chosen person's print: it matches when that person left the print.</summary>
     private IEnumerator ComparisonCoroutine()
     {
         yield return null;
+        comp_hit_ = comp_cursor_ == comp_answer_;
     }
 
     private IEnumerator TutorialCoroutine(int no)
@@ -199,9 +211,11 @@ public partial class FingerMiniGame : MonoBehaviour
         yield return null;
     }
 
+    /// <summary>Shows the result message until Ok closes it.</summary>
     private IEnumerator CompResultMessageCoroutine()
     {
-        yield return null;
+        do yield return null;
+        while (!padCtrl.instance.GetKeyDown(KeyType.Ok));
     }
 
     private IEnumerator CompResultMessage_U_Coroutine()
@@ -232,10 +246,13 @@ public partial class FingerMiniGame : MonoBehaviour
         score_++;
     }
 
+    /// <summary>Shows the chosen person's lines in the info texts.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void UpdateCompCursor()
     {
-        if (info_texts_ != null && comp_cursor_ >= info_texts_.Length) comp_cursor_ = 0;
+        if (info_texts_ == null) return;
+        for (int i = 0; i < info_texts_.Length; i++)
+            info_texts_[i].text = i < comp_people_[comp_cursor_].Length ? comp_people_[comp_cursor_][i] : "";
     }
 
     /// <summary>Clear once the score reaches the finger's minimum count times 15.</summary>

@@ -1,0 +1,123 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+using Ui = Soltaza.Accessibility.Ui;
+
+namespace Soltaza.Accessibility.Tests
+{
+    public class FingerprintLuminolTests
+    {
+        private static List<string> Said(Game game, ref int seen)
+        {
+            List<string> all = game.Spoken();
+            List<string> fresh = all.Skip(seen).ToList();
+            seen = all.Count;
+            return fresh;
+        }
+
+        // ---- fingerprint ----
+
+        private const int TargetWidth = 320, TargetHeight = 240;
+
+        /// <summary>
+        /// The story screen with the fingerprint mini game of sheet 0 ready to start: a 320x240 dusting target whose
+        /// mask asks for full powder on the ten by ten pixels at cursor (100..109, 100..109) (the mask's rows count from
+        /// the bottom, like the target's), a 20x20 powder brush and two info texts for the comparison.
+        /// </summary>
+        private static FingerMiniGame FingerScene(float x, float y)
+        {
+            Game.Add<padCtrl>(); Game.Add<soundCtrl>(); Game.Add<fadeCtrl>(); Game.Add<keyGuideCtrl>(); Game.Add<bgCtrl>();
+            Game.Add<systemCtrl>();
+            var adv = Game.Add<advCtrl>();
+            adv.body = new GameObject("body");
+            adv.active = true;
+            Game.Add<MiniGameCursor>().cursor_position = new Vector3(x, y, 0);
+            var finger = Game.Add<FingerMiniGame>();
+            finger.main_root_ = new GameObject("main root");
+            finger.main_root_.SetActive(false);
+            finger.comp_main_root_ = new GameObject("compare root");
+            finger.comp_main_root_.SetActive(false);
+            finger.mask_width_ = TargetWidth;
+            finger.mask_height_ = TargetHeight;
+            finger.mask_data_ = new byte[TargetWidth * TargetHeight];
+            for (int row = 100; row < 110; row++)
+                for (int column = 100; column < 110; column++) finger.mask_data_[(TargetHeight - 1 - row) * TargetWidth + column] = 255;
+            Sprite brush = Sprite.Create(null, new Rect(0, 0, 20, 20), new Vector2(0.5f, 0.5f), 1f);
+            finger.powder_sprites_ = new[] { brush };
+            finger.info_texts_ = new[] { new GameObject("info 1").AddComponent<Text>(), new GameObject("info 2").AddComponent<Text>() };
+            return finger;
+        }
+
+        [Fact]
+        public void FingerprintReadsTheSheetDustingAndComparison()
+        {
+            using (var game = new Game())
+            {
+                FingerMiniGame finger = FingerScene(300, 200);
+                finger.Init(0);
+                game.Frames(5);
+                int seen = 0;
+                Assert.Equal(new[] { "0\tA sheet of lifted prints from the desk drawer. No finger. Press F1 for accessibility help, F2 to repeat the text, F4 to hear your health." }, Said(game, ref seen));
+                game.Tap(KeyCode.RightBracket);                          // from outside: the first finger
+                game.Tap(KeyCode.RightBracket);                          // the middle finger waits for a scenario flag: the third
+                game.Frames(1);
+                Assert.Equal(new[] { "0\tFinger 1.", "0\tFinger 3." }, Said(game, ref seen));
+                padCtrl.instance.axis_pos_L = new Vector2(0, 1);         // up, off the third finger, then against the top edge
+                game.Frames(55);
+                padCtrl.instance.axis_pos_L = Vector2.zero;
+                game.Frames(2);
+                Assert.Equal(new[] { "0\tNo finger.", "0\tEdge" }, Said(game, ref seen));
+                Assert.Contains("oneshot:se51", StandInPlayer.Sounds);
+                Assert.Contains("oneshot:se53", StandInPlayer.Sounds);
+
+                game.Tap(KeyCode.LeftBracket);                           // from outside, backward: the last finger that counts
+                game.Tap(KeyCode.Return);                                // choose it: dusting
+                game.Frames(4);
+                Assert.Equal(new[] { "0\tFinger 3.", "0\tDusting for prints." }, Said(game, ref seen));
+                StandInPlayer.Press(KeyCode.RightBracket);               // held: the cursor goes to powder still needed
+                game.Frames(1);
+                StandInPlayer.Release(KeyCode.RightBracket);
+                game.Frames(1);
+                Assert.Equal(new Vector3(109, 109, 0), MiniGameCursor.instance.cursor_position);   // the nearest pixel still bare
+                game.Tap(KeyCode.Return);
+                Assert.Contains("play:se420", StandInPlayer.Sounds);
+                game.Tap(KeyCode.RightBracket);
+                game.Frames(1);
+                Assert.Equal(new[] { "0\tThe print is fully dusted." }, Said(game, ref seen));
+                game.Tap(KeyCode.Escape);                                // blow: 1 stamp of the 30 the finger needs
+                game.Frames(2);
+                Assert.Equal(new[] { "0\tPrint 3 percent revealed." }, Said(game, ref seen));
+                Game.Set(finger, "score_", 29);
+                game.Tap(KeyCode.Return);
+                game.Tap(KeyCode.Escape);
+                game.Frames(3);
+                Assert.Contains("oneshot:se139", StandInPlayer.Sounds);
+                Assert.Equal(new[] { "0\tThe fingerprint is revealed.", "0\tAnn Reed The neighbour" }, Said(game, ref seen));   // then the comparison
+
+                game.Tap(KeyCode.Return);                                // the wrong person
+                game.Frames(4);
+                Assert.StartsWith("0\tThe prints do not match.", Said(game, ref seen).Single());
+                game.Tap(KeyCode.Return);                                // the message closes
+                game.Tap(KeyCode.RightArrow);
+                game.Frames(1);
+                Assert.Equal(new[] { "0\tBo Hart The shop owner" }, Said(game, ref seen));
+                game.Tap(KeyCode.F2);
+                game.Frames(1);
+                Assert.Equal(new[] { "0\tBo Hart The shop owner" }, Said(game, ref seen));
+                game.Tap(KeyCode.Return);                                // the right person
+                game.Frames(4);
+                Assert.StartsWith("0\tThe prints match.", Said(game, ref seen).Single());
+                game.Tap(KeyCode.Return);                                // the message closes and the game ends
+                game.Frames(2);
+                Assert.False(finger.is_running);
+                game.Tap(KeyCode.F2);                                    // F2 belongs to the story again
+                game.Frames(2);
+                Assert.DoesNotContain(Said(game, ref seen), line => line.Contains("Bo Hart"));
+                Assert.DoesNotContain("UI feature isolated", game.Log());
+            }
+        }
+    }
+}
