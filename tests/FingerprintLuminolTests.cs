@@ -119,5 +119,82 @@ namespace Soltaza.Accessibility.Tests
                 Assert.DoesNotContain("UI feature isolated", game.Log());
             }
         }
+
+        // ---- luminol ----
+
+        private static GSPoint4 Square(float left, float top, float size)
+        {
+            return new GSPoint4(left, top, left + size, top, left + size, top + size, left, top + size);
+        }
+
+        /// <summary>
+        /// The story screen over background 2 (two screens wide, showing its left half), the direction key guide
+        /// with one icon (the look key, A), and the luminol game with three hidden stains: around (350, 250),
+        /// (1050, 550) and (1850, 1030), the last under the key guide box.
+        /// </summary>
+        private static luminolMiniGame LuminolScene(float x, float y)
+        {
+            Game.Add<padCtrl>(); Game.Add<soundCtrl>(); Game.Add<fadeCtrl>();
+            Game.Add<keyGuideCtrl>().AddGuideIcon(KeyType.AUTO_MODE, "Look");
+            Game.Add<bgCtrl>().bg_no = 2;
+            var adv = Game.Add<advCtrl>();
+            adv.body = new GameObject("body");
+            adv.active = true;
+            var luminol = Game.Add<luminolMiniGame>();
+            luminol.body_ = new GameObject("luminol body").transform;
+            luminol.icon_ = (RectTransform)new GameObject("luminol icon", typeof(RectTransform)).transform;
+            luminol.converted_point_.AddRange(new[] { Square(300, 200, 100), Square(1000, 500, 100), Square(1800, 1000, 60) });
+            luminol.expl_ck_data_.AddRange(new[] { new luminolTable(), new luminolTable(), new luminolTable() });
+            luminol.cursor_position_ = new Vector3(x, y, 0);
+            return luminol;
+        }
+
+        [Fact]
+        public void LuminolNamesStainsAndTheirStateSpraysRevealsAndViews()
+        {
+            using (var game = new Game())
+            {
+                luminolMiniGame luminol = LuminolScene(100, 100);
+                luminol.Init();
+                game.Frames(3);
+                int seen = 0;
+                Assert.StartsWith("0\tLeft side of the room. Nothing here.", Said(game, ref seen).Single());   // then the key guide
+                padCtrl.instance.axis_pos_L = new Vector2(-1, 0);      // left until the wall
+                game.Frames(14);
+                padCtrl.instance.axis_pos_L = Vector2.zero;
+                game.Frames(2);
+                Assert.Equal(new[] { "0\tEdge" }, Said(game, ref seen));
+                Assert.Contains("oneshot:se53", StandInPlayer.Sounds);
+
+                game.Tap(KeyCode.RightBracket);
+                game.Tap(KeyCode.RightBracket);
+                game.Frames(1);
+                Assert.Equal(new[] { "0\tSpot at top left. Not sprayed yet.", "0\tSpot at centre. Not sprayed yet." }, Said(game, ref seen));
+                Assert.Contains("oneshot:se363", StandInPlayer.Sounds);
+                game.Tap(KeyCode.RightBracket);                          // the third lies under the key guide
+                Assert.Equal(new[] { "0\tThe cursor cannot reach that spot." }, Said(game, ref seen));
+                Assert.Equal(new Vector3(1050, 550, 0), luminol.cursor_position_);
+
+                game.Tap(KeyCode.Return);                                // found
+                game.Tap(KeyCode.Return);                                // sprayed again: it glows
+                game.Frames(1);
+                Assert.Equal(new[] { "0\tThe spray glows here." }, Said(game, ref seen));
+                game.Tap(KeyCode.Return);                                // the third spray reveals it
+                game.Frames(4);
+                Assert.Equal(new[] { "0\tStain revealed. Press A key to look closer." }, Said(game, ref seen));
+                game.Tap(KeyCode.F2);
+                game.Frames(1);
+                Assert.Equal(new[] { "0\tSpot at centre. Revealed." }, Said(game, ref seen));
+                game.Tap(KeyCode.A);
+                game.Frames(1);
+                Assert.Equal(new[] { "0\tLooking at the stain up close." }, Said(game, ref seen));
+
+                luminol.EndMiniGame();
+                game.Tap(KeyCode.F2);
+                game.Tap(KeyCode.LeftBracket);
+                Assert.DoesNotContain(Said(game, ref seen), line => line.Contains("Spot") || line.Contains("spot"));
+                Assert.DoesNotContain("UI feature isolated", game.Log());
+            }
+        }
     }
 }

@@ -23,7 +23,48 @@ public partial class luminolMiniGame : MonoBehaviour
     /// <summary>Stain being shown in the Result and Acquired phases.</summary>
     public int acquired_index_ = -1;
 
+    /// <summary>Sprays a stain needs before it is revealed.</summary>
+    const int reveal_sprays_ = 3;
+    /// <summary>Pointer speed per frame at full stick.</summary>
+    const float speed_ = 8f;
+
     void Awake() { instance = this; }
+
+    /// <summary>
+    /// Decide: the left stick moves the pointer over the body, Ok sprays the stain under it (the stain is revealed
+    /// at the third spray). Result: the look button (AUTO_MODE) looks at the revealed stain up close.
+    /// </summary>
+    void Update()
+    {
+        padCtrl pad = padCtrl.instance;
+        if (is_end || pad == null) return;
+        if (state == luminolState.Decide)
+        {
+            Vector2 axis = pad.axis_pos_L;
+            if (axis.x != 0f || axis.y != 0f)
+            {
+                cursor_position_.x = Mathf.Clamp(cursor_position_.x + axis.x * speed_, 0f, body_size.x);
+                cursor_position_.y = Mathf.Clamp(cursor_position_.y - axis.y * speed_, 0f, body_size.y);
+                UpdateCursorPosition();
+            }
+            if (pad.GetKeyDown(KeyType.Ok)) Spray();
+        }
+        else if (state == luminolState.Result && pad.GetKeyDown(KeyType.AUTO_MODE))
+        {
+            StartCoroutine(AcquiredAnimCoroutine());
+        }
+    }
+
+    void Spray()
+    {
+        int hit = CheckHit();
+        if (hit < 0) return;
+        luminolBloodstain blood = active_blood_[hit];
+        blood.AppearBlood();
+        if (blood.discovery_count_ < reveal_sprays_) return;
+        acquired_index_ = hit;
+        StartCoroutine(AcquiredCoroutine());
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Init()
@@ -31,6 +72,7 @@ public partial class luminolMiniGame : MonoBehaviour
         is_end = false;
         state = luminolState.Decide;
         acquired_index_ = -1;
+        keyGuideCtrl.instance.open(keyGuideBase.Type.Direction);
         SetExplCkData();
         UpdateCursorPosition();
     }
@@ -63,11 +105,12 @@ public partial class luminolMiniGame : MonoBehaviour
         BloodAnimEnd();
     }
 
-    /// <summary>The reveal animation of the acquired stain has ended.</summary>
+    /// <summary>The reveal animation of the acquired stain has ended: the look guide shows.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void BloodAnimEnd()
     {
         active_blood_[acquired_index_].state_ = BloodstainState.Finish;
+        keyGuideCtrl.instance.open(keyGuideBase.Type.Y);
     }
 
     /// <summary>Looks at the revealed stain up close.</summary>
