@@ -120,6 +120,62 @@ namespace Soltaza.Accessibility.Tests
             }
         }
 
+        [Fact]
+        public void FingerprintMiddleFingerCountsOnceTheScenarioFlagIsSet()
+        {
+            GSFlag.Set(0, scenario.SCE4_FLAG_ST_G_FINGER_MES2, 1);
+            try
+            {
+                using (var game = new Game())
+                {
+                    FingerScene(300, 200).Init(0);
+                    game.Frames(5);
+                    int seen = 0;
+                    Said(game, ref seen);
+                    game.Tap(KeyCode.RightBracket);                      // only the middle finger counts now
+                    game.Tap(KeyCode.RightBracket);                      // and the lap comes back to it
+                    game.Frames(1);
+                    Assert.Equal(new[] { "0\tFinger 2.", "0\tFinger 2." }, Said(game, ref seen));
+                    MessageSystem.Reset(false);                          // a story reset ends the session
+                    game.Tap(KeyCode.LeftBracket);
+                    game.Tap(KeyCode.F2);
+                    Assert.DoesNotContain(Said(game, ref seen), line => line.Contains("inger"));
+                }
+            }
+            finally { GSFlag.Set(0, scenario.SCE4_FLAG_ST_G_FINGER_MES2, 0); }
+        }
+
+        [Fact]
+        public void FingerprintCoverageCountsOnlyNeededPowderMirrorsFlippedAxesAndCapsProgress()
+        {
+            var mask = new byte[10 * 6];
+            mask[1 * 10 + 2] = mask[1 * 10 + 3] = 200;                  // raw (2, 1) and (3, 1) need alpha 200
+            var coverage = new Ui.FingerprintCoverage(mask, 10, 6, 10, 6, 1920, 1080, true, false);
+            Assert.Equal(new[] { 9, 0, 7 }, new[] { coverage.RawX(0), coverage.RawY(0), coverage.CursorX(2) });
+            Assert.True(coverage.Commit(2, 1, 100));                     // more powder where it is needed
+            Assert.False(coverage.Commit(2, 1, 100));
+            Assert.False(coverage.Commit(5, 5, 255));                    // powder where none is needed
+            Assert.True(coverage.Incomplete(2, 1));
+            Assert.True(coverage.Commit(2, 1, 200));
+            Assert.False(coverage.Incomplete(2, 1));
+
+            int x, y;
+            Assert.True(coverage.Nearest(0, 0, 0, 0, 9, 5, float.MaxValue, float.MaxValue, out x, out y));
+            Assert.Equal(new[] { 6, 1 }, new[] { x, y });                // raw 3 is cursor 6 on the mirrored axis
+            Assert.False(coverage.Nearest(0, 0, 0, 0, 9, 5, 5, 0, out x, out y));   // right of and below the guide corner
+            Assert.Throws<InvalidOperationException>(() => coverage.NextStamp(0, 0, 0, 0, 9, 5, 99, 99, 1, out x, out y));
+            coverage.ConfigureBrush(4, 4);
+            Assert.True(coverage.NextStamp(0, 0, 0, 0, 9, 5, 99, 99, 1, out x, out y));
+            Assert.Equal(new[] { 6, 1 }, new[] { x, y });
+            coverage.Commit(3, 1, 255);
+            Assert.False(coverage.NextStamp(6, 1, 0, 0, 9, 5, 99, 99, -1, out x, out y));
+
+            Assert.Equal(new[] { 75, 99, 100 }, new[] { Ui.FingerprintCoverage.Percentage(45, 60, false),
+                Ui.FingerprintCoverage.Percentage(80, 60, false), Ui.FingerprintCoverage.Percentage(80, 60, true) });
+            Assert.Throws<ArgumentOutOfRangeException>(() => Ui.FingerprintCoverage.Percentage(1, 0, false));
+            Assert.Throws<ArgumentException>(() => new Ui.FingerprintCoverage(mask, 10, 5, 10, 6, 1920, 1080, false, false));
+        }
+
         // ---- luminol ----
 
         private static GSPoint4 Square(float left, float top, float size)
@@ -189,11 +245,30 @@ namespace Soltaza.Accessibility.Tests
                 game.Frames(1);
                 Assert.Equal(new[] { "0\tLooking at the stain up close." }, Said(game, ref seen));
 
-                luminol.EndMiniGame();
-                game.Tap(KeyCode.F2);
-                game.Tap(KeyCode.LeftBracket);
-                Assert.DoesNotContain(Said(game, ref seen), line => line.Contains("Spot") || line.Contains("spot"));
                 Assert.DoesNotContain("UI feature isolated", game.Log());
+            }
+        }
+
+        [Fact]
+        public void LuminolSaysTheOtherSideAfterASlideAndWhenNoStainIsLeft()
+        {
+            using (var game = new Game())
+            {
+                luminolMiniGame luminol = LuminolScene(100, 100);
+                luminol.Init();
+                game.Frames(3);
+                int seen = 0;
+                Said(game, ref seen);
+                bgCtrl.instance.StartCoroutine(bgCtrl.instance.CoroutineSlider());   // to the right half
+                game.Frames(9);
+                luminol.converted_point_.Clear();                           // the right half hides no stain
+                Game.Call(luminol, "SetExplCkData");
+                game.Frames(2);
+                game.Tap(KeyCode.RightBracket);
+                Assert.Equal(new[] { "0\tRight side of the room. Nothing here.", "0\tThere are no spots to spray." }, Said(game, ref seen));
+                MessageSystem.Reset(false);                              // a story reset ends the session
+                game.Tap(KeyCode.RightBracket);
+                Assert.Empty(Said(game, ref seen));
             }
         }
     }

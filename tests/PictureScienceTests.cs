@@ -102,7 +102,7 @@ namespace Soltaza.Accessibility.Tests
                 Assert.Equal(new[] { "0\tPoint to the picture A photo of a street corner with a parked car, a lamp post and a shop. "
                     + "Markers: Red pin (top right) Red pin" }, Said(game, ref seen));
 
-                point.is_running = false;                                // the game closes the pointing: ResetCursorKeyType
+                point.ResetCursorKeyType();                              // the game closes the pointing
                 game.Frames(2);
                 game.Tap(KeyCode.RightBracket);
                 game.Frames(2);
@@ -277,7 +277,7 @@ namespace Soltaza.Accessibility.Tests
                 Assert.Equal(new[] { "0\tNothing here", "0\tNo points to examine" }, Said(game, ref seen));
 
                 ctrl.Close(false);
-                ctrl.is_play = true;                                         // still drawn, but the plug-in let go of it
+                ctrl.is_play = ctrl.active_cursor = true;                    // still live, but the plug-in let go of it
                 PointAt(ctrl, 0, 0);
                 game.Frames(3);
                 game.Tap(KeyCode.RightBracket);
