@@ -10,14 +10,6 @@ namespace Soltaza.Accessibility.Tests
 {
     public class FingerprintLuminolTests
     {
-        private static List<string> Said(Game game, ref int seen)
-        {
-            List<string> all = game.Spoken();
-            List<string> fresh = all.Skip(seen).ToList();
-            seen = all.Count;
-            return fresh;
-        }
-
         // ---- fingerprint ----
 
         private const int TargetWidth = 320, TargetHeight = 240;
@@ -60,23 +52,23 @@ namespace Soltaza.Accessibility.Tests
                 finger.Init(0);
                 game.Frames(5);
                 int seen = 0;
-                Assert.Equal(new[] { "0\tA sheet of lifted prints from the desk drawer. No finger. Press F1 for accessibility help, F2 to repeat the text, F4 to hear your health." }, Said(game, ref seen));
+                Assert.Equal(new[] { "0\tA sheet of lifted prints from the desk drawer. No finger. Press F1 for accessibility help, F2 to repeat the text, F4 to hear your health." }, game.Said(ref seen));
                 game.Tap(KeyCode.RightBracket);                          // from outside: the first finger
                 game.Tap(KeyCode.RightBracket);                          // the middle finger waits for a scenario flag: the third
                 game.Frames(1);
-                Assert.Equal(new[] { "0\tFinger 1.", "0\tFinger 3." }, Said(game, ref seen));
+                Assert.Equal(new[] { "0\tFinger 1.", "0\tFinger 3." }, game.Said(ref seen));
                 padCtrl.instance.axis_pos_L = new Vector2(0, 1);         // up, off the third finger, then against the top edge
                 game.Frames(55);
                 padCtrl.instance.axis_pos_L = Vector2.zero;
                 game.Frames(2);
-                Assert.Equal(new[] { "0\tNo finger.", "0\tEdge" }, Said(game, ref seen));
+                Assert.Equal(new[] { "0\tNo finger.", "0\tEdge" }, game.Said(ref seen));
                 Assert.Contains("oneshot:se51", StandInPlayer.Sounds);
                 Assert.Contains("oneshot:se53", StandInPlayer.Sounds);
 
                 game.Tap(KeyCode.LeftBracket);                           // from outside, backward: the last finger that counts
                 game.Tap(KeyCode.Return);                                // choose it: dusting
                 game.Frames(4);
-                Assert.Equal(new[] { "0\tFinger 3.", "0\tDusting for prints." }, Said(game, ref seen));
+                Assert.Equal(new[] { "0\tFinger 3.", "0\tDusting for prints." }, game.Said(ref seen));
                 StandInPlayer.Press(KeyCode.RightBracket);               // held: the cursor goes to powder still needed
                 game.Frames(1);
                 StandInPlayer.Release(KeyCode.RightBracket);
@@ -86,36 +78,36 @@ namespace Soltaza.Accessibility.Tests
                 Assert.Contains("play:se420", StandInPlayer.Sounds);
                 game.Tap(KeyCode.RightBracket);
                 game.Frames(1);
-                Assert.Equal(new[] { "0\tThe print is fully dusted." }, Said(game, ref seen));
+                Assert.Equal(new[] { "0\tThe print is fully dusted." }, game.Said(ref seen));
                 game.Tap(KeyCode.Escape);                                // blow: 1 stamp of the 30 the finger needs
                 game.Frames(2);
-                Assert.Equal(new[] { "0\tPrint 3 percent revealed." }, Said(game, ref seen));
+                Assert.Equal(new[] { "0\tPrint 3 percent revealed." }, game.Said(ref seen));
                 Game.Set(finger, "score_", 29);
                 game.Tap(KeyCode.Return);
                 game.Tap(KeyCode.Escape);
                 game.Frames(3);
                 Assert.Contains("oneshot:se139", StandInPlayer.Sounds);
-                Assert.Equal(new[] { "0\tThe fingerprint is revealed.", "0\tAnn Reed The neighbour" }, Said(game, ref seen));   // then the comparison
+                Assert.Equal(new[] { "0\tThe fingerprint is revealed.", "0\tAnn Reed The neighbour" }, game.Said(ref seen));   // then the comparison
 
                 game.Tap(KeyCode.Return);                                // the wrong person
                 game.Frames(4);
-                Assert.StartsWith("0\tThe prints do not match.", Said(game, ref seen).Single());
+                Assert.StartsWith("0\tThe prints do not match.", game.Said(ref seen).Single());
                 game.Tap(KeyCode.Return);                                // the message closes
                 game.Tap(KeyCode.RightArrow);
                 game.Frames(1);
-                Assert.Equal(new[] { "0\tBo Hart The shop owner" }, Said(game, ref seen));
+                Assert.Equal(new[] { "0\tBo Hart The shop owner" }, game.Said(ref seen));
                 game.Tap(KeyCode.F2);
                 game.Frames(1);
-                Assert.Equal(new[] { "0\tBo Hart The shop owner" }, Said(game, ref seen));
+                Assert.Equal(new[] { "0\tBo Hart The shop owner" }, game.Said(ref seen));
                 game.Tap(KeyCode.Return);                                // the right person
                 game.Frames(4);
-                Assert.StartsWith("0\tThe prints match.", Said(game, ref seen).Single());
+                Assert.StartsWith("0\tThe prints match.", game.Said(ref seen).Single());
                 game.Tap(KeyCode.Return);                                // the message closes and the game ends
                 game.Frames(2);
                 Assert.False(finger.is_running);
                 game.Tap(KeyCode.F2);                                    // F2 belongs to the story again
                 game.Frames(2);
-                Assert.DoesNotContain(Said(game, ref seen), line => line.Contains("Bo Hart"));
+                Assert.DoesNotContain(game.Said(ref seen), line => line.Contains("Bo Hart"));
                 Assert.DoesNotContain("UI feature isolated", game.Log());
             }
         }
@@ -131,15 +123,15 @@ namespace Soltaza.Accessibility.Tests
                     FingerScene(300, 200).Init(0);
                     game.Frames(5);
                     int seen = 0;
-                    Said(game, ref seen);
+                    game.Said(ref seen);
                     game.Tap(KeyCode.RightBracket);                      // only the middle finger counts now
                     game.Tap(KeyCode.RightBracket);                      // and the lap comes back to it
                     game.Frames(1);
-                    Assert.Equal(new[] { "0\tFinger 2.", "0\tFinger 2." }, Said(game, ref seen));
+                    Assert.Equal(new[] { "0\tFinger 2.", "0\tFinger 2." }, game.Said(ref seen));
                     MessageSystem.Reset(false);                          // a story reset ends the session
                     game.Tap(KeyCode.LeftBracket);
                     game.Tap(KeyCode.F2);
-                    Assert.DoesNotContain(Said(game, ref seen), line => line.Contains("inger"));
+                    Assert.DoesNotContain(game.Said(ref seen), line => line.Contains("inger"));
                 }
             }
             finally { GSFlag.Set(0, scenario.SCE4_FLAG_ST_G_FINGER_MES2, 0); }
@@ -214,36 +206,36 @@ namespace Soltaza.Accessibility.Tests
                 luminol.Init();
                 game.Frames(3);
                 int seen = 0;
-                Assert.StartsWith("0\tLeft side of the room. Nothing here.", Said(game, ref seen).Single());   // then the key guide
+                Assert.StartsWith("0\tLeft side of the room. Nothing here.", game.Said(ref seen).Single());   // then the key guide
                 padCtrl.instance.axis_pos_L = new Vector2(-1, 0);      // left until the wall
                 game.Frames(14);
                 padCtrl.instance.axis_pos_L = Vector2.zero;
                 game.Frames(2);
-                Assert.Equal(new[] { "0\tEdge" }, Said(game, ref seen));
+                Assert.Equal(new[] { "0\tEdge" }, game.Said(ref seen));
                 Assert.Contains("oneshot:se53", StandInPlayer.Sounds);
 
                 game.Tap(KeyCode.RightBracket);
                 game.Tap(KeyCode.RightBracket);
                 game.Frames(1);
-                Assert.Equal(new[] { "0\tSpot at top left. Not sprayed yet.", "0\tSpot at centre. Not sprayed yet." }, Said(game, ref seen));
+                Assert.Equal(new[] { "0\tSpot at top left. Not sprayed yet.", "0\tSpot at centre. Not sprayed yet." }, game.Said(ref seen));
                 Assert.Contains("oneshot:se363", StandInPlayer.Sounds);
                 game.Tap(KeyCode.RightBracket);                          // the third lies under the key guide
-                Assert.Equal(new[] { "0\tThe cursor cannot reach that spot." }, Said(game, ref seen));
+                Assert.Equal(new[] { "0\tThe cursor cannot reach that spot." }, game.Said(ref seen));
                 Assert.Equal(new Vector3(1050, 550, 0), luminol.cursor_position_);
 
                 game.Tap(KeyCode.Return);                                // found
                 game.Tap(KeyCode.Return);                                // sprayed again: it glows
                 game.Frames(1);
-                Assert.Equal(new[] { "0\tThe spray glows here." }, Said(game, ref seen));
+                Assert.Equal(new[] { "0\tThe spray glows here." }, game.Said(ref seen));
                 game.Tap(KeyCode.Return);                                // the third spray reveals it
                 game.Frames(4);
-                Assert.Equal(new[] { "0\tStain revealed. Press A key to look closer." }, Said(game, ref seen));
+                Assert.Equal(new[] { "0\tStain revealed. Press A key to look closer." }, game.Said(ref seen));
                 game.Tap(KeyCode.F2);
                 game.Frames(1);
-                Assert.Equal(new[] { "0\tSpot at centre. Revealed." }, Said(game, ref seen));
+                Assert.Equal(new[] { "0\tSpot at centre. Revealed." }, game.Said(ref seen));
                 game.Tap(KeyCode.A);
                 game.Frames(1);
-                Assert.Equal(new[] { "0\tLooking at the stain up close." }, Said(game, ref seen));
+                Assert.Equal(new[] { "0\tLooking at the stain up close." }, game.Said(ref seen));
 
                 Assert.DoesNotContain("UI feature isolated", game.Log());
             }
@@ -258,17 +250,17 @@ namespace Soltaza.Accessibility.Tests
                 luminol.Init();
                 game.Frames(3);
                 int seen = 0;
-                Said(game, ref seen);
+                game.Said(ref seen);
                 bgCtrl.instance.StartCoroutine(bgCtrl.instance.CoroutineSlider());   // to the right half
                 game.Frames(9);
                 luminol.converted_point_.Clear();                           // the right half hides no stain
                 Game.Call(luminol, "SetExplCkData");
                 game.Frames(2);
                 game.Tap(KeyCode.RightBracket);
-                Assert.Equal(new[] { "0\tRight side of the room. Nothing here.", "0\tThere are no spots to spray." }, Said(game, ref seen));
+                Assert.Equal(new[] { "0\tRight side of the room. Nothing here.", "0\tThere are no spots to spray." }, game.Said(ref seen));
                 MessageSystem.Reset(false);                              // a story reset ends the session
                 game.Tap(KeyCode.RightBracket);
-                Assert.Empty(Said(game, ref seen));
+                Assert.Empty(game.Said(ref seen));
             }
         }
     }

@@ -95,6 +95,15 @@ namespace Soltaza.Accessibility.Tests
         /// <summary>Lines that reached the Tolk stand-in, as "interrupt flag TAB text".</summary>
         internal List<string> Spoken() { return File.Exists(_speech) ? File.ReadAllLines(_speech).ToList() : new List<string>(); }
 
+        /// <summary>The lines spoken since <paramref name="seen"/> lines, which it then counts too.</summary>
+        internal List<string> Said(ref int seen)
+        {
+            List<string> all = Spoken();
+            List<string> fresh = all.Skip(seen).ToList();
+            seen = all.Count;
+            return fresh;
+        }
+
         internal string Log() { string path = Path.Combine(BepInExRoot, "LogOutput.log"); return File.Exists(path) ? File.ReadAllText(path) : ""; }
 
         internal void Quit() { if (!_quit) { _quit = true; StandInPlayer.Quit(); } }

@@ -50,14 +50,6 @@ namespace Soltaza.Accessibility.Tests
             return sprite;
         }
 
-        private static List<string> Said(Game game, ref int seen)
-        {
-            List<string> all = game.Spoken();
-            List<string> fresh = all.Skip(seen).ToList();
-            seen = all.Count;
-            return fresh;
-        }
-
         [Fact]
         public void PicturePointingIntroducesThePictureFollowsTheCursorAndJumpsBetweenRegions()
         {
@@ -74,39 +66,39 @@ namespace Soltaza.Accessibility.Tests
                 int seen = 0;
                 Assert.Equal(new[] { "0\tPoint to the picture A photo of a street corner with a parked car, a lamp post and a shop. "
                     + "Markers: Red pin (top right) Parked car Press F1 for accessibility help, F2 to repeat the text, F4 to hear your health." },
-                    Said(game, ref seen));
+                    game.Said(ref seen));
 
                 padCtrl.instance.axis_pos_L = new Vector2(1, 0);         // two frames right: off the car's right edge (864)
                 game.Frames(2);
                 padCtrl.instance.axis_pos_L = Vector2.zero;
                 game.Frames(2);
-                Assert.Equal(new[] { "0\tNothing here" }, Said(game, ref seen));
+                Assert.Equal(new[] { "0\tNothing here" }, game.Said(ref seen));
                 Assert.Contains("play:se156+loop", StandInPlayer.Sounds);
                 Assert.Contains("oneshot:se51", StandInPlayer.Sounds);
 
                 game.Tap(KeyCode.RightBracket);                          // from outside, forward starts at the first region
                 game.Frames(2);
-                Assert.Equal(new[] { "0\tParked car" }, Said(game, ref seen));
+                Assert.Equal(new[] { "0\tParked car" }, game.Said(ref seen));
                 game.Tap(KeyCode.RightBracket);
                 game.Frames(2);
-                Assert.Equal(new[] { "0\tLamp post" }, Said(game, ref seen));
+                Assert.Equal(new[] { "0\tLamp post" }, game.Said(ref seen));
                 Assert.Equal(new Vector3(1152, 513, 0), MiniGameCursor.instance.cursor_position);
                 Assert.Contains("oneshot:se363", StandInPlayer.Sounds);
                 game.Tap(KeyCode.LeftBracket);
                 game.Tap(KeyCode.LeftBracket);                           // backward wraps to the pin
                 game.Frames(2);
-                Assert.Equal(new[] { "0\tParked car", "0\tRed pin" }, Said(game, ref seen));
+                Assert.Equal(new[] { "0\tParked car", "0\tRed pin" }, game.Said(ref seen));
 
                 game.Tap(KeyCode.F2);
                 game.Frames(2);
                 Assert.Equal(new[] { "0\tPoint to the picture A photo of a street corner with a parked car, a lamp post and a shop. "
-                    + "Markers: Red pin (top right) Red pin" }, Said(game, ref seen));
+                    + "Markers: Red pin (top right) Red pin" }, game.Said(ref seen));
 
                 point.ResetCursorKeyType();                              // the game closes the pointing
                 game.Frames(2);
                 game.Tap(KeyCode.RightBracket);
                 game.Frames(2);
-                Assert.Empty(Said(game, ref seen));
+                Assert.Empty(game.Said(ref seen));
                 Assert.DoesNotContain("UI feature isolated", game.Log());
             }
         }
@@ -125,31 +117,31 @@ namespace Soltaza.Accessibility.Tests
                 point.StartCoroutine(point.MainCoroutine());
                 game.Frames(4);
                 int seen = 0;
-                Assert.Contains("Parked car", Said(game, ref seen).Single());
+                Assert.Contains("Parked car", game.Said(ref seen).Single());
 
                 bgCtrl.instance.SetSeal(1, true);
                 game.Frames(2);
-                Assert.Equal(new[] { "0\tPolice tape" }, Said(game, ref seen));
+                Assert.Equal(new[] { "0\tPolice tape" }, game.Said(ref seen));
                 game.Tap(KeyCode.F2);
                 game.Frames(2);
                 Assert.Equal(new[] { "0\tPoint to the picture The same photo, with police tape around the car. Markers: Police tape (middle left) Police tape" },
-                    Said(game, ref seen));
+                    game.Said(ref seen));
                 game.Tap(KeyCode.RightBracket);                              // the car is hidden: lamp, shop, tape remain
                 game.Tap(KeyCode.RightBracket);
                 game.Frames(2);
-                Assert.Equal(new[] { "0\tLamp post", "0\tShop door" }, Said(game, ref seen));
+                Assert.Equal(new[] { "0\tLamp post", "0\tShop door" }, game.Said(ref seen));
 
                 bgCtrl.instance.SetSprite(6, false);                         // a background the resource does not describe
                 game.Frames(2);
                 game.Tap(KeyCode.RightBracket);
                 Assert.Equal(new[] { "0\tPoint to the picture Picture without a description Nothing here", "0\tNo reachable spot" },
-                    Said(game, ref seen));
+                    game.Said(ref seen));
 
                 advCtrl.instance.sub_window_.routine_.r.no_0 = 13;           // the sub window left the pointing routine
                 game.Tap(KeyCode.F2);
                 game.Tap(KeyCode.LeftBracket);
                 game.Frames(2);
-                Assert.Empty(Said(game, ref seen));
+                Assert.Empty(game.Said(ref seen));
             }
         }
 
@@ -253,35 +245,35 @@ namespace Soltaza.Accessibility.Tests
                 game.Frames(3);
                 int seen = 0;
                 Assert.Equal(new[] { "0\tScientific investigation Keyhole" },
-                    Said(game, ref seen));
+                    game.Said(ref seen));
                 PointAt(ctrl, 0, 85);                                        // the lid's front edge
                 game.Frames(3);
                 PointAt(ctrl, 300, 300);
                 game.Frames(3);
-                Assert.Equal(new[] { "0\tLid", "0\tNothing here" }, Said(game, ref seen));
+                Assert.Equal(new[] { "0\tLid", "0\tNothing here" }, game.Said(ref seen));
                 Assert.Contains("oneshot:se363", StandInPlayer.Sounds);
                 Assert.Contains("oneshot:se51", StandInPlayer.Sounds);
 
                 ctrl.checked_list.Add(2);
                 game.Tap(KeyCode.LeftBracket);                               // from nothing, backward: the last point, the scratch
                 game.Frames(2);
-                Assert.Equal(new[] { "0\tScratch on the side, examined" }, Said(game, ref seen));
+                Assert.Equal(new[] { "0\tScratch on the side, examined" }, game.Said(ref seen));
                 Assert.Equal(2, ctrl.GetSelectingCheckIndex());
                 game.Tap(KeyCode.F2);
                 game.Frames(2);
-                Assert.Equal(new[] { "0\tScratch on the side, examined" }, Said(game, ref seen));
+                Assert.Equal(new[] { "0\tScratch on the side, examined" }, game.Said(ref seen));
 
                 ctrl.evidence_manager.ChangeModel("plain_model");            // a model without points
                 game.Frames(2);
                 game.Tap(KeyCode.RightBracket);
-                Assert.Equal(new[] { "0\tNothing here", "0\tNo points to examine" }, Said(game, ref seen));
+                Assert.Equal(new[] { "0\tNothing here", "0\tNo points to examine" }, game.Said(ref seen));
 
                 ctrl.Close(false);
                 ctrl.is_play = ctrl.active_cursor = true;                    // still live, but the plug-in let go of it
                 PointAt(ctrl, 0, 0);
                 game.Frames(3);
                 game.Tap(KeyCode.RightBracket);
-                Assert.Empty(Said(game, ref seen));
+                Assert.Empty(game.Said(ref seen));
                 Assert.DoesNotContain("UI feature isolated", game.Log());
             }
         }
@@ -296,12 +288,12 @@ namespace Soltaza.Accessibility.Tests
                 ctrl.StartCoroutine(ctrl.StateMainInputCoroutine());
                 game.Frames(3);
                 int seen = 0;
-                Assert.Equal(new[] { "0\tScientific investigation Lid" }, Said(game, ref seen));
+                Assert.Equal(new[] { "0\tScientific investigation Lid" }, game.Said(ref seen));
 
                 Game.Set(ctrl, "taboo_area_", new Rect(960, 540, 0, 1080));   // the key guide box grows over the whole screen
                 Game.Set(ctrl, "guide_limit_", -960f);
                 game.Tap(KeyCode.RightBracket);
-                Assert.Equal(new[] { "0\tThat point cannot be reached" }, Said(game, ref seen));
+                Assert.Equal(new[] { "0\tThat point cannot be reached" }, game.Said(ref seen));
                 Transform operate = ctrl.evidence_manager.get_operate_trans;
                 Assert.True(operate.TransformDirection(new Vector3(0, 1, 0)).y > 0.99f);   // the trial turns are undone
                 Assert.Equal(1, ctrl.GetSelectingCheckIndex());
@@ -309,7 +301,7 @@ namespace Soltaza.Accessibility.Tests
                 Game.Set(ctrl, "taboo_area_", new Rect());
                 game.Tap(KeyCode.LeftBracket);                               // lid, keyhole, scratch: backward from the lid, the scratch, out of reach as placed
                 game.Frames(2);
-                Assert.Equal(new[] { "0\tScratch on the side" }, Said(game, ref seen));
+                Assert.Equal(new[] { "0\tScratch on the side" }, game.Said(ref seen));
                 Assert.True(operate.TransformDirection(new Vector3(1, 0, 0)).z < -0.99f);  // its side now faces the camera
                 Assert.Equal(2, ctrl.GetSelectingCheckIndex());
             }

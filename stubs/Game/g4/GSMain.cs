@@ -7,4 +7,6 @@ public partial class GSMain : MonoBehaviour
     public static bool is_active_;
 
     void Awake() { is_active_ = true; }
+
+    void OnDestroy() { is_active_ = false; }
 }
