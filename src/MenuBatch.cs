@@ -618,9 +618,11 @@ namespace Soltaza.Accessibility.Ui {
                 }
                 _optionCategoryFocus[owner.GetInstanceID()] = fingerprint;
                 // Entering a category forgets the focused setting and the settings snapshots, so
-                // the next setting is read in full.
+                // the next setting is read in full. The tab's own snapshot goes too, so a return
+                // from its rows speaks it again.
                 _optionFocus.Remove(owner.GetInstanceID());
                 ClearSnapshots(owner);
+                ClearSnapshots(category);
                 Emit(category, "category", fingerprint, AppendOptionGuide(owner, label));
             });
         }
@@ -655,6 +657,9 @@ namespace Soltaza.Accessibility.Ui {
         /// sat over the settings is read again from scratch.
         /// </summary>
         internal void Closed(Component owner) {
+            // Leaving a menu screen leaves the guide page, so "Every time" guides are read again.
+            if (_runtime.Assistance != null && (owner is sceneCtrl || owner is optionCtrl || owner is creditCtrl))
+                _runtime.Assistance.Guides.Leave();
             SaveConfirmationWindow confirmation = owner as SaveConfirmationWindow;
             // This applies only when the confirmation closed without loading. After a load the
             // save list is left alone.

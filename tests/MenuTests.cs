@@ -154,6 +154,11 @@ namespace Soltaza.Accessibility.Tests
                 game.Frames(2);
                 game.Tap(KeyCode.Escape);
                 game.Frames(2);
+                // Into the group's rows and back: the group is spoken again on each return.
+                game.Tap(KeyCode.Return);
+                game.Frames(2);
+                game.Tap(KeyCode.Escape);
+                game.Frames(2);
                 game.Tap(KeyCode.DownArrow);
                 game.Frames(2);
                 options.Close();
@@ -172,6 +177,8 @@ namespace Soltaza.Accessibility.Tests
                 Assert.Equal(new[] {
                     "0\tSetting 1 Normal Adjusts setting 1. Press A key to restore the default. Decide Enter key Back Escape key",
                     "0\tSetting 2 Read text only Adjusts setting 2.", "0\tAll text",
+                    "0\tGame Settings group 1. Press Enter key to open the group.",
+                    "0\tSetting 1 Normal Adjusts setting 1. Press A key to restore the default.",
                     "0\tGame Settings group 1. Press Enter key to open the group.", "0\tText Settings group 2.",
                     "0\tSetting 21 Enter key Adjusts setting 21.", "0\tAdjusts setting 21.", "0\tSpace bar",
                     "0\tAdjusts setting 21.", "0\tThis item could not be read." }, game.Spoken());
@@ -266,6 +273,29 @@ namespace Soltaza.Accessibility.Tests
                     "0\tSetting 37 Save Adjusts setting 37. Decide Enter key Back Escape key", "0\tSetting 38 Show credits Adjusts setting 38.",
                     "0\tCredits Stand-in Staff Story: Pat Example Pictures: Sam Sample Music: Lee Placeholder Thank you for playing.",
                     "0\tClose Escape key", "0\tSetting 38 Show credits Adjusts setting 38." }, game.Spoken());
+            }
+        }
+
+        [Fact]
+        public void EveryTimeGuidesAreSpokenAgainOnReenteringTheTitleSettingsAndCredits()
+        {
+            Game.WritePluginFile("accessibility.xml", "<accessibilityPreferences guides=\"2\" interruptions=\"1\" firstRunCompleted=\"True\"/>");
+            using (var game = new Game())
+            {
+                Game.Add<padCtrl>(); Game.Add<systemCtrl>();
+                var title = Game.Add<mainTitleCtrl>();
+                for (int i = 0; i < 2; i++) { title.Init(); game.Frames(3); title.End(); }
+                var credits = Game.Add<creditCtrl>();
+                var options = OpenSettings(game, optionCtrl.Category.OTHER);
+                options.Close();
+                options.Open();
+                game.Frames(2);
+                game.Tap(KeyCode.DownArrow);
+                for (int i = 0; i < 2; i++) { game.Tap(KeyCode.Return); game.Frames(2); credits.End(); game.Frames(2); }
+                List<string> said = game.Spoken();
+                Assert.Equal(2, said.Count(l => l.EndsWith("Move with Up arrow key、Down arrow key, choose with Enter key.")));
+                Assert.Equal(2, said.Count(l => l.StartsWith("0\tSetting 37 Save") && l.EndsWith("Decide Enter key Back Escape key")));
+                Assert.Equal(2, said.Count(l => l == "0\tClose Escape key"));
             }
         }
 

@@ -115,6 +115,28 @@ namespace Soltaza.Accessibility.Tests
             }
         }
 
+        [Fact]
+        public void RepeatNamesOnlyTheKeyIconsOnTheBoardAndThePadButtonInPadMode()
+        {
+            using (var game = new Game())
+            {
+                Story(game);
+                MessageWork work = Play(Name, 1, "Press ", Key, 3, " now.", Page, "Plain page.", Page, End);
+                Move(game, work);
+                Move(game, work);
+                game.Tap(KeyCode.F2);
+                Assert.Equal("Mira Holt: Plain page.", Said(game).Last());
+                keyGuideBase.keyguid_pad_ = true;
+                try
+                {
+                    Move(game, Play(Name, 1, "Press ", Key, 3, " now.", Page, End));
+                    game.Tap(KeyCode.F2);
+                }
+                finally { keyGuideBase.keyguid_pad_ = false; }
+                Assert.Equal(new[] { "Press X button now.", "Mira Holt: Press X button now." }, Said(game).Skip(Said(game).Count - 2));
+            }
+        }
+
         [Theory]
         [InlineData(1)]
         [InlineData(0)]

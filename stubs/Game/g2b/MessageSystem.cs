@@ -105,7 +105,7 @@ public static partial class MessageSystem
         board.line_list[work.line_no_].text += character.ToString();
     }
 
-    /// <summary>Empties the board lines.</summary>
+    /// <summary>Empties the board lines and hides their key icons.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static void ClearText(MessageWork work)
     {
@@ -113,6 +113,7 @@ public static partial class MessageSystem
         messageBoardCtrl board = messageBoardCtrl.instance;
         if (board == null) return;
         foreach (Text line in board.line_list) line.text = "";
+        if (board.msg_key_icon != null) foreach (textKeyIconCtrl.KeyIcon slot in board.msg_key_icon.key_icon) slot.icon_active_ = false;
     }
 
     /// <summary>Starts a window on its script from the top.</summary>

@@ -5,11 +5,19 @@ using UnityEngine.UI;
 
 public partial class textKeyIconCtrl : MonoBehaviour
 {
-    /// <summary>Shows the key bound to input <paramref name="type"/> in slot <paramref name="no"/>, over the spacing at the end of <paramref name="text"/>.</summary>
+    /// <summary>
+    /// Shows the key bound to input <paramref name="type"/> in slot <paramref name="no"/>, over the spacing at the end of
+    /// <paramref name="text"/>: the pad button ("/menu/common/" symbol_xbox) while keyguid_pad_.
+    /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void textIconSet(Text text, KeyType type, int no)
     {
         iconSet(padCtrl.instance != null ? padCtrl.instance.GetKeyCode(type) : KeyCode.None, no);
+        if (keyGuideBase.keyguid_pad_)
+        {
+            key_icon[no].icon.load("/menu/common/", "symbol_xbox", false);
+            key_icon[no].icon.spriteNo(keyGuideBase.GuideIcon.GetKeyPadSpriteNum(type));
+        }
         key_icon[no].icon_active_ = true;
     }
 
