@@ -133,7 +133,8 @@ namespace Soltaza.Accessibility.Tests
                     game.Tap(KeyCode.F2);
                 }
                 finally { keyGuideBase.keyguid_pad_ = false; }
-                Assert.Equal(new[] { "Press X button now.", "Mira Holt: Press X button now." }, Said(game).Skip(Said(game).Count - 2));
+                List<string> said = Said(game);
+                Assert.Equal(new[] { "Press X button now.", "Mira Holt: Press X button now." }, said.Skip(said.Count - 2));
             }
         }
 

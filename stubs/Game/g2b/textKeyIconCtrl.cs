@@ -12,12 +12,12 @@ public partial class textKeyIconCtrl : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void textIconSet(Text text, KeyType type, int no)
     {
-        iconSet(padCtrl.instance != null ? padCtrl.instance.GetKeyCode(type) : KeyCode.None, no);
         if (keyGuideBase.keyguid_pad_)
         {
             key_icon[no].icon.load("/menu/common/", "symbol_xbox", false);
             key_icon[no].icon.spriteNo(keyGuideBase.GuideIcon.GetKeyPadSpriteNum(type));
         }
+        else iconSet(padCtrl.instance != null ? padCtrl.instance.GetKeyCode(type) : KeyCode.None, no);
         key_icon[no].icon_active_ = true;
     }
 
