@@ -314,8 +314,8 @@ namespace Soltaza.Accessibility.Ui {
                 string storySprite = series >= 0 && series < artwork.Count
                     ? ImageText.Describe((AssetBundleSprite)NativeFields.Get(artwork[series], "storySprite"), null)
                     : null;
-                string label = ImageText.Read(
-                    (AssetBundleSprite)NativeFields.Get(artwork[series], "textSprite"));
+                string label = series < artwork.Count ? ImageText.Read(
+                    (AssetBundleSprite)NativeFields.Get(artwork[series], "textSprite")) : null;
                 Emit(owner, "chapter", chapter + ":" + series,
                     NativeFields.Join(NativeFields.Join(label, title), storySprite));
             });

@@ -17,7 +17,7 @@ internal static class NativeHooks {
   if(original==null) throw new MissingMethodException("Verified native hook target is missing.");
   harmony.Patch(original,prefix:H(prefix),postfix:H(postfix),transpiler:H(transpiler));
   // Only the title Harmony instance traces each installed patch.
-  if(harmony.Id=="soltaza.accessibility.title") UiRuntime.Safe("title-patch-installed",delegate(UiRuntime r) { r.Trace("title_patch_installed","target="+original.DeclaringType.FullName+"."+original.Name+" token="+original.MetadataToken+" prefix="+prefix+" postfix="+postfix+" transpiler="+transpiler); });
+  if(harmony.Id.StartsWith("soltaza.accessibility.title.",StringComparison.Ordinal)) UiRuntime.Safe("title-patch-installed",delegate(UiRuntime r) { r.Trace("title_patch_installed","target="+original.DeclaringType.FullName+"."+original.Name+" token="+original.MetadataToken+" prefix="+prefix+" postfix="+postfix+" transpiler="+transpiler); });
  }
  /// <summary>
  /// A null name returns null, so Harmony installs no patch of that kind. A name not found throws.

@@ -198,14 +198,14 @@ namespace Soltaza.Accessibility.Ui
             return owner == null || !owner.body_active || !owner.is_play
                 || !NativeFields.Visible(owner)
                 ? null
-                : RecordText(NativeFields.TextValue(owner.icon_name),
+                : RecordText(_runtime.Messages, NativeFields.TextValue(owner.icon_name),
                     NativeFields.Texts(owner.comment.line_));
         }
-        internal string RecordText(string name, string description)
+        internal static string RecordText(UiMessages messages, string name, string description)
         {
             return NativeFields.Join(string.IsNullOrEmpty(description)
                 ? name
-                : string.Format(_runtime.Messages.Get("story.evidence-name"), name),
+                : string.Format(messages.Get("story.evidence-name"), name),
                 description);
         }
         private bool IsStoryGuide(keyGuideBase guide)
@@ -402,10 +402,10 @@ namespace Soltaza.Accessibility.Ui
             foreach (KeyValuePair<Component, string> entry in _ui)
                 if (entry.Key != null && NativeFields.Visible(entry.Key)) lines.Add(entry.Value);
             _ui.Clear();
-            bool damage = !string.IsNullOrEmpty(_damageText);
-            if (damage && foreground) lines.Add(_damageText);
+            bool damage = foreground && !string.IsNullOrEmpty(_damageText);
+            if (damage) lines.Add(_damageText);
             // Damage text is consumed even when it was not spoken, so it cannot leak into a later
-            // frame.
+            // frame; unspoken, it leaves the health line to report the loss.
             _damageText = null;
             if (_healthRequested)
             {

@@ -126,8 +126,8 @@ namespace Soltaza.Accessibility.Ui
                 // read. Clear resets _recordType to -1, so the first read of a generation includes
                 // it. Type 0 gives the characters title and any other type the data title.
                 string prefix = _recordType == type ? null : TextDataCtrl.GetText(type == 0 ? TextDataCtrl.CommonTextID.TITLE_RECORD_CHARACTERS : TextDataCtrl.CommonTextID.TITLE_RECORD_DATA);
-                string text = _runtime.Presentation.RecordText(NativeFields.TextValue(owner.icon_name), NativeFields.Texts(owner.comment.line_));
-                _runtime.Presentation.Guide(owner.record_guide);
+                string text = StoryPresentationHandler.RecordText(_runtime.Messages, NativeFields.TextValue(owner.icon_name), NativeFields.Texts(owner.comment.line_));
+                if (_runtime.Presentation != null) _runtime.Presentation.Guide(owner.record_guide);
                 string imageText = null;
                 if (_runtime.RecordImages != null)
                 {

@@ -27,6 +27,11 @@ namespace Soltaza.Accessibility.Ui
         /// Ensures the budget-exhausted warning is logged once.
         /// </summary>
         private bool _budgetReported;
+        /// <summary>
+        /// Counts the runtimes started in this process; each group id carries its runtime's number.
+        /// </summary>
+        private static int _started;
+        private readonly int _number = ++_started;
         internal static UiRuntime Current { get; private set; }
         internal SpeechOutput Speech { get; private set; }
         internal UiMessages Messages { get; private set; }
@@ -229,15 +234,26 @@ namespace Soltaza.Accessibility.Ui
         }
 
         /// <summary>
-        /// Each group gets its own Harmony id, so UnpatchAll with its id removes only that group's patches. A
+        /// Each group gets its own Harmony id, numbered per runtime, so Unpatch removes only that group's
+        /// patches, and an older runtime's Dispose leaves a newer runtime's groups in place. A
         /// failing group is unpatched, left out of _patches and logged, and the remaining groups
         /// still install.
         /// </summary>
         private void Install(string name, Action<Harmony> action)
         {
-            Harmony harmony = new Harmony("soltaza.accessibility." + name);
+            Harmony harmony = new Harmony("soltaza.accessibility." + name + "." + _number);
             try { action(harmony); _patches.Add(harmony); _log.LogInfo("SOLTAZA_A11Y_UI_GROUP_INSTALLED group=" + name); }
-            catch (Exception error) { try { harmony.UnpatchAll(harmony.Id); } catch (Exception cleanup) { _log.LogError("Failed partial-hook cleanup: " + name + " " + cleanup); } _log.LogError("UI feature isolated after installation failure: " + name + " " + error); }
+            catch (Exception error) { try { Unpatch(harmony); } catch (Exception cleanup) { _log.LogError("Failed partial-hook cleanup: " + name + " " + cleanup); } _log.LogError("UI feature isolated after installation failure: " + name + " " + error); }
+        }
+
+        /// <summary>
+        /// Removes the patches this group owns. UnpatchAll with an id removes every patch that uses the
+        /// same hook method, so it would also take a newer runtime's groups.
+        /// </summary>
+        private static void Unpatch(Harmony harmony)
+        {
+            foreach (System.Reflection.MethodBase method in new List<System.Reflection.MethodBase>(harmony.GetPatchedMethods()))
+                harmony.Unpatch(method, HarmonyPatchType.All, harmony.Id);
         }
 
         /// <summary>
@@ -337,7 +353,7 @@ namespace Soltaza.Accessibility.Ui
             // groups that installed fully.
             foreach (Harmony harmony in _patches)
             {
-                try { harmony.UnpatchAll(harmony.Id); }
+                try { Unpatch(harmony); }
                 catch (Exception error) { _log.LogError("Own hook cleanup failed: " + harmony.Id + " " + error); }
             }
             // After clearing, a second Dispose does not unpatch again.

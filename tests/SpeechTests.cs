@@ -72,6 +72,25 @@ namespace Soltaza.Accessibility.Tests
         }
 
         [Fact]
+        public void DisposingAnOlderUiRuntimeLeavesTheNewerOnesHooksInPlace()
+        {
+            using (var game = new Game())
+            {
+                UiRuntime older = UiRuntime.Current;
+                UiRuntime newer = UiRuntime.Start(new BepInEx.Logging.ManualLogSource("second"), older.Speech, Game.Add<loadingCtrl>(), Game.PluginDir);
+                try
+                {
+                    older.Dispose();
+                    Assert.Same(newer, UiRuntime.Current);
+                    game.Tap(KeyCode.Return);
+                    Status(Game.Add<loadingCtrl>(), loadingCtrl.Type.SAVING);
+                    Assert.Equal(new[] { "0\tSaving…" }, game.Spoken());
+                }
+                finally { newer.Dispose(); }
+            }
+        }
+
+        [Fact]
         public void ScreenReaderModeSpeaksAtOnceAndModInputKeepsOnlyTheNewestPressWithInterrupt()
         {
             using (var game = new Game())
