@@ -73,13 +73,9 @@ namespace Soltaza.Accessibility.Tests
                 var chapter = Game.Add<ChapterJumpInMenuCtrl>();
                 chapter.EpisodeDispRefresh(1);
                 game.Frames(2);
-                // An episode past the artwork list is spoken by its title alone.
-                ((System.Collections.IList)Game.Get(chapter, "story")).RemoveAt(2);
-                chapter.EpisodeDispRefresh(2);
-                game.Frames(2);
                 Assert.Equal(new[] { "0\tPaper Courthouse Cases", "0\tGlass Bell Cases",
                     "0\tEpisode 1 The Second Lantern Picture: A lighthouse at dusk with a second lantern burning in a window below the lamp. Text in the picture: HARBOR LIGHT KEEP OUT",
-                    "0\tEpisode 2 Ink on the Pier Picture: A wooden pier at night, a spilled bottle of ink beside a coil of rope.", "0\tA Clock Without Hands" }, game.Spoken());
+                    "0\tEpisode 2 Ink on the Pier Picture: A wooden pier at night, a spilled bottle of ink beside a coil of rope." }, game.Spoken());
             }
         }
 

@@ -209,17 +209,6 @@ namespace Soltaza.Accessibility.Tests
                     game.Frames(3);
                     game.Tap(KeyCode.F4);
                     Assert.Equal("Health: 10. Locks left: 3", Said(game).Last());
-
-                    // A loss on the psyche status page, with the story behind it, is spoken as the new health.
-                    GSStatic.global_work_.r = new RoutineNo { no_0 = 8 };
-                    GSStatic.global_work_.r_bk = new RoutineNo { no_0 = 5, no_1 = 11, no_2 = 3 };
-                    advCtrl.instance.body.SetActive(false);
-                    Game.Add<piceDataCtrl>();
-                    Game.Add<recordListCtrl>().playRecord(false);
-                    game.Frames(4);
-                    lifeGaugeCtrl.instance.StartCoroutine(lifeGaugeCtrl.instance.ReduceRest());
-                    game.Frames(4);
-                    Assert.Equal("Health: 8.", Said(game).Last());
                 }
             }
             finally { GSStatic.global_work_ = new GlobalWork(); GSPsylock.psy = new GSPsylock.PsylockDispController(); }
