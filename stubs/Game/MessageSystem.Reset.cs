@@ -1,4 +1,4 @@
-// Stand-in for the game's story message system (Assembly-CSharp), reset part.
+// Stand-in for the game's story message system (Assembly-CSharp): the reset of the shown message.
 using System.Runtime.CompilerServices;
 
 public static partial class MessageSystem

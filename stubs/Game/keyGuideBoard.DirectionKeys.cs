@@ -1,4 +1,4 @@
-// Stand-in for the game's shared key guide board (Assembly-CSharp), menu part: the direction keys joined to the first icon.
+// Stand-in for the game's shared key guide board (Assembly-CSharp): the direction keys joined to the first icon.
 using System.Collections.Generic;
 
 public partial class keyGuideBoard : keyGuideBase

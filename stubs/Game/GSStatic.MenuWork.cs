@@ -1,4 +1,4 @@
-// Stand-in for the game's global state holder (Assembly-CSharp), story part: the menu work area.
+// Stand-in for the game's global state holder (Assembly-CSharp): the menu work area.
 
 public static partial class GSStatic
 {

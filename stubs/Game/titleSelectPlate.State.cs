@@ -1,4 +1,4 @@
-// Stand-in for the game's vertical choice list (Assembly-CSharp), menu part: list state read by the menu readers.
+// Stand-in for the game's vertical choice list (Assembly-CSharp): list state read by the menu readers.
 using UnityEngine;
 
 public partial class titleSelectPlate : MonoBehaviour

@@ -1,4 +1,4 @@
-// Stand-in for the game's base class of one settings row (Assembly-CSharp), menu part: value texts of the row kinds.
+// Stand-in for the game's base class of one settings row (Assembly-CSharp): value texts of the row kinds.
 using UnityEngine;
 using UnityEngine.UI;
 

@@ -1,4 +1,4 @@
-// Stand-in for the game's text tables (Assembly-CSharp), settings-category part: plain made-up tab labels.
+// Stand-in for the game's text tables (Assembly-CSharp): plain made-up tab labels.
 
 public static partial class TextDataCtrl
 {

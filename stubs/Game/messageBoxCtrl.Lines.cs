@@ -1,4 +1,4 @@
-// Stand-in for the game's message box (Assembly-CSharp), story part: the text lines, their key icons and the choice list.
+// Stand-in for the game's message box (Assembly-CSharp): the text lines, their key icons and the choice list.
 using System.Runtime.CompilerServices;
 using UnityEngine;
 using UnityEngine.UI;

@@ -1,4 +1,4 @@
-// Stand-in for the game's choice list (Assembly-CSharp), story part: the decided state.
+// Stand-in for the game's choice list (Assembly-CSharp): the decided state.
 
 public partial class titleSelectPlate
 {

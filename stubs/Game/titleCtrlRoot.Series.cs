@@ -1,4 +1,4 @@
-// Stand-in for the game's title-screen root (Assembly-CSharp), menu part: the chosen series.
+// Stand-in for the game's title-screen root (Assembly-CSharp): the chosen series.
 using UnityEngine;
 
 public partial class titleCtrlRoot : MonoBehaviour

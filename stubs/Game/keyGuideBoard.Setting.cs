@@ -1,4 +1,4 @@
-// Stand-in for the game's shared key guide board (Assembly-CSharp), story part: setting a guide without the slide.
+// Stand-in for the game's shared key guide board (Assembly-CSharp): setting a guide without the slide.
 using System.Runtime.CompilerServices;
 
 public partial class keyGuideBoard : keyGuideBase

@@ -1,4 +1,4 @@
-// Stand-in for the game's story settings row (Assembly-CSharp), menu part: whether its warning shows.
+// Stand-in for the game's story settings row (Assembly-CSharp): whether its warning shows.
 using UnityEngine.UI;
 
 public partial class optionStory : optionItem

@@ -1,4 +1,4 @@
-// Stand-in for the game's base class of on-screen key guides (Assembly-CSharp), menu part: touch activation and icon rows.
+// Stand-in for the game's base class of on-screen key guides (Assembly-CSharp): touch activation and icon rows.
 using System.Runtime.CompilerServices;
 using UnityEngine;
 using UnityEngine.UI;

@@ -1,4 +1,4 @@
-// Stand-in for the game's settings screen (Assembly-CSharp), menu part: the kind of each settings row and the screen's key guide.
+// Stand-in for the game's settings screen (Assembly-CSharp): the kind of each settings row and the screen's key guide.
 using UnityEngine;
 
 public partial class optionCtrl : MonoBehaviour

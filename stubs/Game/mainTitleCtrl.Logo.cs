@@ -1,4 +1,4 @@
-// Stand-in for the game's main title page (Assembly-CSharp), menu part: the title logo and copyright line.
+// Stand-in for the game's main title page (Assembly-CSharp): the title logo and copyright line.
 using UnityEngine;
 
 public partial class mainTitleCtrl : sceneCtrl

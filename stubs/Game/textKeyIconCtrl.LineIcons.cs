@@ -1,4 +1,4 @@
-// Stand-in for the game's key/button icon slots shown inside texts (Assembly-CSharp), story part: icons placed in a line of text.
+// Stand-in for the game's key/button icon slots shown inside texts (Assembly-CSharp): icons placed in a line of text.
 using System.Runtime.CompilerServices;
 using UnityEngine;
 using UnityEngine.UI;

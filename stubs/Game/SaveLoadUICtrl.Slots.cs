@@ -1,4 +1,4 @@
-// Stand-in for the game's save/load screen (Assembly-CSharp), menu part: the slot list, the cursor and the confirmation window.
+// Stand-in for the game's save/load screen (Assembly-CSharp): the slot list, the cursor and the confirmation window.
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
