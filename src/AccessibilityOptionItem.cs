@@ -133,7 +133,7 @@ namespace Soltaza.Accessibility.Ui
             // indices only while the second dimension stays 2.
             Array.Copy(ranges, newRanges, ranges.Length);
             // Row 9 spans items 38 to 40, the three items appended below.
-            newRanges[9,0] = (optionCtrl.OptionItem)FirstItem; newRanges[9,1] = (optionCtrl.OptionItem)(FirstItem + 2);
+            newRanges[CategoryId,0] = (optionCtrl.OptionItem)FirstItem; newRanges[CategoryId,1] = (optionCtrl.OptionItem)(FirstItem + 2);
             Set(owner, "cat2optionItemRange", newRanges);
             _originalCats = (optionCtrl.Category[][])NativeFields.Get(typeof(optionCtrl), "useCats");
             var newCats = new optionCtrl.Category[_originalCats.Length][];
@@ -146,9 +146,9 @@ namespace Soltaza.Accessibility.Ui
                 var source = items[11];
                 var go = UnityEngine.Object.Instantiate(source.gameObject, source.transform.parent, false);
                 _objects.Add(go); go.name = "SoltazaAccessibilityOption" + n;
-                optionItem dest = go.GetComponent<optionItem>();
-                Text sourceTitle = (Text)NativeFields.Get(dest, "option_title_");
-                GameObject body = (GameObject)NativeFields.Get(dest, "body_");
+                optionItem clonedItem = go.GetComponent<optionItem>();
+                Text sourceTitle = (Text)NativeFields.Get(clonedItem, "option_title_");
+                GameObject body = (GameObject)NativeFields.Get(clonedItem, "body_");
                 // Hides the other text children of the cloned row, so only the title and the new
                 // value text show.
                 foreach (Transform child in body.transform) if (child != sourceTitle.transform && !sourceTitle.transform.IsChildOf(child) && child.GetComponentInChildren<Text>() != null) child.gameObject.SetActive(false);
@@ -156,8 +156,8 @@ namespace Soltaza.Accessibility.Ui
                 // Copies every field declared on optionItem to the new component before the
                 // clone's own component is destroyed, so exactly one optionItem stays on the
                 // object.
-                foreach (FieldInfo field in typeof(optionItem).GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)) field.SetValue(option, field.GetValue(dest));
-                UnityEngine.Object.DestroyImmediate(dest);
+                foreach (FieldInfo field in typeof(optionItem).GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)) field.SetValue(option, field.GetValue(clonedItem));
+                UnityEngine.Object.DestroyImmediate(clonedItem);
                 // Only the selection touch target stays in the input list.
                 option.touch_list.Clear(); if (option.select_touch != null) option.touch_list.Add(option.select_touch);
                 var value = UnityEngine.Object.Instantiate(sourceTitle, sourceTitle.transform.parent, false);

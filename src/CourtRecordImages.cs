@@ -70,13 +70,13 @@ namespace Soltaza.Accessibility.Ui
             AssetBundleSprite image = NativeFields.Get(owner, "info_") as AssetBundleSprite;
             Sprite visible = Visible(image);
             if (visible == null) return null;
-            string folder = ReplaceLanguage.GetFileName(image.path_, image.name_, -1);
+            string bundle = ReplaceLanguage.GetFileName(image.path_, image.name_, -1);
             string hint;
             // An image with no reviewed hint throws. Record catches this and reports a read
             // failure.
-            if (!_hints.TryGetValue(folder + ":" + visible.name, out hint)) throw new InvalidOperationException("Unaudited record detail hint: " + folder + ":" + visible.name);
+            if (!_hints.TryGetValue(bundle + ":" + visible.name, out hint)) throw new InvalidOperationException("Unaudited record detail hint: " + bundle + ":" + visible.name);
             string message;
-            if (!_hintMessages.TryGetValue(folder + ":" + visible.name, out message)) return hint;
+            if (!_hintMessages.TryGetValue(bundle + ":" + visible.name, out message)) return hint;
             return NativeFields.Join(_runtime.Messages.Get(message), hint);
         }
         private string Description(string folder, string bundle, Sprite sprite, int note, string visibleLayer = null,
@@ -125,7 +125,7 @@ namespace Soltaza.Accessibility.Ui
             }
             return NativeFields.Join(result, markers);
         }
-        private static string ProfileName(int id, string unknown)
+        private static string ProfileName(int id, string fallback)
         {
             if (piceDataCtrl.instance == null || id < 0 || id >= piceDataCtrl.instance.note_data.Count)
                 throw new InvalidOperationException("Missing reviewed profile name: " + id);
@@ -147,7 +147,7 @@ namespace Soltaza.Accessibility.Ui
                 }
             }
             // Explicit fallback text takes precedence over the note's own name.
-            return unknown ?? data.name;
+            return fallback ?? data.name;
         }
         internal string ListDescription(recordListCtrl owner)
         {
@@ -215,8 +215,8 @@ namespace Soltaza.Accessibility.Ui
                     AssetBundleSprite image = NativeFields.Get(owner, "detail_sprite_") as AssetBundleSprite;
                     Sprite visible = Visible(image);
                     string folder, assetBundle;
-                    string bundleDescription = null, adjacent = null;
-                    string[] hidden = new string[0];
+                    string visibleLayer = null, markers = null;
+                    string[] hiddenLabels = new string[0];
                     if (visible != null) { folder = image.path_; assetBundle = ReplaceLanguage.GetFileName(folder, image.name_, -1); }
                     else
                     {
@@ -227,7 +227,7 @@ namespace Soltaza.Accessibility.Ui
                         // The background is described only when the stage shows exactly the
                         // detail's bg_id and its renderer is enabled, active and not fully
                         // transparent.
-                        if (bgCtrl.instance == null || bgCtrl.instance.bg_no != (long)(ulong)detail.bg_id) return;
+                        if (bgCtrl.instance == null || bgCtrl.instance.bg_no != detail.bg_id) return;
                         SpriteRenderer backgroundRenderer = NativeFields.Get(bgCtrl.instance, "sprite_renderer_") as SpriteRenderer;
                         if (backgroundRenderer == null || !backgroundRenderer.enabled || !backgroundRenderer.gameObject.activeInHierarchy || backgroundRenderer.color.a <= 0f) return;
                         visible = backgroundRenderer.sprite;
@@ -235,9 +235,9 @@ namespace Soltaza.Accessibility.Ui
                         folder = "/GS" + (_title + 1) + "/BG/";
                         assetBundle = ReplaceLanguage.GetFileName(folder, bgCtrl.instance.GetBGName((int)detail.bg_id), -1);
                         if (_runtime.PicturePointing != null)
-                            bundleDescription = _runtime.PicturePointing.RecordBackgroundLayer((int)detail.bg_id, visible, out adjacent, out hidden);
+                            visibleLayer = _runtime.PicturePointing.RecordBackgroundLayer((int)detail.bg_id, visible, out markers, out hiddenLabels);
                     }
-                    string text = Description(folder, assetBundle, visible, _entryNote, bundleDescription, adjacent, hidden);
+                    string text = Description(folder, assetBundle, visible, _entryNote, visibleLayer, markers, hiddenLabels);
                     _runtime.Trace("court_record_detail", "note=" + _entryNote + " page=" + _page + " bundle=" + assetBundle + " sprite=" + (visible == null ? "null" : visible.name));
                     // Images marked empty produce no text and speak nothing.
                     if (!string.IsNullOrEmpty(text)) _runtime.Presentation.Ui(owner, null, text);

@@ -34,10 +34,10 @@ internal sealed class CursorFeedbackAudio {
             || pad.axis_pos_L.x != 0 || pad.axis_pos_L.y != 0)) return true;
         // Exactly one bracket key counts as movement, because both together cancel out. With any
         // modifier held, the keys count as a different binding.
-        bool openOneSquare = Input.GetKey(KeyCode.LeftBracket) != Input.GetKey(KeyCode.RightBracket);
+        bool oneBracketHeld = Input.GetKey(KeyCode.LeftBracket) != Input.GetKey(KeyCode.RightBracket);
         bool modifier = Input.GetKey(KeyCode.LeftControl) || Input.GetKey(KeyCode.RightControl) || Input.GetKey(KeyCode.LeftAlt)
             || Input.GetKey(KeyCode.RightAlt) || Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift);
-        return (openOneSquare && !modifier) || Input.GetMouseButton(0);
+        return (oneBracketHeld && !modifier) || Input.GetMouseButton(0);
     }
 
     internal static void InputFrame() {

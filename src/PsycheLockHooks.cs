@@ -71,7 +71,7 @@ namespace Soltaza.Accessibility.Ui
         }
         private void Queue(string kind,string text,AnimationObject banner)
         {
-            if(_disposed||GSStatic.global_work_.title==0||advCtrl.instance==null)return;
+            if(_disposed||GSStatic.global_work_.title==TitleId.TITLE_GS1||advCtrl.instance==null)return;
             advCtrl owner=advCtrl.instance;
             // Notices pending for an earlier advCtrl are dropped before switching owner.
             if(_owner!=null&&_owner!=owner)Reset();
@@ -127,8 +127,8 @@ namespace Soltaza.Accessibility.Ui
             if(CanQuery((int)g.title,g.r_bk.no_0,g.r_bk.no_1,g.r_bk.no_2))return true;
             return g.r_bk.no_1==9&&(g.psy_menu_active_flag==3||(GSStatic.status_work_!=null&&(GSStatic.status_work_.page_status&0x10)!=0));
         }
-        private void TraceQuery(string stage,GlobalWork g,int? level,int? count)
-        {_runtime.Trace("psyche_lock_query","stage="+stage+" title="+(int)g.title+" routine="+g.r.no_0+":"+g.r.no_1+":"+g.r.no_2+" return="+g.r_bk.no_0+":"+g.r_bk.no_1+":"+g.r_bk.no_2+" menu="+g.psy_menu_active_flag+" page="+(GSStatic.status_work_==null?"unavailable":GSStatic.status_work_.page_status.ToString(CultureInfo.InvariantCulture))+" level="+(level.HasValue?level.Value.ToString(CultureInfo.InvariantCulture):"unread")+" rest="+(count.HasValue?count.Value.ToString(CultureInfo.InvariantCulture):"unread"));}
+        private void TraceQuery(string stage,GlobalWork g,int? level,int? remaining)
+        {_runtime.Trace("psyche_lock_query","stage="+stage+" title="+(int)g.title+" routine="+g.r.no_0+":"+g.r.no_1+":"+g.r.no_2+" return="+g.r_bk.no_0+":"+g.r_bk.no_1+":"+g.r_bk.no_2+" menu="+g.psy_menu_active_flag+" page="+(GSStatic.status_work_==null?"unavailable":GSStatic.status_work_.page_status.ToString(CultureInfo.InvariantCulture))+" level="+(level.HasValue?level.Value.ToString(CultureInfo.InvariantCulture):"unread")+" rest="+(remaining.HasValue?remaining.Value.ToString(CultureInfo.InvariantCulture):"unread"));}
         /// <summary>
         /// Phase must lie in 2 to 7 inclusive, with part 5 and mode 11.
         /// </summary>

@@ -54,7 +54,7 @@ namespace Soltaza.Accessibility.Ui
         private int _nativeHit = int.MinValue;
         private bool _entryPending;
         private bool _installed;
-        private bool _nativeRead;
+        private bool _nativeExamined;
         private bool _nativeActive;
         private bool _navigating;
         private bool _disposed;
@@ -129,7 +129,7 @@ namespace Soltaza.Accessibility.Ui
             _nativeHit = int.MinValue;
             _nativeActive = false;
             _cursor = (AssetBundleSprite)Cursor.GetValue(owner);
-            _nativeRead = false;
+            _nativeExamined = false;
             _feedback.Clear();
             Request();
         }
@@ -141,13 +141,13 @@ namespace Soltaza.Accessibility.Ui
             if (_disposed || _owner != owner || owner == null || _navigating) return;
             bool active = owner.active_cursor && !owner.active_message && !owner.called_check && !owner.called_back && !owner.called_present;
             int hit = owner.hit_point_index;
-            bool read = hit >= 0 && _cursor != null && _cursor.sprite_no_ == 3;
+            bool examined = hit >= 0 && _cursor != null && _cursor.sprite_no_ == 3;
             // Audio follows every commit, but a spoken read is requested only when hit, examined
             // state or activity changes.
-            bool changed = hit != _nativeHit || read != _nativeRead || active != _nativeActive;
+            bool changed = hit != _nativeHit || examined != _nativeExamined || active != _nativeActive;
             if (active && CanInspect()) _audio.Commit(owner, _cursor.transform.localPosition, hit < 0 ? null : hit.ToString(), 0); else _audio.Reset();
             _nativeHit = hit;
-            _nativeRead = read;
+            _nativeExamined = examined;
             _nativeActive = active;
             if (changed) Request();
         }
@@ -182,9 +182,9 @@ namespace Soltaza.Accessibility.Ui
             _hitModel = null;
             // Only the first active model with a model_ is used; if none exists, _object stays -1,
             // no points are built and _dirty stays true so the next call retries.
-            var active = ((List<StModelSet>)Models.GetValue(_owner.evidence_manager));
+            var modelSets = (List<StModelSet>)Models.GetValue(_owner.evidence_manager);
             StModelSet? model = null;
-            foreach (StModelSet candidate in active)
+            foreach (StModelSet candidate in modelSets)
                 if (candidate.model_ != null && candidate.active) { model = candidate; break; }
             if (model == null) return;
             StModelSet current = model.Value;
@@ -242,7 +242,7 @@ namespace Soltaza.Accessibility.Ui
             return count == 0 ? Vector3.zero : sum / count;
         }
 
-        private string PointText(int hit, bool read)
+        private string PointText(int hit, bool examined)
         {
             if (hit < 0) return _runtime.Messages.Get("science.outside");
             Vector3 p = ((AssetBundleSprite)Cursor.GetValue(_owner)).transform.localPosition;
@@ -257,21 +257,21 @@ namespace Soltaza.Accessibility.Ui
             string label = hasPoint ? _labels.Get(_object, _bundle, _model, _hitModel, hit, UiResources.Culture()) : null;
             if (string.IsNullOrEmpty(label))
                 label = string.Format(_runtime.Messages.Get("science.point"), _runtime.Messages.Get("investigation.position." + positions[row * 3 + column]));
-            return read ? string.Format(_runtime.Messages.Get("science.examined"), label) : label;
+            return examined ? string.Format(_runtime.Messages.Get("science.examined"), label) : label;
         }
 
         private void Read()
         {
             EnsurePoints();
             _audio.Commit(_owner, _cursor.transform.localPosition, _owner.hit_point_index < 0 ? null : _owner.hit_point_index.ToString(), 0);
-            string text = PointText(_owner.hit_point_index, _nativeRead);
+            string text = PointText(_owner.hit_point_index, _nativeExamined);
             // Focus suppresses repeats of the same object, hit and examined state; the entry title
             // forces one announcement.
-            bool focused = _feedback.Focus(_object + ":" + _owner.hit_point_index, _nativeRead ? 1 : 0);
+            bool focused = _feedback.Focus(_object + ":" + _owner.hit_point_index, _nativeExamined ? 1 : 0);
             if (_entryPending) { text = _runtime.Messages.Get("science.title") + "\n" + text; _entryPending = false; focused = true; }
             if (focused)
             {
-                _runtime.Trace("science_focus", "object=" + _object + " hit=" + _owner.hit_point_index + " read=" + _nativeRead);
+                _runtime.Trace("science_focus", "object=" + _object + " hit=" + _owner.hit_point_index + " read=" + _nativeExamined);
                 _runtime.Presentation.Ui(_owner, text, null);
             }
         }

@@ -277,7 +277,7 @@ namespace Soltaza.Accessibility.Ui
             }
         }
 
-        internal void FrameCommitted(MovieCollisionPlayer player)
+        internal void CollisionCommitted(MovieCollisionPlayer player)
         {
             if (_owner == null || player != _owner.collision_player || _controller == null) return;
             int scene = SceneAt(_controller.Frame), mode = Mode();
@@ -356,8 +356,6 @@ namespace Soltaza.Accessibility.Ui
                 _lastHit = hit;
             }
             var nativeGuide = NativeGuide;
-            // The lifecycle helper already speaks the native timer/result box;
-            // suppress only that same native text while BOX remains visible.
             if (!string.IsNullOrEmpty(nativeGuide) && _runtime.Assistance != null)
             {
                 var assisted = _runtime.Assistance.AutomaticGuide(_owner.movie_guide, nativeGuide);
@@ -407,9 +405,6 @@ namespace Soltaza.Accessibility.Ui
             rects[target].GetWorldCorners(corners);
             var touch = (RectTransform)Touch.GetValue(cursor);
             touch.GetWorldCorners(touchCorners);
-            // Active-area extends outward from its center. Aim at both the
-            // target center and the reachable edge closest to the original
-            // cursor, then move the lower bounded exact point minimally.
             Vector3 cursorPosition = cursor.transform.position;
             // Offsets from the cursor's pivot to the centre and the four corners of its touch
             // area. Subtracting one places that part of the touch area on the wanted point.

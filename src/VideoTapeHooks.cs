@@ -89,7 +89,7 @@ internal static class VideoTapeHooks
 
     private static void Collision(MovieCollisionPlayer __instance, int __state)
     {
-        if (__instance.previousFrame != __state) Safe("video-regions", plugin => plugin.FrameCommitted(__instance));
+        if (__instance.previousFrame != __state) Safe("video-regions", plugin => plugin.CollisionCommitted(__instance));
     }
 
     private static void Mode(MovieController __instance)

@@ -363,7 +363,7 @@ namespace Soltaza.Accessibility.Ui
                 var image = icons[i];
                 // An icon is skipped if its id is 255, if it is invisible, or if it is
                 // transparent. A disabled renderer is still kept when its blink value is nonzero
-                // and bit 4 of its status is clear.
+                // and the 4 bit of its status is clear.
                 if (image == null || image.sprite == null || !image.gameObject.activeInHierarchy
                     || image.color.a <= 0f || data[i].id == 255
                     || (!image.enabled && (data[i].blink == 0 || (data[i].status & 4) != 0)))
