@@ -14,7 +14,7 @@ namespace Soltaza.Accessibility.Ui {
         private static readonly Type RowType=Rows.FieldType.GetElementType();
         private static readonly FieldInfo Inspect=UiResources.Field(RowType,"finger_inspect");
         private static readonly FieldInfo HitFlag=UiResources.Field(RowType,"hit");
-        private static readonly FieldInfo MaskId=UiResources.Field(RowType,"init_finger");
+        private static readonly FieldInfo CheckInfoIndex=UiResources.Field(RowType,"init_finger");
         private static readonly FieldInfo Offsets=
             UiResources.Field(typeof(FingerMiniGame),"select_finger_offset_");
         private static readonly FieldInfo Scales=
@@ -31,7 +31,7 @@ namespace Soltaza.Accessibility.Ui {
             UiResources.Field(typeof(FingerMiniGame),"render_material_");
         private static readonly FieldInfo Brushes=
             UiResources.Field(typeof(FingerMiniGame),"powder_sprites_");
-        private static readonly FieldInfo Scores=
+        private static readonly FieldInfo CheckInfos=
             UiResources.StaticField(typeof(FingerMiniGame),"chk_inf_finger");
         private static readonly FieldInfo Score=UiResources.Field(typeof(FingerMiniGame),"score_");
         private static readonly FieldInfo Match=UiResources.Field(typeof(FingerMiniGame),"comp_hit_");
@@ -44,12 +44,8 @@ namespace Soltaza.Accessibility.Ui {
             UiResources.Field(typeof(FingerMiniGame),"comp_main_root_");
         private static readonly FieldInfo CursorLimit=
             UiResources.Field(typeof(MiniGameCursor),"cursor_limit_");
-        /// <summary>
-        /// 36 is BindingFlags.Instance (4) plus BindingFlags.NonPublic (32), so this finds the
-        /// private instance CheckClear.
-        /// </summary>
-        private static readonly MethodInfo Clear=
-            typeof(FingerMiniGame).GetMethod("CheckClear",(BindingFlags)36);
+        private static readonly MethodInfo CheckClear=
+            typeof(FingerMiniGame).GetMethod("CheckClear",BindingFlags.Instance|BindingFlags.NonPublic);
         private readonly CursorFeedbackAudio _audio=new CursorFeedbackAudio();
         private readonly UiRuntime _runtime;
         private FingerMiniGame _owner;
@@ -87,7 +83,7 @@ namespace Soltaza.Accessibility.Ui {
         internal bool Owns(FingerMiniGame owner,int generation) {
             return !_disposed&&_owner==owner&&owner!=null&&generation==_generation;
         }
-        private bool ActorForeground() {
+        private bool OwnedForeground() {
             return !_disposed&&_owner!=null&&_owner==FingerMiniGame.instance&&_owner.is_running&&
                 _owner.enabled&&NativeFields.Visible(_owner)&&Application.isFocused&&
                 advCtrl.instance!=null&&advCtrl.instance.active&&
@@ -100,7 +96,7 @@ namespace Soltaza.Accessibility.Ui {
                 (autoPlayCtrl.instance==null||!autoPlayCtrl.instance.isStoryMode());
         }
         internal bool CanRead(){
-            if(!ActorForeground()||!_ready||_tutorial!=0||_blowing||MiniGameCursor.instance==null||
+            if(!OwnedForeground()||!_ready||_tutorial!=0||_blowing||MiniGameCursor.instance==null||
                 fadeCtrl.instance==null||fadeCtrl.instance.status!=fadeCtrl.Status.NONE||
                 keyGuideCtrl.instance==null||!keyGuideCtrl.instance.active||
                 keyGuideCtrl.instance.CheckOpen()||keyGuideCtrl.instance.CheckClose()) {
@@ -295,7 +291,7 @@ namespace Soltaza.Accessibility.Ui {
         private void Read() {
             // Leaving the foreground drops any pending notice, so a stale result is not spoken on
             // return.
-            if(!ActorForeground()) { _audio.Reset(); _notice=null; StopDust(); return; }
+            if(!OwnedForeground()) { _audio.Reset(); _notice=null; StopDust(); return; }
             List<string> messages=new List<string>();
             if(_notice!=null) { messages.Add(_notice); _notice=null; }
             if(CanRead()) {
@@ -451,7 +447,7 @@ namespace Soltaza.Accessibility.Ui {
             }
         }
         internal FingerprintStamp BeginDust(int x,int y) {
-            if(!ActorForeground()||_coverage==null||_captureFailed) return null;
+            if(!OwnedForeground()||_coverage==null||_captureFailed) return null;
             // The stamp is centred on the cursor and clipped to the target: x=100 with a 32-wide
             // brush gives 84 to 116.
             int left=Math.Max(0,x-_brushWidth/2),top=Math.Max(0,y-_brushHeight/2);
@@ -481,7 +477,7 @@ namespace Soltaza.Accessibility.Ui {
             } finally { Graphics.SetRenderTarget(previous); }
         }
         internal void EndDust(FingerprintStamp stamp) {
-            if(stamp==null||_owner==null||stamp.Generation!=_generation||!ActorForeground()) return;
+            if(stamp==null||_owner==null||stamp.Generation!=_generation||!OwnedForeground()) return;
             bool changed=false;
             try {
                 Color32[] colors=ReadPixels((RenderTexture)Render.GetValue(_owner),stamp.X,stamp.Y,stamp.Width,stamp.Height);
@@ -512,7 +508,7 @@ namespace Soltaza.Accessibility.Ui {
         }
         internal void BeginBlow() { _blowing=true; StopDust(); }
         internal void BlowEvaluated(bool demonstration) {
-            if(ActorForeground()&&(demonstration||(bool)Clear.Invoke(_owner,null))&&soundCtrl.instance!=null) soundCtrl.instance.PlaySE(139,true);
+            if(OwnedForeground()&&(demonstration||(bool)CheckClear.Invoke(_owner,null))&&soundCtrl.instance!=null) soundCtrl.instance.PlaySE(139,true);
         }
         internal void EndBlow(bool demonstration,bool completed) {
             _blowing=false;
@@ -526,14 +522,14 @@ namespace Soltaza.Accessibility.Ui {
                     _coverage.Commit(x,y,colors[y*target.width+x].a);
             }
             // Demonstrations and background blows update coverage but give no spoken result.
-            if(demonstration||!ActorForeground()) return;
-            if((bool)Clear.Invoke(_owner,null)) _notice=_runtime.Messages.Get("fingerprint.revealed");
+            if(demonstration||!OwnedForeground()) return;
+            if((bool)CheckClear.Invoke(_owner,null)) _notice=_runtime.Messages.Get("fingerprint.revealed");
             else {
                 int index=(int)Index.GetValue(_owner);
-                int mask=(byte)MaskId.GetValue(_rows.GetValue(index));
+                int checkIndex=(byte)CheckInfoIndex.GetValue(_rows.GetValue(index));
                 // The goal is min_cnt times 15, truncated: min_cnt 10 gives 150, the denominator
                 // for the spoken percentage.
-                int target=(int)(((MG_CHECK_INFO[])Scores.GetValue(null))[mask].ptbl[0].min_cnt*15f);
+                int target=(int)(((MG_CHECK_INFO[])CheckInfos.GetValue(null))[checkIndex].ptbl[0].min_cnt*15f);
                 _notice=string.Format(_runtime.Messages.Get("fingerprint.progress"),
                     FingerprintCoverage.Percentage((int)Score.GetValue(_owner),target,false));
             }
@@ -559,7 +555,7 @@ namespace Soltaza.Accessibility.Ui {
             _tutorial=_lastEdge=0;_lastPerson=-1;_notice=null;_feedback.Clear();
         }
         /// <summary>
-        /// Disposed is set after Close, so Owns and ActorForeground return false from then on.
+        /// Disposed is set after Close, so Owns and OwnedForeground return false from then on.
         /// </summary>
         public void Dispose(){Close();_disposed=true;}
     }

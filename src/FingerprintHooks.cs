@@ -557,10 +557,10 @@ namespace Soltaza.Accessibility
                 }
                 // These limits match Required, so every pixel that can be incomplete is visited.
                 // Ties keep the first pixel in raw row order.
-                int maskLimit = Math.Min(_maskWidth, _screenWidth);
-                int screenLimit = Math.Min(_maskHeight, _screenHeight);
-                int height = Math.Min(screenLimit, Height);
-                int width = Math.Min(maskLimit, Width);
+                int widthLimit = Math.Min(_maskWidth, _screenWidth);
+                int heightLimit = Math.Min(_maskHeight, _screenHeight);
+                int height = Math.Min(heightLimit, Height);
+                int width = Math.Min(widthLimit, Width);
                 for (int rawY = 0; rawY < height; rawY++)
                 {
                     for (int rawX = 0; rawX < width; rawX++)
@@ -624,13 +624,13 @@ namespace Soltaza.Accessibility
                 _bucketRows = (Height + _stepY - 1) / _stepY;
                 _remainingBuckets = new int[_bucketColumns * _bucketRows];
                 _stampStarted = false;
-                int maskLimit = Math.Min(_maskWidth, _screenWidth);
-                int screenLimit = Math.Min(_maskHeight, _screenHeight);
-                int height2 = Math.Min(screenLimit, Height);
-                int width2 = Math.Min(maskLimit, Width);
-                for (int rawY = 0; rawY < height2; rawY++)
+                int widthLimit = Math.Min(_maskWidth, _screenWidth);
+                int heightLimit = Math.Min(_maskHeight, _screenHeight);
+                int scanHeight = Math.Min(heightLimit, Height);
+                int scanWidth = Math.Min(widthLimit, Width);
+                for (int rawY = 0; rawY < scanHeight; rawY++)
                 {
-                    for (int rawX = 0; rawX < width2; rawX++)
+                    for (int rawX = 0; rawX < scanWidth; rawX++)
                     {
                         if (Incomplete(rawX, rawY))
                         {

@@ -38,7 +38,7 @@ namespace Soltaza.Accessibility.Ui
         private int _action;
         private int _gridColumn;
         private int _gridRow;
-        private bool _mode;
+        private bool _braille;
         private bool _main;
         private bool _intro;
         private bool _repeat;
@@ -55,8 +55,8 @@ namespace Soltaza.Accessibility.Ui
         /// This is null whenever reading is not allowed, and otherwise names the page by mode.
         /// </summary>
         internal string Page => !CanRead() ? null :
-            "dying-message:" + (_mode ? "braille" : "native");
-        internal bool IsAdapted => !_failed && _owner != null && _mode && _main;
+            "dying-message:" + (_braille ? "braille" : "native");
+        internal bool IsAdapted => !_failed && _owner != null && _braille && _main;
         internal bool OwnsUtility(DyingMessageUtil utility) => _main && utility == _utility;
         // The adapted editor replaces the native board cursor.
         internal bool SuppressCursor(MiniGameCursor cursor) =>
@@ -127,22 +127,22 @@ namespace Soltaza.Accessibility.Ui
                     braille = false;
                 // A mode switch drops the native identity and edge state, so the new mode starts
                 // with a full announcement.
-                if (braille != _mode)
+                if (braille != _braille)
                 {
                     // Settings changes restart at the puzzle/editor scene surface.
-                    _mode = braille; _intro = true; _nativeIdentity = null;
+                    _braille = braille; _intro = true; _nativeIdentity = null;
                     _feedback.Clear(); Hide();
                 }
                 // The editor is created once per session and kept across mode switches, so turning
                 // adaptation back on restores the previous arrangement.
-                if (_mode && _editor == null) _editor = new DyingMessageState(_points.Length);
+                if (_braille && _editor == null) _editor = new DyingMessageState(_points.Length);
                 Request(); return;
             }
             if (state == 3)
             {
                 // Only an adapted submission sets this. TryResult then replaces the native answer
                 // check, and a native-mode submission falls through to the game's own check.
-                _submission = _mode && _main;
+                _submission = _braille && _main;
                 // A submission is accepted only when no marker is still held and the base answer
                 // check passes for the language captured at session start.
                 _accepted = _submission && _editor != null && _editor.Held < 0 &&
@@ -226,10 +226,10 @@ namespace Soltaza.Accessibility.Ui
             var parts = new List<string>();
             if (_intro)
             {
-                parts.Add(T(_mode ? "scene-grid" : "scene-native")); parts.Add(Help);
+                parts.Add(T(_braille ? "scene-grid" : "scene-native")); parts.Add(Help);
                 _intro = false;
             }
-            if (_mode)
+            if (_braille)
             {
                 string focus = FocusText();
                 if (_editor.Held >= 0) focus = NativeFields.Join(focus, F("holding", _editor.Held + 1));
@@ -277,7 +277,7 @@ namespace Soltaza.Accessibility.Ui
         // Corner detection starts only after the native cursor movement was committed.
         internal void CursorCommitted(MiniGameCursor cursor)
         {
-            if (_failed || !_main || _mode || _utility == null || cursor != _utility.cursor) return;
+            if (_failed || !_main || _braille || _utility == null || cursor != _utility.cursor) return;
             var position = cursor.cursor_position;
             bool moved = position != _lastCursor; _lastCursor = position;
             int input = 0;
@@ -310,17 +310,18 @@ namespace Soltaza.Accessibility.Ui
 
         internal void NativeActionCommitted()
         {
-            if (_main && !_mode) Request();
+            if (_main && !_braille) Request();
         }
 
-        // Return false only when this handler has consumed the native board input.
+        // False skips the native board body: always while the adapted editor is active, except
+        // when story mode hands the board back.
         internal bool BeforeBody()
         {
             if (!IsAdapted) return true;
             if (autoPlayCtrl.instance != null && autoPlayCtrl.instance.isStoryMode())
             {
                 // Preserve visual story mode rather than adapting an off-screen puzzle.
-                _mode = false; _intro = true; Hide(); return true;
+                _braille = false; _intro = true; Hide(); return true;
             }
             padCtrl pad = padCtrl.instance;
             if (pad == null) return false;
@@ -329,10 +330,10 @@ namespace Soltaza.Accessibility.Ui
             bool north = pad.GetKeyDown(KeyType.LeftStickUp);
             bool south = pad.GetKeyDown(KeyType.LeftStickDown);
             bool ok = pad.GetKeyDown(KeyType.Ok);
-            bool dust = pad.GetKeyDown(KeyType.Cancel);
+            bool cancel = pad.GetKeyDown(KeyType.Cancel);
             // Returning false without any key still skips the native body, so the native board
             // cannot react while the editor is active.
-            if (!west && !east && !north && !south && !ok && !dust) return false;
+            if (!west && !east && !north && !south && !ok && !cancel) return false;
             if (!CanRead()) { Hide(); return false; }
             // Only one adapted input is handled per frame, so a second run of the native body in
             // the same frame cannot repeat a move or an activation.
@@ -342,7 +343,7 @@ namespace Soltaza.Accessibility.Ui
             if (Input.GetKey(KeyCode.LeftControl) || Input.GetKey(KeyCode.RightControl) ||
                 Input.GetKey(KeyCode.LeftAlt) || Input.GetKey(KeyCode.RightAlt) ||
                 Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift)) return false;
-            if (dust)
+            if (cancel)
             {
                 bool held = _editor.Held >= 0;
                 // Back returns a held marker if one was held, and otherwise undoes the last
@@ -453,7 +454,7 @@ namespace Soltaza.Accessibility.Ui
             if (_owner != null && _runtime.Presentation != null) _runtime.Presentation.ClearUi(_owner);
             _inputFrame = -1;
             _generation++; _owner = null; _utility = null; _points = null; _sprites = null; _editor = null;
-            _main = _mode = _intro = _repeat = _submission = _accepted = false;
+            _main = _braille = _intro = _repeat = _submission = _accepted = false;
             _nativeIdentity = _edgeText = null; _area = 1;
             _column = _row = _action = _gridColumn = _gridRow = 0;
             _feedback.Clear(); _pendingText.Clear(); _view.Hide();
