@@ -310,8 +310,8 @@ namespace Soltaza.Accessibility.Ui
         readonly Dictionary<string, string> _names =
             new Dictionary<string, string>(StringComparer.Ordinal);
         readonly List<string> _pending = new List<string>();
-        readonly FieldInfo _data = UiResources.Field(typeof(MdtData), "message_data_");
-        readonly MethodInfo _page = typeof(MdtData).GetMethod("isPageCommand", BindingFlags.Instance |
+        readonly FieldInfo _messageData = UiResources.Field(typeof(MdtData), "message_data_");
+        readonly MethodInfo _pageCommand = typeof(MdtData).GetMethod("isPageCommand", BindingFlags.Instance |
             BindingFlags.NonPublic);
         readonly StorySpeakerState _speaker = new StorySpeakerState();
         readonly Dictionary<Text, KeySlot> _renderedKeys = new Dictionary<Text, KeySlot>();
@@ -326,7 +326,7 @@ namespace Soltaza.Accessibility.Ui
                     name.GetAttribute("sprite"), name.InnerText);
             // The check follows name loading, so a missing page method fails construction after
             // the XML has been read.
-            if (_page == null) throw new MissingMethodException("MdtData", "isPageCommand");
+            if (_pageCommand == null) throw new MissingMethodException("MdtData", "isPageCommand");
         }
 
         internal void BeginMove() { _moveDepth++; }
@@ -382,7 +382,7 @@ namespace Soltaza.Accessibility.Ui
             // holding new data start over.
             if (_spans.TryGetValue(work, out covered) && covered.Data == data &&
                 index >= covered.Start && index < covered.End) return;
-            ushort[] raw = (ushort[])_data.GetValue(data);
+            ushort[] raw = (ushort[])_messageData.GetValue(data);
             if (index >= raw.Length) throw new System.IO.InvalidDataException(
                 "Native message cursor outside data.");
             ushort opcode = raw[index];
@@ -390,7 +390,7 @@ namespace Soltaza.Accessibility.Ui
             // opcode produce nothing.
             if (opcode <= 0x80 && opcode != 0x7F) return;
             Func<ushort, bool> nativePage = (Func<ushort, bool>)Delegate.CreateDelegate(
-                typeof(Func<ushort, bool>), data, _page);
+                typeof(Func<ushort, bool>), data, _pageCommand);
             StoryTextDecoder.Segment segment = StoryTextDecoder.Read(raw, index,
                 MessageSystem.code_proc_arg_count_table, nativePage, InlineKey);
             // A barrier at the cursor yields an empty span, which is not recorded.
@@ -563,7 +563,7 @@ namespace Soltaza.Accessibility.Ui
             int serial = ++_restoreSerial;
             MessageWork work = MessageSystem.GetActiveMessageWork();
             if (_runtime.Presentation == null || owner == null) return;
-            _runtime.Presentation.ReadUi(owner, (Action)(() => {
+            _runtime.Presentation.ReadUi(owner, () => {
                 // The callback runs later, so the board, the active work and the repeat conditions
                 // are checked again before speaking.
                 if (serial != _restoreSerial || owner != messageBoardCtrl.instance ||
@@ -578,7 +578,7 @@ namespace Soltaza.Accessibility.Ui
                     _runtime.Trace("story_load_restored", "characters=" + text.Length.ToString());
                     _runtime.Presentation.Story(text);
                 }
-            }));
+            });
         }
 
         internal void RenderedClear()

@@ -15,21 +15,21 @@ internal sealed class TopicHistory {
         Dictionary<string, TopicSnapshot> previous;
         // True only when this context was committed before. On first sight, no row counts as new
         // or updated.
-        var changed = _contexts.TryGetValue(context, out previous);
+        var known = _contexts.TryGetValue(context, out previous);
         var current = new Dictionary<string, TopicSnapshot>();
-        var treeChanged = false;
+        var rowAdded = false;
         foreach (var row in rows) {
             TopicSnapshot old = null;
-            // A row missing from a known context's previous snapshot marks the tree as changed.
+            // A row missing from a known context's previous snapshot counts as an added row.
             // Rows that disappear are not detected.
-            if (!(changed && previous.TryGetValue(row.Identity, out old))) { old = null; if (changed) treeChanged = true; }
+            if (!(known && previous.TryGetValue(row.Identity, out old))) { old = null; if (known) rowAdded = true; }
             // Unread now but read or already updated before. For example, read then unread gives
             // true, and a later unread commit keeps it true until the row is read.
             row.Updated = !row.Read && old != null && (old.Read || old.Updated);
             current[row.Identity] = new TopicSnapshot { Identity = row.Identity, Read = row.Read, Updated = row.Updated, Locked = row.Locked };
         }
         _contexts[context] = current;
-        return treeChanged;
+        return rowAdded;
     }
 
     internal void Clear() { _contexts.Clear(); }

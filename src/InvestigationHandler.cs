@@ -266,7 +266,7 @@ namespace Soltaza.Accessibility.Ui
                 {
                     break;
                 }
-                if (talkData.room == GSStatic.global_work_.Room && talkData.pl_id == (long)AnimationSystem.Instance.IdlingCharacterMasked &&
+                if (talkData.room == GSStatic.global_work_.Room && talkData.pl_id == AnimationSystem.Instance.IdlingCharacterMasked &&
                     talkData.sw == 1u)
                 {
                     talk = talkData;
@@ -510,8 +510,8 @@ namespace Soltaza.Accessibility.Ui
         private static SubWindow_Inspect.POINT4 Polygon(INSPECT_DATA data)
         {
             return new SubWindow_Inspect.POINT4(
-                (int)data.x0, (int)data.y0, (int)data.x1, (int)data.y1,
-                (int)data.x2, (int)data.y2, (int)data.x3, (int)data.y3);
+                data.x0, data.y0, data.x1, data.y1,
+                data.x2, data.y2, data.x3, data.y3);
         }
 
         private bool RegionContains(INSPECT_DATA data, float x, float y)
@@ -715,7 +715,7 @@ namespace Soltaza.Accessibility.Ui
             {
                 return null;
             }
-            Point point2 = new Point
+            Point hovered = new Point
             {
                 Data = _nativeRegion,
                 Index = index,
@@ -723,11 +723,11 @@ namespace Soltaza.Accessibility.Ui
                 Y = _inspect.pos_y,
                 Name = null
             };
-            SetName(point2);
-            _points.Add(point2);
+            SetName(hovered);
+            _points.Add(hovered);
             _runtime.Trace("investigation_native_hover_added",
                 "index=" + index + " background=" + _background + " side=" + _side);
-            return point2;
+            return hovered;
         }
 
         private string PointText(Point point)

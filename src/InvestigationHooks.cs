@@ -73,8 +73,8 @@ namespace Soltaza.Accessibility.Ui
             var inspect = M(typeof(inspectCtrl), "CoroutinePlay");
             h.Patch(AccessTools.EnumeratorMoveNext(inspect), transpiler: new HarmonyMethod(MByName(nameof(InputReadyTranspiler))));
             After(h, typeof(inspectCtrl), "Set_InspectCursor", "CursorCommitted");
-            var syncState = M(typeof(SubWindow_Inspect), "finger_pos_check", typeof(bool));
-            h.Patch(syncState,
+            var hitTest = M(typeof(SubWindow_Inspect), "finger_pos_check", typeof(bool));
+            h.Patch(hitTest,
                 postfix: new HarmonyMethod(MByName(nameof(NativeHit))),
                 transpiler: new HarmonyMethod(MByName(nameof(CaptureRegions))));
             // Check takes only the first two arguments of Set, so the change test ignores the

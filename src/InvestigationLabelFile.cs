@@ -60,8 +60,7 @@ internal sealed class InvestigationLabelFile {
         }
         // State is replaced only after full validation, so any throw leaves the previous overrides
         // in place.
-        var loaded = new InvestigationLabelIndex(document);
-        _index = loaded;
+        _index = new InvestigationLabelIndex(document);
         _numbers = numbers;
         _locations = locations;
         return true;

@@ -136,18 +136,18 @@ namespace Soltaza.Accessibility.Ui {
       var owner = UiResources.Field(__originalMethod.DeclaringType, "$this");
       var shown = Method(typeof(selectPlateCtrl), "setAlpha", typeof(float));
       int stores = list.FindAll(c => c.opcode == OpCodes.Stfld && object.Equals(c.operand, cursor)).Count;
-      int render = list.FindAll(c => (c.opcode == OpCodes.Call || c.opcode == OpCodes.Callvirt) && object.Equals(c.operand, shown)).Count;
+      int alphaCalls = list.FindAll(c => (c.opcode == OpCodes.Call || c.opcode == OpCodes.Callvirt) && object.Equals(c.operand, shown)).Count;
       // Install fails unless there are exactly four cursor stores and one setAlpha call. A changed
       // game method throws here instead of being patched in the wrong place.
-      if (stores != 4 || render != 1) throw new InvalidOperationException("Story native choice pattern changed: " + stores + "/" + render);
+      if (stores != 4 || alphaCalls != 1) throw new InvalidOperationException("Story native choice pattern changed: " + stores + "/" + alphaCalls);
       int seen = 0;
       foreach (var c in list) {
         yield return c;
         // Because of short-circuiting, seen is only incremented on cursor stores, so it counts
         // them in order.
         bool lastStore = c.opcode == OpCodes.Stfld && object.Equals(c.operand, cursor) && ++seen == 4;
-        bool render2 = (c.opcode == OpCodes.Call || c.opcode == OpCodes.Callvirt) && object.Equals(c.operand, shown);
-        if (!lastStore && !render2) continue;
+        bool alphaCall = (c.opcode == OpCodes.Call || c.opcode == OpCodes.Callvirt) && object.Equals(c.operand, shown);
+        if (!lastStore && !alphaCall) continue;
         // In MoveNext, argument 0 is the iterator object. Its $this field holds the
         // selectPlateCtrl that ChoiceNotify takes.
         yield return new CodeInstruction(OpCodes.Ldarg_0);

@@ -67,13 +67,13 @@ namespace Soltaza.Accessibility.Ui
         private bool IsPsycheStatusPage()
         {
             recordListCtrl record = recordListCtrl.instance;
-            GlobalWork input = GSStatic.global_work_;
+            GlobalWork global = GSStatic.global_work_;
             return record != null && record.is_open && record.body_active
                 && (_runtime.Assistance == null || !_runtime.Assistance.BlocksInput)
                 && (optionCtrl.instance == null || !optionCtrl.instance.is_open)
                 && (SaveLoadUICtrl.instance == null || !SaveLoadUICtrl.instance.is_open)
                 && (_runtime.StoryUi == null || !_runtime.StoryUi.BoxBlocks())
-                && input != null && input.r.no_0 == 8 && _runtime.PsycheLocks != null
+                && global != null && global.r.no_0 == 8 && _runtime.PsycheLocks != null
                 && _runtime.PsycheLocks.IsStatusChallenge();
         }
         internal bool CanAcceptHealthQuery()
@@ -85,15 +85,15 @@ namespace Soltaza.Accessibility.Ui
         internal void TraceHealthRequest()
         {
             recordListCtrl record = recordListCtrl.instance;
-            GlobalWork input = GSStatic.global_work_;
+            GlobalWork global = GSStatic.global_work_;
             _runtime.Trace("health_hotkey", "foreground=" + Foreground()
                 + " statusPage=" + IsPsycheStatusPage()
                 + " recordOpen=" + (record != null && record.is_open)
                 + " recordBody=" + (record != null && record.body_active)
                 + " detail=" + (record != null && record.detail_open)
-                + " routine=" + input.r.no_0 + ":" + input.r.no_1 + ":" + input.r.no_2
-                + " return=" + input.r_bk.no_0 + ":" + input.r_bk.no_1 + ":" + input.r_bk.no_2
-                + " menu=" + input.psy_menu_active_flag
+                + " routine=" + global.r.no_0 + ":" + global.r.no_1 + ":" + global.r.no_2
+                + " return=" + global.r_bk.no_0 + ":" + global.r_bk.no_1 + ":" + global.r_bk.no_2
+                + " menu=" + global.psy_menu_active_flag
                 + " page=" + (GSStatic.status_work_ == null ? "unavailable"
                     : GSStatic.status_work_.page_status.ToString(CultureInfo.InvariantCulture))
                 + " gaugeBody=" + (lifeGaugeCtrl.instance != null && lifeGaugeCtrl.instance.body_active)
@@ -326,7 +326,7 @@ namespace Soltaza.Accessibility.Ui
 
         internal void BeginDamage()
         {
-            // Psyche's controlled path captures before awaiting the native coroutine.
+            // The health before the wrapped ReduceRest coroutine runs.
             if (_damageDepth++ == 0) _beforeDamage =
                     lifeGaugeCtrl.instance == null ? 0m : RenderedHealth();
         }
@@ -342,11 +342,10 @@ namespace Soltaza.Accessibility.Ui
             if (_damageDepth > 0)
             {
                 decimal after = RenderedHealth();
-                decimal before = _beforeDamage;
                 // A positive loss moves the baseline to the new reading, so each update reports
                 // only the drop since the last one. A later loss overwrites unflushed text. A rise
                 // leaves the baseline and text unchanged.
-                decimal loss = before - after;
+                decimal loss = _beforeDamage - after;
                 if (loss > 0)
                 {
                     _damageText = string.Format(_runtime.Messages.Get("story.damage"),
@@ -493,13 +492,13 @@ namespace Soltaza.Accessibility.Ui
             IList sprites = (IList)NativeFields.Get(owner, "sprite_list_");
             int not = NativeFields.Number(owner, "not_count_");
             int guilty = NativeFields.Number(owner, "guilty_count_");
-            bool verdict = GSUtility.GetLanguageLayoutType(GSStatic.global_work_.language) == Language.JP;
+            bool japaneseLayout = GSUtility.GetLanguageLayoutType(GSStatic.global_work_.language) == Language.JP;
             int index = 0, count = 0;
             // Japanese layout speaks one sprite per pulse for pulses 0 and 1 only. Type 0 in other
             // non-free-flow languages speaks the first not_count_ sprites on pulse 0 and the next
             // guilty_count_ on pulse 1. For example, not 3 and guilty 6 give sprites 0-2, then
             // 3-8. Other cases speak everything on pulse 0.
-            if (verdict) { index = pulse; count = pulse < 2 ? 1 : 0; }
+            if (japaneseLayout) { index = pulse; count = pulse < 2 ? 1 : 0; }
             else if (_judgmentType == 0 && GSStatic.global_work_.language != Language.FREE_FLOW)
             { index = pulse == 0 ? 0 : not; count = pulse == 0 ? not : pulse == 1 ? guilty : 0; }
             else if (pulse == 0) count = GSStatic.global_work_.language == Language.FREE_FLOW

@@ -5,7 +5,7 @@ using UnityEngine;
 
 namespace Soltaza.Accessibility.Ui
 {
-    /// <summary>Handles story text, choices, and the court-record list.</summary>
+    /// <summary>Handles story choices, message boxes and the court-record list.</summary>
     internal sealed class StoryUiHandler : IDisposable
     {
         /// <summary>
@@ -217,7 +217,7 @@ namespace Soltaza.Accessibility.Ui
                         // Keyboard input names the OK key's code. Pad input reads the glyph of the
                         // first key icon.
                         if (!keyGuideBase.keyguid_pad_) text = UiResources.Plain(template.Replace("\u3010\u3011", ImageText.KeyName(padCtrl.instance.GetKeyCode(KeyType.OK))));
-                        else { string local; text = UiResources.Plain(template.Replace("\u3010\u3011", _glyphs.Read(icon.key_icon[0].icon, out local))); }
+                        else { string identity; text = UiResources.Plain(template.Replace("\u3010\u3011", _glyphs.Read(icon.key_icon[0].icon, out identity))); }
                     }
                     lines.Add(text);
                 }
