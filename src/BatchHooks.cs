@@ -50,8 +50,7 @@ namespace Soltaza.Accessibility.Ui
             After(h, typeof(ChapterJumpInMenuCtrl), "ForceEnd"); After(h, typeof(ChapterJumpInMenuCtrl), "EpisodeDispRefresh");
             After(h, typeof(GeneralSelectPlateCtrl), "SetCursorNo"); After(h, typeof(GeneralSelectPlateCtrl), "TouchItem");
             After(h, typeof(GeneralSelectPlateCtrl), "stopCursor"); After(h, typeof(GeneralSelectPlateCtrl), "end");
-            MethodInfo move = AccessTools.EnumeratorMoveNext(AccessTools.Method(typeof(GeneralSelectPlateCtrl), "CoroutineCursor"));
-            h.Patch(move, transpiler: Hook("GeneralCursorTranspiler"));
+            h.Patch(AccessTools.EnumeratorMoveNext(AccessTools.Method(typeof(GeneralSelectPlateCtrl), "CoroutineCursor")), transpiler: Hook("GeneralCursorTranspiler"));
         }
         internal static void InstallOptions(Harmony h)
         {
@@ -103,8 +102,7 @@ namespace Soltaza.Accessibility.Ui
             Type reference = typeof(GalleryActionStudioCtrl).GetNestedType("SelectReference", BindingFlags.NonPublic);
             h.Patch(reference.GetProperty("CurrentSelectIndex").GetSetMethod(true), postfix: Hook("StudioReferenceCommitted"));
             After(h, typeof(VoiceEasySelectorListItem), "UpdateItemAsync");
-            MethodInfo text = typeof(TextEasySelectorListItem).GetMethod("UpdateItemAsync", Methods);
-            h.Patch(text, postfix: Hook("TextSelectorCoroutine"));
+            h.Patch(typeof(TextEasySelectorListItem).GetMethod("UpdateItemAsync", Methods), postfix: Hook("TextSelectorCoroutine"));
         }
         internal static void InstallGuides(Harmony h)
         {
@@ -247,12 +245,12 @@ namespace Soltaza.Accessibility.Ui
             FieldInfo owner = UiResources.Field(__originalMethod.DeclaringType, "$this");
             FieldInfo cursor = UiResources.Field(typeof(GeneralSelectPlateCtrl), "cursor_no_");
             MethodInfo alpha = AccessTools.Method(typeof(GeneralSelectPlateCtrl), "setAlpha");
-            int chosen = code.FindAll(c => c.opcode == OpCodes.Stfld && Equals(c.operand, cursor)).Count;
-            int fade = code.FindAll(c => (c.opcode == OpCodes.Call || c.opcode == OpCodes.Callvirt) && Equals(c.operand, alpha)).Count;
+            int cursorStores = code.FindAll(c => c.opcode == OpCodes.Stfld && Equals(c.operand, cursor)).Count;
+            int alphaCalls = code.FindAll(c => (c.opcode == OpCodes.Call || c.opcode == OpCodes.Callvirt) && Equals(c.operand, alpha)).Count;
             // The guard pins the coroutine to exactly four stores to cursor_no_ and one setAlpha
             // call. Any other count throws, so patching fails at install instead of injecting
             // announcements at the wrong points.
-            if (chosen != 4 || fade != 1) throw new InvalidOperationException("General native selection commit pattern changed: " + chosen + "/" + fade);
+            if (cursorStores != 4 || alphaCalls != 1) throw new InvalidOperationException("General native selection commit pattern changed: " + cursorStores + "/" + alphaCalls);
             foreach (CodeInstruction c in code)
             {
                 yield return c;

@@ -277,9 +277,9 @@ namespace Soltaza.Accessibility.Ui {
                 // title_no selects the text table: 1 selects SCENARIO_SELECT, 0 selects
                 // SCENARIO_SELECT_OPEN, and anything else selects SCENARIO_SELECT_END. The same
                 // value chooses the artwork folder, so title_no 0 gives "/GS1/BG/" and "storygs1".
-                int chapter = titleCtrlRoot.instance.data_system.title_no;
-                TextDataCtrl.TitleTextID table = chapter == 1
-                    ? TextDataCtrl.TitleTextID.SCENARIO_SELECT : chapter == 0
+                int titleIndex = titleCtrlRoot.instance.data_system.title_no;
+                TextDataCtrl.TitleTextID table = titleIndex == 1
+                    ? TextDataCtrl.TitleTextID.SCENARIO_SELECT : titleIndex == 0
                         ? TextDataCtrl.TitleTextID.SCENARIO_SELECT_OPEN
                         : TextDataCtrl.TitleTextID.SCENARIO_SELECT_END;
                 IList list = (IList)NativeFields.Get(owner, "story_title_");
@@ -287,36 +287,36 @@ namespace Soltaza.Accessibility.Ui {
                 // The artwork may sit on a SpriteRenderer or on a UI Image, whichever is set.
                 Sprite sprite = image.sprite_renderer_ != null ? image.sprite_renderer_.sprite : image.image_.sprite;
                 string spriteInfo = sprite == null ? null : ImageText.Description(
-                    "/GS" + (chapter + 1) + "/BG/", "storygs" + (chapter + 1), sprite.name);
+                    "/GS" + (titleIndex + 1) + "/BG/", "storygs" + (titleIndex + 1), sprite.name);
                 string label = ImageText.Read((AssetBundleSprite)NativeFields.Get(list[selected], "title_text_"));
                 string text = NativeFields.Join(
                     NativeFields.Join(label, TextDataCtrl.GetText(table, selected)), spriteInfo);
                 // The identity includes the title number, so the same index under another title is
                 // still spoken.
-                Emit(owner, "scenario", chapter + ":" + selected, text);
+                Emit(owner, "scenario", titleIndex + ":" + selected, text);
             });
         }
 
         internal void Chapter(ChapterJumpInMenuCtrl owner) {
             Request(owner, "chapter", delegate {
-                int series = NativeFields.Number(owner, "episode_cursor");
+                int episode = NativeFields.Number(owner, "episode_cursor");
                 IList names = (IList)NativeFields.Get(owner, "name_table");
-                int chapter = NativeFields.Number(owner, "title_cursor");
-                if (names == null || series < 0 || series >= names.Count) return;
+                int titleIndex = NativeFields.Number(owner, "title_cursor");
+                if (names == null || episode < 0 || episode >= names.Count) return;
                 // The table is chosen by title_cursor with the same 0, 1 and other mapping that
                 // Scenario uses.
-                TextDataCtrl.TitleTextID table = chapter == 1
-                    ? TextDataCtrl.TitleTextID.SCENARIO_SELECT : chapter == 0
+                TextDataCtrl.TitleTextID table = titleIndex == 1
+                    ? TextDataCtrl.TitleTextID.SCENARIO_SELECT : titleIndex == 0
                         ? TextDataCtrl.TitleTextID.SCENARIO_SELECT_OPEN
                         : TextDataCtrl.TitleTextID.SCENARIO_SELECT_END;
-                string title = TextDataCtrl.GetText(table, series);
+                string title = TextDataCtrl.GetText(table, episode);
                 IList artwork = (IList)NativeFields.Get(owner, "story");
-                string storySprite = series >= 0 && series < artwork.Count
-                    ? ImageText.Describe((AssetBundleSprite)NativeFields.Get(artwork[series], "storySprite"), null)
+                string storySprite = episode >= 0 && episode < artwork.Count
+                    ? ImageText.Describe((AssetBundleSprite)NativeFields.Get(artwork[episode], "storySprite"), null)
                     : null;
-                string label = series < artwork.Count ? ImageText.Read(
-                    (AssetBundleSprite)NativeFields.Get(artwork[series], "textSprite")) : null;
-                Emit(owner, "chapter", chapter + ":" + series,
+                string label = episode < artwork.Count ? ImageText.Read(
+                    (AssetBundleSprite)NativeFields.Get(artwork[episode], "textSprite")) : null;
+                Emit(owner, "chapter", titleIndex + ":" + episode,
                     NativeFields.Join(NativeFields.Join(label, title), storySprite));
             });
         }
@@ -416,8 +416,8 @@ namespace Soltaza.Accessibility.Ui {
             // category 9, the text comes from the item's DescriptionControl or from
             // title_back_text_ rather than from the native description table.
             if ((!category && (NativeFields.Number(owner, "current_num_") +
-                    NativeFields.Number(owner, "begin_num_")) >= 38) ||
-                (category && NativeFields.Number(owner, "current_cat") == 9)) {
+                    NativeFields.Number(owner, "begin_num_")) >= NativeAccessibilitySettings.FirstItem) ||
+                (category && NativeFields.Number(owner, "current_cat") == NativeAccessibilitySettings.CategoryId)) {
                 if (!category) {
                     AccessibilityOptionItem item = ((IList)NativeFields.Get(
                         owner, "available_option_"))[NativeFields.Number(
@@ -477,9 +477,9 @@ namespace Soltaza.Accessibility.Ui {
                 if (current >= 0 && current < allOptions.Count) {
                     optionStory story = allOptions[current] as optionStory;
                     if (story != null && story.active && NativeFields.Visible(story)) {
-                        string confirmation = NativeFields.Texts(
+                        string warning = NativeFields.Texts(
                             NativeFields.Get(story, "warning_text"));
-                        if (!string.IsNullOrEmpty(confirmation)) lines.Add(confirmation);
+                        if (!string.IsNullOrEmpty(warning)) lines.Add(warning);
                     }
                 }
             }
@@ -653,8 +653,8 @@ namespace Soltaza.Accessibility.Ui {
         }
 
         /// <summary>
-        /// Restores speech after a native window closes. The save list, credits or save screen that
-        /// sat over the settings is read again from scratch.
+        /// Restores speech after a native window closes. The save list under a closed confirmation,
+        /// or the settings under closed credits or a closed save screen, is read again from scratch.
         /// </summary>
         internal void Closed(Component owner) {
             // Leaving a menu screen leaves the guide page, so "Every time" guides are read again.
@@ -794,7 +794,7 @@ namespace Soltaza.Accessibility.Ui {
                 IList table = ((IDictionary)NativeFields.Get(typeof(GalleryOrchestraCtrl), "ALBUM_TABLE"))[title] as IList;
                 if (table == null || index < 0 || index >= table.Count) return;
                 string text = TextDataCtrl.GetText((TextDataCtrl.GalleryTextID)NativeFields.Get(table[index], "NameText"), 0);
-                // Each orchestra status uses its identity as its text, so a status is spoken only
+                // Each orchestra status uses its text as its identity, so a status is spoken only
                 // when its text changes.
                 if (method == "ToggleSettingBgmModeIfNeeded") Emit(owner, "bgm-setting",
                     NativeFields.Text(orchestra, "m_BgmSettingText"), NativeFields.Text(orchestra, "m_BgmSettingText"));
@@ -891,8 +891,7 @@ namespace Soltaza.Accessibility.Ui {
                 string name = null;
                 IDictionary table =
                     (IDictionary)NativeFields.Get(typeof(GalleryActionStudioCtrl), "CHARACTER_TABLE");
-                foreach (object groupValue in table.Values) {
-                    IList group = (IList)groupValue;
+                foreach (IList group in table.Values) {
                     foreach (object character in group) {
                         if (NativeFields.Number(character, "IconNoteNo") == iconNo) {
                             name = TextDataCtrl.GetText((TextDataCtrl.GalleryTextID)
@@ -927,8 +926,8 @@ namespace Soltaza.Accessibility.Ui {
                 index = GalleryArtLibraryTable.pageindex2index(
                     kind, NativeFields.Number(owner, "CurrentPage"), index);
             }
-            GalleryArtLibraryTable.ImageInfo table = GalleryArtLibraryTable.GetInfoAtIndex(kind, index);
-            string title = TextDataCtrl.GetText(table.textID, 0);
+            GalleryArtLibraryTable.ImageInfo entry = GalleryArtLibraryTable.GetInfoAtIndex(kind, index);
+            string title = TextDataCtrl.GetText(entry.textID, 0);
             string image = null;
             // The viewer and contents screens also describe the displayed image. They wait until
             // it is shown and its path and file name match the table entry.
@@ -940,7 +939,7 @@ namespace Soltaza.Accessibility.Ui {
                     return;
                 }
                 string committed = ReplaceLanguage.GetFileName(current.path_, current.name_, -1);
-                if (current.path_ != table.path || committed != ReplaceLanguage.GetFileName(table.path, table.name, -1)) {
+                if (current.path_ != entry.path || committed != ReplaceLanguage.GetFileName(entry.path, entry.name, -1)) {
                     // A mismatch means the new image has not committed yet. The throw reports it
                     // instead of describing the previous picture.
                     throw new InvalidOperationException("Artwork identity has not committed to the native image.");
@@ -1025,8 +1024,8 @@ namespace Soltaza.Accessibility.Ui {
                 if (string.IsNullOrEmpty(description)) {
                     continue;
                 }
-                string keyName;
-                string button = _glyphs.Read(icon.sprite_, out keyName);
+                string unused;
+                string button = _glyphs.Read(icon.sprite_, out unused);
                 keyGuideBoard board = guide as keyGuideBoard;
                 // On the shared board, for these guide types with a keyboard rather than a pad and
                 // rotation joined, the first icon also needs its direction keys. The visible
@@ -1046,7 +1045,7 @@ namespace Soltaza.Accessibility.Ui {
                             direction.enabled && direction.sprite_renderer_ != null &&
                             direction.sprite_renderer_.enabled && direction.color.a > 0 &&
                             direction.obj != null && direction.obj.activeInHierarchy) {
-                            directions.Add(_glyphs.Read(direction, out keyName));
+                            directions.Add(_glyphs.Read(direction, out unused));
                         }
                     }
                     directions.Add(button);

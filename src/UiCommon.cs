@@ -223,7 +223,7 @@ internal sealed class StartPromptHandler : IDisposable {
     /// Re-committing to the same still-active owner keeps the last identity and template, so the
     /// same prompt is not spoken twice.
     /// </summary>
-    internal void SourceCommitted(startCtrl owner, string original) { bool sameOwner = _owner != null && _owner == owner && _owner.push_active; Cancel(); _owner = owner; _controller = (textKeyIconCtrl)_icons.GetValue(owner); _template = original; if (!sameOwner) { _lastIdentity = null; _lastTemplate = null; } int generation = _generation; _pending = _host.StartCoroutine(ReadAfterNativeCommit(generation)); }
+    internal void SourceCommitted(startCtrl owner, string template) { bool sameOwner = _owner != null && _owner == owner && _owner.push_active; Cancel(); _owner = owner; _controller = (textKeyIconCtrl)_icons.GetValue(owner); _template = template; if (!sameOwner) { _lastIdentity = null; _lastTemplate = null; } int generation = _generation; _pending = _host.StartCoroutine(ReadAfterNativeCommit(generation)); }
     /// <summary>
     /// Waits one frame so the native commit has finished before the icon is read. _pending is
     /// cleared first, so icon commits are accepted again even when this read is stale.

@@ -98,7 +98,7 @@ namespace Soltaza.Accessibility.Speech {
 
         private bool Submit(string text, bool remember) {
             double now = Clock;
-            long token = InputPolicy.Consume(now);
+            long inputSerial = InputPolicy.Consume(now);
             // Screen-reader mode, or no host to run a coroutine: flush any batched item first so
             // order holds, then speak at once without interrupting.
             if (Preferences.Interruptions == InterruptionHandling.ScreenReader || _host == null) {
@@ -109,7 +109,7 @@ namespace Soltaza.Accessibility.Speech {
             // This is recorded so CancelOverlayPending clears the batch only when it holds overlay
             // speech.
             _pendingOverlay = _overlayOutput || (UiRuntime.Current != null && UiRuntime.Current.Assistance != null && UiRuntime.Current.Assistance.IsOpen);
-            InputSpeechBatch.Output outgoing = _batch.Add(text, remember, token, now, Input.anyKey);
+            InputSpeechBatch.Output outgoing = _batch.Add(text, remember, inputSerial, now, Input.anyKey);
             if (outgoing != null) { Output(outgoing.Text, outgoing.Interrupt, outgoing.Remember); }
             // At most one Drain coroutine runs at a time.
             if (!_draining) { _draining = true; _host.StartCoroutine(Drain()); }
@@ -128,11 +128,11 @@ namespace Soltaza.Accessibility.Speech {
             _draining = false;
         }
 
-        private bool Output(string text, bool requested, bool remember) {
+        private bool Output(string text, bool interrupt, bool remember) {
             if (_disposed || !_available || _native == null) { return false; }
             try {
                 // The interrupt flag reaches Tolk only in ModInput mode.
-                bool apiInterrupt = requested && Preferences.Interruptions == InterruptionHandling.ModInput;
+                bool apiInterrupt = interrupt && Preferences.Interruptions == InterruptionHandling.ModInput;
                 bool ok = _native.Output(text, apiInterrupt);
                 // History keeps only lines that were spoken successfully and marked to remember.
                 if (ok && remember) { History.Add(text); }

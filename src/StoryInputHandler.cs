@@ -7,7 +7,6 @@ using System.Xml;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
-using SObject = UnityEngine.Object;
 
 namespace Soltaza.Accessibility.Ui
 {
@@ -52,14 +51,14 @@ namespace Soltaza.Accessibility.Ui
                 ReviewKeys();
                 return;
             }
-            bool pic=Input.GetKeyDown(KeyCode.LeftBracket),pid=Input.GetKeyDown(KeyCode.RightBracket);
-            bool picReady=pic && _runtime.PicturePointing!=null && _runtime.PicturePointing.IsReady;
-            bool picReadyD=pid && _runtime.PicturePointing!=null && _runtime.PicturePointing.IsReady;
+            bool previousPressed=Input.GetKeyDown(KeyCode.LeftBracket),nextPressed=Input.GetKeyDown(KeyCode.RightBracket);
+            bool picturePrevious=previousPressed && _runtime.PicturePointing!=null && _runtime.PicturePointing.IsReady;
+            bool pictureNext=nextPressed && _runtime.PicturePointing!=null && _runtime.PicturePointing.IsReady;
             bool debugPrevious=_runtime.Settings.Debug && Input.GetKeyDown(KeyCode.F6);
             bool debugNext=_runtime.Settings.Debug && Input.GetKeyDown(KeyCode.F7);
             bool assist=Input.GetKeyDown(KeyCode.F1), repeat=Input.GetKeyDown(KeyCode.F2), health=Input.GetKeyDown(KeyCode.F4), vaseQuery=Input.GetKeyDown(KeyCode.F3);
             bool review=Input.GetKeyDown(KeyCode.PageUp) || Input.GetKeyDown(KeyCode.PageDown);
-            if(!assist&&!repeat&&!health&&!vaseQuery&&!review&&!pic&&!pid&&!debugPrevious&&!debugNext) return;
+            if(!assist&&!repeat&&!health&&!vaseQuery&&!review&&!previousPressed&&!nextPressed&&!debugPrevious&&!debugNext) return;
             bool primaryCommandModifier=Input.GetKey(KeyCode.LeftControl) || Input.GetKey(KeyCode.RightControl);
             bool secondaryCommandModifier=Input.GetKey(KeyCode.LeftAlt) || Input.GetKey(KeyCode.RightAlt);
             bool unrelatedModifier=Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift);
@@ -98,26 +97,26 @@ namespace Soltaza.Accessibility.Ui
                 catch(Exception exception){_runtime.ReadFailure("investigation-editable-labels", exception, "investigation.file-failed");}
                 return;
             }
-            if(pic || pid)
+            if(previousPressed || nextPressed)
             {
                 // Both brackets in the same frame cancel each other. Readers below are tried in a
                 // fixed order and only the first that accepts navigation gets the key.
-                if(pic && pid) return;
+                if(previousPressed && nextPressed) return;
                 if(_runtime.VideoTape!=null&&_runtime.VideoTape.CanNavigate())
                 {
-                    KeyCode key=pic?KeyCode.LeftBracket:KeyCode.RightBracket;
+                    KeyCode key=previousPressed?KeyCode.LeftBracket:KeyCode.RightBracket;
                     if(IsBound(key))
                     {
                         _runtime.Speech.Say(string.Format(_runtime.Messages.Get("story.key-conflict"), ImageText.KeyName(key)),false);
                         return;
                     }
-                    try{_runtime.VideoTape.Navigate(pic?-1:1);}
+                    try{_runtime.VideoTape.Navigate(previousPressed?-1:1);}
                     catch(Exception exception){_runtime.ReadFailure("video-navigation",exception,"read_failed");}
                     return;
                 }
                 if(_runtime.Fingerprints!=null && _runtime.Fingerprints.CanNavigate())
                 {
-                    KeyCode key=pic?KeyCode.LeftBracket:KeyCode.RightBracket;
+                    KeyCode key=previousPressed?KeyCode.LeftBracket:KeyCode.RightBracket;
                     if(IsBound(key))
                     {
                         _runtime.Speech.Say(string.Format(_runtime.Messages.Get("story.key-conflict"), ImageText.KeyName(key)),false);
@@ -126,59 +125,59 @@ namespace Soltaza.Accessibility.Ui
                     // The key conflict is reported first; while powder navigation can be held, the
                     // bracket does not step.
                     if(_runtime.Fingerprints.CanHoldPowderNavigation) return;
-                    try{_runtime.Fingerprints.Navigate(pic?-1:1);}
+                    try{_runtime.Fingerprints.Navigate(previousPressed?-1:1);}
                     catch(Exception exception){_runtime.ReadFailure("fingerprint-navigation",exception,"read_failed");}
                     return;
                 }
                 if(_runtime.Luminol!=null && _runtime.Luminol.CanInspect())
                 {
-                    KeyCode key=pic?KeyCode.LeftBracket:KeyCode.RightBracket;
+                    KeyCode key=previousPressed?KeyCode.LeftBracket:KeyCode.RightBracket;
                     if(IsBound(key))
                     {
                         _runtime.Speech.Say(string.Format(_runtime.Messages.Get("story.key-conflict"), ImageText.KeyName(key)),false);
                         return;
                     }
-                    try{_runtime.Luminol.Navigate(pic?-1:1);}
+                    try{_runtime.Luminol.Navigate(previousPressed?-1:1);}
                     catch(Exception exception){_runtime.ReadFailure("luminol-navigation",exception,"read_failed");}
                     return;
                 }
                 if(_runtime.ScientificInvestigation!=null && _runtime.ScientificInvestigation.CanInspect())
                 {
-                    KeyCode key=pic?KeyCode.LeftBracket:KeyCode.RightBracket;
+                    KeyCode key=previousPressed?KeyCode.LeftBracket:KeyCode.RightBracket;
                     if(IsBound(key))
                     {
                         _runtime.Speech.Say(string.Format(_runtime.Messages.Get("story.key-conflict"), ImageText.KeyName(key)),false);
                         return;
                     }
-                    try{_runtime.ScientificInvestigation.Navigate(pic?-1:1);}
+                    try{_runtime.ScientificInvestigation.Navigate(previousPressed?-1:1);}
                     catch(Exception exception){_runtime.ReadFailure("science-navigation",exception,"read_failed");}
                     return;
                 }
-                if(picReady || picReadyD)
+                if(picturePrevious || pictureNext)
                 {
-                    KeyCode key=picReady?KeyCode.LeftBracket:KeyCode.RightBracket;
+                    KeyCode key=picturePrevious?KeyCode.LeftBracket:KeyCode.RightBracket;
                     if(IsBound(key))
                     {
                         _runtime.Speech.Say(string.Format(_runtime.Messages.Get("story.key-conflict"), ImageText.KeyName(key)),false);
                         return;
                     }
-                    if(picReady!=picReadyD)
+                    if(picturePrevious!=pictureNext)
                     {
-                        try{_runtime.PicturePointing.Navigate(picReady?-1:1);}
+                        try{_runtime.PicturePointing.Navigate(picturePrevious?-1:1);}
                         catch(Exception exception){_runtime.ReadFailure("picture-pointing-navigation",exception,"read_failed");}
                     }
                     return;
                 }
                 if(_runtime.Investigation==null||!_runtime.Investigation.CanInspect()) return;
-                KeyCode key2=pic?KeyCode.LeftBracket:KeyCode.RightBracket;
+                KeyCode key2=previousPressed?KeyCode.LeftBracket:KeyCode.RightBracket;
                 if(IsBound(key2))
                 {
                     _runtime.Speech.Say(string.Format(_runtime.Messages.Get("story.key-conflict"), ImageText.KeyName(key2)),false);
                     return;
                 }
-                if(pic!=pid)
+                if(previousPressed!=nextPressed)
                 {
-                    try{_runtime.Investigation.Navigate(pic?-1:1);}
+                    try{_runtime.Investigation.Navigate(previousPressed?-1:1);}
                     catch(Exception exception){_runtime.ReadFailure("investigation-navigation",exception,"read_failed");}
                 }
                 return;
